@@ -40,9 +40,9 @@ public class Cauldron : MonoBehaviour, IInteractable
         // Per-instance material so each machine has its own glow color
         liquid.material = new Material(PotionWorld.I.Mat(Color.white, 1f));
         bubbles = PotionWorld.I.Emitter(transform, new Vector3(0, liquidHeight, 0), IdleColor,
-            rate: 10f, lifetime: 0.8f, size: 0.14f, startSpeed: 1f, gravity: -0.1f, shape: 0.55f);
+            rate: 10f, life: 0.8f, size: 0.14f, speed: 1f, gravity: -0.1f, radius: 0.55f);
         PotionWorld.I.Emitter(transform, new Vector3(0, 0.05f, 0), new Color(1f, 0.5f, 0.1f),
-            rate: 25f, lifetime: 1.4f, size: 0.22f, startSpeed: 0.6f, gravity: -0.2f, shape: 0.35f);
+            rate: 25f, life: 1.4f, size: 0.22f, speed: 0.6f, gravity: -0.2f, radius: 0.35f);
 
         fireLight = new GameObject("FireLight").AddComponent<Light>();
         fireLight.transform.SetParent(transform, false);

@@ -331,7 +331,7 @@ public class Combatant : NetworkBehaviour
         {
             RemoveEffect(EffectType.Balloon);
             Say("POP!");
-            FxRpc((int)PotionType.Sharpness, transform.position + Vector3.up * 1.2f);
+            FxRpc((int)PotionType.Balloon, transform.position + Vector3.up * 1.2f);
         }
         // Hits of 9000 or more with no source are how falls out of the world arrive (Update sends
         // 9999 with null), so only those are flagged here; the same threshold keeps a fall from
@@ -521,7 +521,7 @@ public class Combatant : NetworkBehaviour
     {
         matchEnding = true;
         MatchWonRpc(new FixedString64Bytes(Name));
-        PartyManager.I?.Celebrate(this);
+        PartyManager.I?.Celebrate(new[] { this });
         PartyManager.I?.ShowAwards();
         yield return new WaitForSeconds(5f);
 

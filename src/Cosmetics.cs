@@ -111,8 +111,8 @@ public static class Cosmetics
 
     public static readonly string[] Categories = { "Skins", "Robes", "Hat Colors", "Hats", "Beards", "Wands", "Ragdoll Screams" };
 
-    // Wand tiers: { price, level, range, cooldown, blink multiplier }.
-    public static readonly (int price, int level, float range, float cooldown, float blink)[] WandTiers =
+    // Wand tiers: { gold, star dust, max mana, mana refill per s, cooldown multiplier }.
+    public static readonly (int gold, int dust, float mana, float refill, float cd)[] WandTiers =
     {
         (0,    0,   100, 14, 1),
         (300,  10,  120, 16, 1.0f),

@@ -98,22 +98,6 @@ public enum Spell
 	Meteor
 }
 
-/// <summary>
-/// Free is 0, so it is the default state.
-/// </summary>
-public enum PartyState
-{
-	Free,
-	Lobby,
-	Brawl,
-	Wild,
-	KnockOff,
-	HotPotion,
-	King,
-	Shrinking,
-	Soccer
-}
-
 public enum MenuIcon
 {
 	None,

@@ -719,7 +719,7 @@ public class Lobby : MonoBehaviour
                         var c = b.GetComponent<Combatant>();
                         // The first bot gets Chicken, the second BigHead and the rest Floaty, each
                         // for 20 s.
-                        c.AddEffect(list.IndexOf(b) == 1 ? EffectType.BigHead : list.IndexOf(b) == 0 ? EffectType.Chicken : EffectType.Floaty, 20f);
+                        c.AddEffect(list.IndexOf(b) == 1 ? EffectType.BigHead : list.IndexOf(b) == 0 ? EffectType.Chicken : EffectType.Levitate, 20f);
                         c.Say(list.IndexOf(b) == 1 ? "MY HEAD FEELS BIG!" : list.IndexOf(b) == 0 ? "BAWK?!" : "WHEEE I'M FLOATING!");
                     }
                 }

@@ -3,8 +3,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum MonsterKind { Slime, Troll, MushroomKing }
-
 /// <summary>
 /// World enemy: server-driven aggro AI. Slime hops around green. Troll hits harder with a bigger aggro
 /// range. The Mushroom King is the dungeon boss - slam, shockwave, fire bolts, spore cloud.

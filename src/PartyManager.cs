@@ -192,7 +192,7 @@ public class PartyManager : NetworkBehaviour
             float until = Time.time + 10f;
             // The case numbers are indices into ChaosNames. Reordering that array changes which
             // event runs under which banner. The default case covers picks 3–9 and 12; 12 ("BANANA
-            // FLOOR!") gets STNoAttack.
+            // FLOOR!") gets Slippery.
             switch (pick)
             {
                 case 0: // meteors
@@ -272,11 +272,11 @@ public class PartyManager : NetworkBehaviour
                     EffectType e = pick == 3 ? EffectType.Giant
                         : pick == 4 ? EffectType.Tiny
                         : pick == 5 ? EffectType.Speed
-                        : pick == 6 ? EffectType.STElastic
+                        : pick == 6 ? EffectType.Leap
                         : pick == 7 ? EffectType.Chicken
-                        : pick == 8 ? EffectType.DisproportionateBobbleHead
+                        : pick == 8 ? EffectType.BigHead
                         : pick == 9 ? EffectType.Confused
-                        : EffectType.STNoAttack;
+                        : EffectType.Slippery;
                     // Confusion lasts 7 s, every other effect 10 s. The loop waits out the same
                     // duration before the next event timer starts.
                     float d = e == EffectType.Confused ? 7f : 10f;

@@ -522,7 +522,7 @@ public class PlayerHUD : MonoBehaviour
     void DrawVoice(float W, float H)
     {
         var r = new Rect(24, H - 126, 260, 26);
-        string mode = VoiceChat.CurrentMode == VoiceChat.Mode.Open ? "Open mic"
+        string mode = VoiceChat.CurrentMode == VoiceChat.Mode.OpenMic ? "Open mic"
                     : VoiceChat.CurrentMode == VoiceChat.Mode.PushToTalk ? Pad.Localize("Hold V to talk")
                     : "Voice off";
         // A mic error replaces the mode text only while voice is not off.

@@ -294,7 +294,7 @@ public class PlayerNet : NetworkBehaviour, IInteractable
     public void Cast(Spell spell, Vector3 origin, Vector3 dir)
     {
         PlayAnim(WizardAnim.Cast);
-        bool projectile = spell == Spell.MagicMissile || spell == Spell.Fireball || spell == Spell.Meteor;
+        bool projectile = spell == Spell.Zap || spell == Spell.Fireball || spell == Spell.Meteor;
         if (projectile)
         {
             if (IsServer) { me.RemoveEffect(EffectType.Invisible); SpellBolt.Launch(spell, me, origin, dir, true); CastVisualRpc((int)spell, origin, dir); }
@@ -312,7 +312,7 @@ public class PlayerNet : NetworkBehaviour, IInteractable
     {
         var s = (Spell)spell;
         me.RemoveEffect(EffectType.Invisible);
-        if (s == Spell.MagicMissile || s == Spell.Fireball || s == Spell.Meteor)
+        if (s == Spell.Zap || s == Spell.Fireball || s == Spell.Meteor)
         {
             SpellBolt.Launch(s, me, origin, dir, true);
             CastVisualRpc(spell, origin, dir);

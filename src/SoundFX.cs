@@ -320,7 +320,7 @@ public static class SoundFX
         }
     }
 
-    public static void Play(AudioClip clip, Vector3 pos, float volume)
+    public static void Play(AudioClip clip, Vector3 pos, float volume = 1f)
     {
         if (clip == null) return;
         GameObject o = new GameObject("Sfx_" + clip.name);

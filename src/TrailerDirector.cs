@@ -343,7 +343,7 @@ public class TrailerDirector : MonoBehaviour
                 // Thrower and victim sit 4 apart in the 8-ring, i.e. opposite: 0→4, 3→7, 6→2, 1→5,
                 // 4→0.
                 int from = (i * 3) % 8, to = (i * 3 + 4) % 8;
-                var type = i % 2 == 0 ? PotionType.KnockAll : PotionType.Zoom;
+                var type = i % 2 == 0 ? PotionType.Gust : PotionType.Swiftness;
                 if (u > when) Once("pt" + i, () => PuppetThrow(from, to, type));
             }
             float a2 = Mathf.Lerp(-110f, -40f, u) * Mathf.Deg2Rad;
