@@ -274,12 +274,13 @@ public static class MainScene
         shroom.AddComponent<TrampolineMushroom>().cap = Child(shroom.transform, "Cap", shroom.transform.position + Vector3.up * 1.2f);
         shroom.SetActive(true);
 
-        // Monsters out in the corners, beyond their aggro range of the spawn ring.
+        // Monsters out in the corners, beyond their aggro range of the spawn ring. Their colliders
+        // stay under the name tag's parts (2.2 up), which would shove a taller body.
         AddMonster(MonsterKind.Slime, "Slime", new Vector3(-26f, 0, 26f), 0.9f, 0.45f,
             new[] { Ingredient.GlowShroom, Ingredient.BubbleFruit }).gameObject.SetActive(true);
-        AddMonster(MonsterKind.Troll, "Troll", new Vector3(26f, 0, -26f), 2.6f, 0.75f,
+        AddMonster(MonsterKind.Troll, "Troll", new Vector3(26f, 0, -26f), 2.1f, 0.7f,
             new[] { Ingredient.TrollToenail }).gameObject.SetActive(true);
-        var king = AddMonster(MonsterKind.MushroomKing, "Mushroom King", new Vector3(26f, 0, 26f), 6.4f, 2f,
+        var king = AddMonster(MonsterKind.MushroomKing, "Mushroom King", new Vector3(26f, 0, 26f), 2.1f, 1f,
             new[] { Ingredient.GlowShroom, Ingredient.StarDust, Ingredient.VoidPearl });
         // "he returns in 4 minutes" (Monster.cs); a boss's health is inferred.
         king.respawnSeconds = 240f;

@@ -70,7 +70,7 @@ public class DiscordTests
                 Assert.Equal("SET_ACTIVITY {\"details\":\"In the main menu\"}", line);
             }
         }
-        finally { standIn.Kill(); }
+        finally { standIn.Kill(); standIn.WaitForExit(); File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName)); }   // a killed listener leaves its socket file
     }
 
     [Fact]
@@ -86,6 +86,6 @@ public class DiscordTests
             Send(pipe, 1, "{\"cmd\":\"SET_ACTIVITY\",\"args\":{},\"nonce\":\"x\"}");
             Assert.Equal(2, Receive(pipe).op);
         }
-        finally { standIn.Kill(); }
+        finally { standIn.Kill(); standIn.WaitForExit(); File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName)); }   // a killed listener leaves its socket file
     }
 }

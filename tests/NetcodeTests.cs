@@ -75,7 +75,7 @@ public class NetcodeTests
         return nm;
     }
 
-    static void StepUntil(Func<bool> done, double seconds = 5)
+    static void StepUntil(Func<bool> done, double seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())

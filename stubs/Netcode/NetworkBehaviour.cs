@@ -16,14 +16,17 @@ namespace Unity.Netcode
         internal int BehaviourIndex;
         internal List<NetworkVariableBase> Variables = new List<NetworkVariableBase>();
 
+        NetworkObject networkObject;
+
         public NetworkObject NetworkObject
         {
             get
             {
+                if (networkObject != null) return networkObject;
                 for (Transform t = transform; t != null; t = t.parent)
                 {
                     var no = t.GetComponent<NetworkObject>();
-                    if (no != null) return no;
+                    if (no != null) return networkObject = no;
                 }
                 return null;
             }

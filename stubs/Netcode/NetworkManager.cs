@@ -82,7 +82,6 @@ namespace Unity.Netcode
             try
             {
                 listener = new TcpListener(Resolve(t.ListenAddress), t.Port);
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
             }
             catch (Exception e)
@@ -231,8 +230,17 @@ namespace Unity.Netcode
                 else running.Remove(nm);
         }
 
+        static readonly bool trace = Environment.GetEnvironmentVariable("NETCODE_TRACE") == "1";
+        float nextTrace;
+
         void Pump()
         {
+            if (trace && Time.realtimeSinceStartup > nextTrace)
+            {
+                nextTrace = Time.realtimeSinceStartup + 2f;
+                Debug.Log("[Netcode] t=" + Time.time.ToString("F1") + " frame=" + Time.frameCount + " client=" + LocalClientId
+                    + " objects=" + SpawnManager.SpawnedObjects.Count + " clients=" + clients.Count + " queued=" + queue.Count);
+            }
             while (IsListening && queue.TryDequeue(out var e))
             {
                 try { Handle(e); }

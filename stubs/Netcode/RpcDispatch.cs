@@ -18,6 +18,8 @@ namespace Unity.Netcode
     internal static class RpcDispatch
     {
         static readonly Dictionary<(Type, string), RpcInfo> cache = new Dictionary<(Type, string), RpcInfo>();
+        // NETCODE_TRACE=1 prints every Rpc call and arrival (a debugging aid).
+        static readonly bool trace = Environment.GetEnvironmentVariable("NETCODE_TRACE") == "1";
 
         internal static RpcInfo Find(Type type, string name)
         {
@@ -65,6 +67,7 @@ namespace Unity.Netcode
                 return;
             }
             byte[] payload = Pack(info, args);
+            if (trace) Debug.Log("[Netcode] call " + nb.GetType().Name + "." + name + " (" + info.Target + ") by client " + me);
             bool here;
             if (nm.IsServer)
             {
@@ -129,6 +132,7 @@ namespace Unity.Netcode
             ulong sender = r.ReadUInt64();
             byte[] payload = r.ReadBytes(r.ReadInt32());
             if (nm.IsServer) sender = from;   // a client speaks for itself only
+            if (trace) Debug.Log("[Netcode] got " + name + " (" + target + ") from client " + sender + " for object " + objectId);
             if (!nm.SpawnManager.SpawnedObjects.TryGetValue(objectId, out var no) || index >= no.Behaviours.Count) return;
             var nb = no.Behaviours[index];
             bool here = true;

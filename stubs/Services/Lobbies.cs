@@ -97,6 +97,7 @@ namespace Unity.Services.Lobbies
             foreach (string id in Store.Keys("lobbies"))
             {
                 var r = Store.Read<LobbyRecord>("lobbies", id);
+                if (r != null && now - r.lastActive > TimeSpan.FromHours(1)) Store.Delete("lobbies", id);   // long inactive: gone
                 if (r == null || r.isPrivate || now - r.lastActive > ActiveFor) continue;
                 if (options.Filters != null && !options.Filters.All(f => f.Matches(r))) continue;
                 found.Add(r);

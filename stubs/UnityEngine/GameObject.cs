@@ -178,7 +178,7 @@ namespace UnityEngine
         }
     }
 
-    public class MissingReferenceException : Exception
+    public partial class MissingReferenceException : Exception
     {
         public MissingReferenceException(string m) : base(m) { }
     }

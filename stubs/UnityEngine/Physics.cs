@@ -414,13 +414,36 @@ namespace UnityEngine
         static Vector3 Deepest(Vector3 a, Vector3 b, in Shape s)
         {
             if ((b - a).sqrMagnitude < 1e-12f) return a;
+            if (!s.box) return SegmentsClosest(a, b, s.a, s.b);
+            // In the box's frame the distance is cheap: search along the segment (it is convex there).
+            var inv = Quaternion.Inverse(s.q);
+            Vector3 la = inv * (a - s.c), lb = inv * (b - s.c), h = s.h;
+            float F(float t)
+            {
+                float x = MathF.Abs(la.x + (lb.x - la.x) * t) - h.x, y = MathF.Abs(la.y + (lb.y - la.y) * t) - h.y, z = MathF.Abs(la.z + (lb.z - la.z) * t) - h.z;
+                float ox = MathF.Max(x, 0f), oy = MathF.Max(y, 0f), oz = MathF.Max(z, 0f);
+                return MathF.Sqrt(ox * ox + oy * oy + oz * oz) + MathF.Min(MathF.Max(x, MathF.Max(y, z)), 0f);
+            }
             float lo = 0f, hi = 1f;
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 32; i++)
             {
                 float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                if (SD(s, Vector3.Lerp(a, b, m1), out _) <= SD(s, Vector3.Lerp(a, b, m2), out _) + 1e-7f) hi = m2; else lo = m1;
+                if (F(m1) <= F(m2) + 1e-7f) hi = m2; else lo = m1;
             }
             return Vector3.Lerp(a, b, (lo + hi) * 0.5f);
+        }
+
+        /// <summary>The point of segment a..b closest to segment c..d.</summary>
+        static Vector3 SegmentsClosest(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
+        {
+            Vector3 u = b - a, v = d - c, w = a - c;
+            float uu = Vector3.Dot(u, u), uv = Vector3.Dot(u, v), vv = Vector3.Dot(v, v), uw = Vector3.Dot(u, w), vw = Vector3.Dot(v, w);
+            float den = uu * vv - uv * uv, s = 0f, t;
+            if (vv < 1e-12f) return OnSegment(a, b, c);
+            if (den > 1e-12f) s = Math.Clamp((uv * vw - vv * uw) / den, 0f, 1f);
+            t = Math.Clamp((uv * s + vw) / vv, 0f, 1f);
+            s = Math.Clamp((uv * t - uw) / uu, 0f, 1f);
+            return a + u * s;
         }
 
         /// <summary>Separation of A from B (negative when they overlap); n is the way to push A out, point lies on the contact.</summary>
@@ -646,14 +669,23 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- the fixed step
 
-        public static System.Diagnostics.Stopwatch T1 = new(), T2 = new(), T3 = new(), T4 = new();
         internal static void Step(float dt)
         {
-            T1.Start();
             var now = new Dictionary<Pair, Touch>();
             Sync();
+            // Who belongs to which body, once per step.
             var attached = new Dictionary<Collider, Rigidbody>();
-            foreach (var c in colliders.ToArray()) if (Live(c)) attached[c] = Get(c).body;
+            var groups = new Dictionary<Rigidbody, List<Collider>>();
+            var statics = new List<Collider>();
+            foreach (var c in colliders.ToArray())
+            {
+                if (!Live(c)) continue;
+                var rb = Get(c).body;
+                attached[c] = rb;
+                if (rb == null) { statics.Add(c); continue; }
+                if (!groups.TryGetValue(rb, out var l)) groups[rb] = l = new List<Collider>();
+                l.Add(c);
+            }
             foreach (var body in bodies.ToArray())
             {
                 if (body == null) continue;
@@ -662,19 +694,23 @@ namespace UnityEngine
                 var v = body.linearVelocity + dv + (body.useGravity ? Physics.gravity * dt : Vector3.zero);
                 if (body.linearDamping > 0f) v *= MathF.Max(0f, 1f - body.linearDamping * dt);
                 body.linearVelocity = v;
+                var mine = groups.TryGetValue(body, out var g) ? g : new List<Collider>();
                 if (!body.freezeRotation)
                 {
                     var w = (body.angularVelocity + dw) * MathF.Max(0f, 1f - body.angularDamping * dt);
                     if (w.magnitude > body.maxAngularVelocity) w = w.normalized * body.maxAngularVelocity;
                     body.angularVelocity = w;
                     float ang = w.magnitude * dt;
-                    if (ang > 1e-7f) body.transform.rotation = Quaternion.AngleAxis(ang * 180f / MathF.PI, w / w.magnitude) * body.transform.rotation;
+                    if (ang > 1e-7f)
+                    {
+                        body.transform.rotation = Quaternion.AngleAxis(ang * 180f / MathF.PI, w / w.magnitude) * body.transform.rotation;
+                        foreach (var c in mine) cache.Remove(c);
+                    }
                 }
-                T1.Stop(); T2.Start();
-                MoveBody(body, attached, now, dt);
-                T2.Stop(); T1.Start();
+                var p0 = body.transform.position;
+                MoveBody(body, mine, statics, groups, now, dt);
+                Shift(mine, body.transform.position - p0);
             }
-            Sync();
             // OnCollisionEnter once per pair that started touching in this step, on both sides.
             foreach (var kv in now)
             {
@@ -685,9 +721,7 @@ namespace UnityEngine
                 SendCollision(t.b, t.a, t.point, -t.normal, t.va - t.vb);
             }
             touching = now;
-            T1.Stop(); T3.Start();
-            Triggers(attached);
-            T3.Stop();
+            Triggers(attached, groups, statics);
         }
 
         static void SendCollision(Collider self, Collider other, Vector3 point, Vector3 normal, Vector3 rel)
@@ -709,35 +743,48 @@ namespace UnityEngine
             if (rb != null && rb.gameObject != go) PlayerLoop.SendMessage(rb.gameObject, message, arg);
         }
 
-        static void MoveBody(Rigidbody body, Dictionary<Collider, Rigidbody> attached, Dictionary<Pair, Touch> now, float dt)
+        static Shape Moved(Shape s, Vector3 d) { s.a += d; s.b += d; s.c += d; return s; }
+
+        // A body that only translated keeps its colliders' cached poses, shifted.
+        static void Shift(List<Collider> cols, Vector3 d)
+        {
+            if (d == Vector3.zero) return;
+            foreach (var c in cols)
+                if (cache.TryGetValue(c, out var e)) { e.s = Moved(e.s, d); e.min += d; e.max += d; cache[c] = e; }
+        }
+
+        static void MoveBody(Rigidbody body, List<Collider> mine, List<Collider> statics, Dictionary<Rigidbody, List<Collider>> groups, Dictionary<Pair, Touch> now, float dt)
         {
             var tr = body.transform;
             var disp = body.linearVelocity * dt;
-            var own = new List<Collider>();
+            // The body's own solid shapes, posed now; it only translates from here on.
+            var own = new List<Collider>(); var shapes = new List<Entry>();
             Vector3 lo = Vector3.one * float.MaxValue, hi = -lo;
             float size = 0f; bool round = true;
-            foreach (var kv in attached)
+            foreach (var c in mine)
             {
-                if (kv.Value != body || kv.Key.isTrigger) continue;
-                own.Add(kv.Key);
-                var e = Get(kv.Key);
+                if (c.isTrigger) continue;
+                var e = Get(c); var s = e.s;
+                own.Add(c); shapes.Add(e);
                 lo = Vector3.Min(lo, e.min); hi = Vector3.Max(hi, e.max);
-                size = MathF.Max(size, e.s.box ? MathF.Min(e.s.h.x, MathF.Min(e.s.h.y, e.s.h.z)) : e.s.r);
-                round &= !e.s.box && (e.s.a - e.s.b).sqrMagnitude < 1e-10f;
+                size = MathF.Max(size, s.box ? MathF.Min(s.h.x, MathF.Min(s.h.y, s.h.z)) : s.r);
+                round &= !s.box && (s.a - s.b).sqrMagnitude < 1e-10f;
             }
             if (own.Count == 0 || !body.detectCollisions) { tr.position += disp; return; }
             // Broad phase: what lies near the body's box along this step's path.
             var pad = Vector3.one * 0.1f;
             lo = Vector3.Min(lo, lo + disp) - pad; hi = Vector3.Max(hi, hi + disp) + pad;
-            var others = new List<Collider>();
-            foreach (var kv in attached)
+            var others = new List<KeyValuePair<Collider, Rigidbody>>();
+            foreach (var o in statics)
+                if (!o.isTrigger && Overlap(Get(o), lo, hi) && !Related(tr, o.transform)) others.Add(new KeyValuePair<Collider, Rigidbody>(o, null));
+            foreach (var g in groups)
             {
-                var o = kv.Key;
-                if (o.isTrigger || kv.Value == body || !Overlap(Get(o), lo, hi)) continue;
-                if (Related(tr, o.transform) || (kv.Value != null && Related(tr, kv.Value.transform))) continue;
-                others.Add(o);
+                if (g.Key == body || g.Key == null || Related(tr, g.Key.transform)) continue;
+                foreach (var o in g.Value)
+                    if (!o.isTrigger && Overlap(Get(o), lo, hi) && !Related(tr, o.transform)) others.Add(new KeyValuePair<Collider, Rigidbody>(o, g.Key));
             }
             if (others.Count == 0) { tr.position += disp; return; }
+            var start = tr.position;
             float mu = round ? 0.05f : 0.6f;
             int steps = Math.Clamp((int)MathF.Ceiling(disp.magnitude / MathF.Max(size * 0.5f, 0.01f)), 1, 64);
             for (int st = 0; st < steps; st++)
@@ -746,28 +793,32 @@ namespace UnityEngine
                 for (int iter = 0; iter < 3; iter++)
                 {
                     bool pushed = false;
-                    foreach (var mine in own)
+                    for (int k = 0; k < own.Count; k++)
                     {
-                        var A = mine.WorldShape();
-                        A.Aabb(out var amin, out var amax);
-                        foreach (var o in others)
+                        var off = tr.position - start;
+                        var A = Moved(shapes[k].s, off);
+                        Vector3 amin = shapes[k].min + off, amax = shapes[k].max + off;
+                        foreach (var kv in others)
                         {
-                            if (Ignored(mine, o)) continue;
-                            var ob = attached.TryGetValue(o, out var r) ? r : null;
+                            var o = kv.Key; var ob = kv.Value;
                             bool dyn = ob != null && !ob.isKinematic;
                             var eb = Get(o);
-                            if (dyn) { eb.s = o.WorldShape(); eb.s.Aabb(out eb.min, out eb.max); }
-                            if (!Overlap(eb, amin - Vector3.one * Slop, amax + Vector3.one * Slop)) continue;
+                            if (!Overlap(eb, amin - Vector3.one * Slop, amax + Vector3.one * Slop) || Ignored(own[k], o)) continue;
                             float sd = Contact(A, eb.s, out var n, out var pt);
                             if (sd >= Slop) continue;
                             var vb = dyn ? ob.linearVelocity : o is CharacterController occ ? occ.velocity : Vector3.zero;
-                            var key = new Pair(mine, o);
-                            if (!now.ContainsKey(key)) now[key] = new Touch { a = mine, b = o, point = pt, normal = n, va = body.linearVelocity, vb = vb };
+                            var key = new Pair(own[k], o);
+                            if (!now.ContainsKey(key)) now[key] = new Touch { a = own[k], b = o, point = pt, normal = n, va = body.linearVelocity, vb = vb };
                             if (sd >= 0f) continue;
                             float ia = 1f / body.mass, ib = dyn ? 1f / ob.mass : 0f, share = ia / (ia + ib);
                             tr.position += n * (-sd * share);
-                            if (dyn) ob.transform.position -= n * (-sd * (1f - share));
-                            A = mine.WorldShape(); A.Aabb(out amin, out amax);
+                            if (dyn)
+                            {
+                                ob.transform.position -= n * (-sd * (1f - share));
+                                if (groups.TryGetValue(ob, out var og)) foreach (var c in og) cache.Remove(c);
+                            }
+                            off = tr.position - start;
+                            A = Moved(shapes[k].s, off); amin = shapes[k].min + off; amax = shapes[k].max + off;
                             pushed = true;
                             // An inelastic contact: the approach along n stops, and friction takes from the slide.
                             var vrel = body.linearVelocity - vb; float vn = Vector3.Dot(vrel, n);
@@ -788,24 +839,33 @@ namespace UnityEngine
             => e.min.x <= hi.x && e.min.y <= hi.y && e.min.z <= hi.z && e.max.x >= lo.x && e.max.y >= lo.y && e.max.z >= lo.z;
 
         // OnTriggerEnter/Stay/Exit for triggers overlapping a collider, where one side has a body or is a controller.
-        static void Triggers(Dictionary<Collider, Rigidbody> attached)
+        static void Triggers(Dictionary<Collider, Rigidbody> attached, Dictionary<Rigidbody, List<Collider>> groups, List<Collider> all)
         {
             var now = new HashSet<Pair>();
-            var list = new List<KeyValuePair<Collider, Rigidbody>>(attached);
-            foreach (var t in list)
+            var boxes = new Dictionary<Rigidbody, Entry>();
+            foreach (var g in groups)
+            {
+                var u = new Entry { min = Vector3.one * float.MaxValue, max = Vector3.one * float.MinValue };
+                foreach (var c in g.Value) { var e = Get(c); u.min = Vector3.Min(u.min, e.min); u.max = Vector3.Max(u.max, e.max); }
+                boxes[g.Key] = u;
+            }
+            var statics = new List<Collider>(); var controllers = new List<Collider>();
+            foreach (var o in all) (o is CharacterController ? controllers : statics).Add(o);
+            foreach (var t in attached)
             {
                 if (!t.Key.isTrigger || !Live(t.Key)) continue;
-                var te = Get(t.Key); var ts = te.s;
-                foreach (var o in list)
+                var te = Get(t.Key);
+                void Test(Collider o)
                 {
-                    if (o.Key == t.Key || !Live(o.Key)) continue;
-                    if (t.Value == null && o.Value == null && !(o.Key is CharacterController)) continue;
-                    if (t.Value != null && t.Value == o.Value) continue;
-                    if (Ignored(t.Key, o.Key)) continue;
-                    var oe = Get(o.Key);
-                    if (!Overlap(oe, te.min, te.max) || Contact(ts, oe.s, out _, out _) > 0f) continue;
-                    now.Add(new Pair(t.Key, o.Key));
+                    if (o == t.Key || !Live(o) || Ignored(t.Key, o)) return;
+                    var oe = Get(o);
+                    if (Overlap(oe, te.min, te.max) && Contact(te.s, oe.s, out _, out _) <= 0f) now.Add(new Pair(t.Key, o));
                 }
+                // Bodies' colliders (by their body's box first), controllers, and for a trigger on a body everything static.
+                foreach (var g in groups)
+                    if (g.Key != t.Value && Overlap(boxes[g.Key], te.min, te.max)) foreach (var o in g.Value) Test(o);
+                foreach (var o in controllers) Test(o);
+                if (t.Value != null) foreach (var o in statics) Test(o);
             }
             var before = inTrigger;
             inTrigger = now;

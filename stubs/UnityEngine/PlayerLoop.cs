@@ -92,8 +92,15 @@ namespace UnityEngine
         {
             WithContext(() =>
             {
-                foreach (var go in GameObject.all.ToArray())
-                    if (!go.m_destroyed && go.transform.m_parent == null) Object.DestroyImmediate(go);
+                // Game code may make objects in OnDisable/OnDestroy: a few passes, then whatever is left is dropped as destroyed.
+                for (int pass = 0; pass < 4 && GameObject.all.Count > 0; pass++)
+                    foreach (var go in GameObject.all.ToArray())
+                        if (!go.m_destroyed && go.transform.m_parent == null) Object.DestroyImmediate(go);
+                foreach (var go in GameObject.all)
+                {
+                    go.m_destroyed = true;
+                    foreach (var c in go.components) c.m_destroyed = true;
+                }
                 GameObject.all.Clear();
                 MonoBehaviour.all.Clear();
                 startQueue.Clear();

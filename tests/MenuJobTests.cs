@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text.Json.Nodes;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>Issue 7's jobs: the game starts to its main menu, keeps its profile and settings, sells cosmetics,
+/// walks its menu screens and makes its music and sounds. Jobs with a flag run the built host; the others
+/// click the 3D menu in-process (<see cref="InProcess"/>).</summary>
+public class MenuJobTests
+{
+    const string ErrorLine = @"(?m)^(Error: |\w*Exception: )";
+    static string Day(int offset) => DateTime.Now.AddDays(offset).ToString("yyyy-MM-dd");
+    static string MenuShot => "-menushot -shots \"" + GameRun.NewDir("shots") + "\"";
+
+    static string ProfileFile(string home) => Path.Combine(home, "unity3d", "DefaultCompany", "Game", "wizard_profile.json");
+    static JsonObject ReadProfile(string home) => (JsonObject)JsonNode.Parse(File.ReadAllText(ProfileFile(home)));
+
+    // Runs the menu until -menushot ends it, in the given config folder; its log.
+    static string RunMenu(string home, string flags = null)
+    {
+        using var run = new GameRun(flags ?? MenuShot, home);
+        Assert.Equal(0, run.WaitExit());
+        return run.Log;
+    }
+
+    // Job 1: -menushot shoots the main menu and the run ends by itself; job 6: with no error in its log.
+    [Fact]
+    public void MenuShotRunShootsTheMainMenuAndEndsByItself()
+    {
+        using var run = new GameRun(MenuShot);
+        Assert.NotNull(run.WaitFor("^AUTOTEST shot main_menu$"));
+        Assert.Equal(0, run.WaitExit());
+        Assert.DoesNotMatch(ErrorLine, run.Log);
+    }
+
+    // Job 2: the first start writes the profile with the day's login gold; the second start reads it back.
+    [Fact]
+    public void ProfileIsWrittenAtFirstStartAndReadBackAtTheNext()
+    {
+        var home = GameRun.NewDir("cfg");
+        RunMenu(home);
+        var p = ReadProfile(home);
+        Assert.Equal(150 + 25, (int)p["gold"]);           // a new wizard's 150 and day 1 of the login streak
+        Assert.Equal(1, (int)p["streak"]);
+        Assert.Equal(Day(0), (string)p["lastLogin"]);
+
+        p["gold"] = 777;                                  // what the second start reads, kept on the same day
+        File.WriteAllText(ProfileFile(home), p.ToJsonString());
+        RunMenu(home);
+        p = ReadProfile(home);
+        Assert.Equal(777, (int)p["gold"]);
+        Assert.Equal(1, (int)p["streak"]);
+    }
+
+    // Profile.CheckDayAndSeason: a login the day after extends the streak (the 7th day pays 25 * 7 + 300), a gap
+    // restarts it, and a new month pays the last season's league and halves the rating's distance from 1000.
+    [Theory]
+    [InlineData(-1, 6, 7, 1000 + 175 + 300)]
+    [InlineData(-3, 6, 1, 1000 + 25)]
+    public void LoginStreakAndSeasonPayAtTheFirstStartOfADay(int lastLogin, int streak, int newStreak, int gold)
+    {
+        var home = GameRun.NewDir("cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(ProfileFile(home)));
+        var month = DateTime.Now.ToString("yyyy-MM");
+        File.WriteAllText(ProfileFile(home), new JsonObject
+        {
+            ["gold"] = 1000, ["streak"] = streak, ["bestStreak"] = streak, ["lastLogin"] = Day(lastLogin),
+            ["season"] = lastLogin == -1 ? month : "2000-01", ["elo"] = 1400, ["bestEloThisSeason"] = 1300,
+        }.ToJsonString());
+        RunMenu(home);
+        var p = ReadProfile(home);
+        bool newSeason = lastLogin != -1;
+        Assert.Equal(newStreak, (int)p["streak"]);
+        Assert.Equal(gold + (newSeason ? 500 : 0), (int)p["gold"]);    // Gold league (1300) pays 500
+        Assert.Equal(newSeason ? 1200 : 1400, (int)p["elo"]);
+        Assert.Equal(month, (string)p["season"]);
+    }
+
+    // Job 5, Credits: only the IMGUI footer button opens it, so the game's own menu tour (-menutour) walks there.
+    [Fact]
+    public void MenuTourWalksTheShopSettingsAndCredits()
+    {
+        using var run = new GameRun("-menutour -shots \"" + GameRun.NewDir("shots") + "\"");
+        foreach (var screen in new[] { "menu_main", "menu_shop", "menu_settings", "menu_credits" })
+            Assert.NotNull(run.WaitFor("^AUTOTEST shot " + screen + "$", 60));
+        Assert.Equal(0, run.WaitExit());
+    }
+
+    /// <summary>Jobs started from menu buttons, and the rules of settings and the shop, in this process.</summary>
+    [Collection("engine")]
+    public class InProcess : IDisposable
+    {
+        readonly string home = GameRun.NewDir("inproc");
+        readonly string oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        readonly List<string> log = new List<string>();
+
+        public InProcess()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            Application.logMessageReceived += OnLog;
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            PlayerLoop.Reset();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldHome);
+        }
+
+        void OnLog(string message, string stack, LogType type) { lock (log) log.Add(type + " " + message); }
+
+        // The start, as the player runs it, up to the main menu.
+        static void Boot()
+        {
+            PlayerLoop.Reset();
+            PlayerLoop.Boot(typeof(Lobby).Assembly);
+            PlayerLoop.Step(5);
+        }
+
+        static string[] Labels() => Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None)
+            .Select(b => b.name.Substring("Button_".Length)).ToArray();
+
+        // A person's click: the pointer on the button, the left button down for a frame, then up.
+        static void Click(string label)
+        {
+            var b = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(x => x.name == "Button_" + label);
+            Input.SimulateMousePosition(MenuCamera.Instance.Cam.WorldToScreenPoint(b.transform.position));
+            PlayerLoop.Step();
+            Input.SimulateMouseButton(0, true);
+            PlayerLoop.Step();
+            Input.SimulateMouseButton(0, false);
+            PlayerLoop.Step(2);
+        }
+
+        static readonly string[] Main =
+        { "PLAY ALONE", "WISHLIST ON STEAM", "PUBLIC LOBBIES", "CREATE PARTY", "JOIN PARTY", "FRIENDS", "SHOP", "SETTINGS", "QUIT" };
+
+        // Job 1: the start builds the title (a collidable letter per character) and the nine main buttons.
+        [Fact]
+        public void StartBuildsTheTitleAndTheNineMainButtons()
+        {
+            Boot();
+            var title = Object.FindFirstObjectByType<WobbleTitle>();
+            Assert.NotNull(title);
+            Assert.Equal(WobbleTitle.Text.Count(c => c != ' '), title.GetComponentsInChildren<BoxCollider>().Length);
+            Assert.Equal(Main, Labels());
+        }
+
+        // Job 5: each main button does what Menu3D wires it to; BACK returns; QUIT ends the run with the profile saved.
+        [Fact]
+        public void MainButtonsOpenTheirScreensAndQuitSavesTheProfile()
+        {
+            Boot();
+            Click("SHOP");
+            Assert.Equal(new[] { "BACK" }, Labels());
+            Assert.NotNull(GameObject.Find("ShopPreview"));
+            Click("BACK");
+            Assert.Equal(Main, Labels());
+            Click("SETTINGS");
+            Assert.Equal(new[] { "BACK" }, Labels());
+            Click("BACK");
+            Click("JOIN PARTY");
+            Assert.Equal(new[] { "JOIN WITH CODE", "JOIN BY IP", "HOST LAN PARTY", "BACK" }, Labels());
+            Click("BACK");
+            Assert.Equal(Main, Labels());
+            Click("WISHLIST ON STEAM");
+            Assert.Contains("Log OpenURL: " + Demo.StoreUrl, log);
+
+            var file = ProfileFile(home);
+            if (File.Exists(file)) File.Delete(file);
+            Click("QUIT");
+            Assert.True(PlayerLoop.quitRequested);
+            Assert.Equal(Profile.Data.gold, (int)ReadProfile(home)["gold"]);
+        }
+
+        // Job 6: the music's three themes are composed and playing, and every sound effect has samples; no error.
+        [Fact]
+        public void MusicIsComposedAndSoundsAreSynthesised()
+        {
+            Boot();
+            var sources = MusicPlayer.I.GetComponents<AudioSource>();
+            for (var until = DateTime.UtcNow.AddSeconds(60); sources.Any(s => s.clip == null) && DateTime.UtcNow < until;)
+            {
+                Thread.Sleep(20);
+                PlayerLoop.Step();
+            }
+            Assert.Equal(new[] { "MenuTheme", "GameTheme", "Wind" }, sources.Select(s => s.clip?.name));
+            Assert.All(sources, s => Assert.True(s.isPlaying && s.clip.samples > 32000));
+            var clips = typeof(SoundFX).GetProperties(BindingFlags.Public | BindingFlags.Static)
+                .Where(p => p.PropertyType == typeof(AudioClip)).Select(p => (AudioClip)p.GetValue(null)).Where(c => c != null).ToArray();
+            Assert.True(clips.Length > 20);
+            Assert.All(clips, c =>
+            {
+                var data = new float[c.samples * c.channels];
+                c.GetData(data, 0);
+                Assert.Contains(data, v => v != 0f);
+            });
+            lock (log) Assert.DoesNotContain(log, l => l.StartsWith("Error") || l.StartsWith("Exception"));
+        }
+    }
+}

@@ -1,0 +1,230 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The single-process play jobs that start from a menu button or a key: the start runs in this
+/// process, and the test clicks the 3D buttons and presses keys through the stand-in's input.
+/// </summary>
+[Collection("engine")]
+public class PlayJobTestsInProcess
+{
+    static void Boot()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", GameRun.NewDir("pj"));
+        PlayerLoop.Reset();
+        Lobby.DevMode = false;
+        PlayerLoop.Boot(typeof(Lobby).Assembly);
+        PlayerLoop.Step(30);
+    }
+
+    static void Until(Func<bool> done, int frames = 900)
+    {
+        for (int i = 0; i < frames && !done(); i++) PlayerLoop.Step();
+        Assert.True(done());
+    }
+
+    static void Press(KeyCode key)
+    {
+        Input.SimulateKey(key, true);
+        PlayerLoop.Step();
+        Input.SimulateKey(key, false);
+        PlayerLoop.Step();
+    }
+
+    /// <summary>Points the mouse at the button through the given camera and clicks it.</summary>
+    static void Click(string label, Camera cam)
+    {
+        var btn = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(b => b.name == "Button_" + label);
+        Input.SimulateMousePosition(cam.WorldToScreenPoint(btn.transform.position));
+        PlayerLoop.Step();
+        Input.SimulateMouseButton(0, true);
+        PlayerLoop.Step();
+        Input.SimulateMouseButton(0, false);
+        PlayerLoop.Step(2);
+    }
+
+    static Camera MenuCam => MenuCamera.Instance.Cam;
+    static Camera PlayerCam => Combatant.Local.GetComponent<PlayerNet>().cameraRoot.GetComponent<Camera>();
+    static bool HasButton(string label) => Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Any(b => b.name == "Button_" + label);
+
+    /// <summary>The toasts queued on the local HUD (newest last).</summary>
+    static List<string> Toasts()
+    {
+        var hud = Combatant.Local.GetComponent<PlayerHUD>();
+        var list = (IList)typeof(PlayerHUD).GetField("toasts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hud);
+        return list.Cast<object>().Select(m => (string)m.GetType().GetField("text").GetValue(m)).ToList();
+    }
+
+    /// <summary>The top line Lobby.DrawInGame draws in a running game.</summary>
+    static string TopLine()
+    {
+        var l = Lobby.I;
+        string mode = (string)typeof(Lobby).GetField("mode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(l);
+        int n = (int)typeof(Lobby).GetMethod("PlayerCount", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(l, null);
+        return mode + "  ·  " + n + " player" + (n == 1 ? "" : "s");
+    }
+
+    [Fact]
+    public void PracticeSpawnsOnTheFloorAndPlaysFreely()
+    {
+        Boot();
+        Lobby.I.StartPractice();             // what -practice calls
+        Until(() => Lobby.I.Playing && Combatant.Local != null);
+        PlayerLoop.Step(90);
+        var me = Combatant.Local;
+        Assert.Equal(PartyState.Free, PartyManager.State);
+        Assert.InRange(me.transform.position.y, -0.1f, 0.7f);
+        Assert.True(me.GetComponent<CharacterController>().isGrounded);
+        Assert.Equal("Practice  ·  1 player", TopLine());
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        // free play: W walks the wizard
+        var from = me.transform.position;
+        Input.SimulateKey(KeyCode.W, true);
+        PlayerLoop.Step(60);
+        Input.SimulateKey(KeyCode.W, false);
+        Assert.True(Vector3.Distance(from, me.transform.position) > 1f);
+    }
+
+    [Fact]
+    public void DevKeysF2ToF10WorkForTheHostWithDev()
+    {
+        Boot();
+        Lobby.I.StartPractice();
+        Until(() => Lobby.I.Playing && Combatant.Local != null);
+        PlayerLoop.Step(30);
+        var me = Combatant.Local;
+        var inv = me.GetComponent<PlayerInventory>();
+        var fpc = me.GetComponent<FirstPersonController>();
+        var before = inv.slots.Select(s => s.type + "x" + s.count).ToArray();
+        Press(KeyCode.F2);                    // without -dev the test keys do nothing
+        Assert.Equal(before, inv.slots.Select(s => s.type + "x" + s.count).ToArray());
+
+        Lobby.DevMode = true;                 // what -dev sets
+        try
+        {
+            Press(KeyCode.F2);
+            Assert.All(inv.slots, s => Assert.Equal(8, s.count));
+            Assert.Equal(PotionLibrary.Potions.Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
+            Press(KeyCode.F2);
+            Assert.Equal(PotionLibrary.Potions.Skip(5).Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
+            int ing = inv.Count(Ingredient.GlowShroom);
+            Press(KeyCode.F3);
+            Assert.Equal(ing + 10, inv.Count(Ingredient.GlowShroom));
+            me.Damage(30f, null);
+            PlayerLoop.Step();
+            Assert.True(me.Health < me.maxHealth);
+            Press(KeyCode.F4);
+            Assert.Equal(me.maxHealth, me.Health);
+            Press(KeyCode.F5);
+            Assert.Equal(PotionLibrary.Potions.Count, inv.known.Count);
+            Press(KeyCode.F6);
+            Assert.True(me.godMode);
+            Press(KeyCode.F7);
+            Assert.True(Vector3.Distance(me.transform.position, new Vector3(0f, 0.4f, -9f)) < 1.5f);
+            Press(KeyCode.F8);
+            Assert.True(fpc.Fly);
+            Press(KeyCode.F8);
+            Press(KeyCode.F10);
+            Assert.Equal(0.3f, Time.timeScale, 3);
+            Press(KeyCode.F10);
+            Assert.Equal(1f, Time.timeScale, 3);
+            var at = me.transform.position;
+            Press(KeyCode.F9);
+            PlayerLoop.Step(20);
+            Assert.True(me.transform.position.y > at.y + 0.5f);
+            Assert.Contains("Wheee!", Toasts());
+        }
+        finally { Lobby.DevMode = false; }
+    }
+
+    [Fact]
+    public void PlayAloneLobbyBotsDemoLockModeSpectateAndEndParty()
+    {
+        Boot();
+        Click("PLAY ALONE", MenuCam);
+        Until(() => PartyManager.InLobby && BotWizard.ActiveCount() == 3);
+        Assert.True(Lobby.I.Playing);
+
+        // add bots up to 8 fighters, one more is refused; remove one
+        for (int i = 0; i < 5; i++) Click("ADD BOT", MenuCam);
+        Assert.Equal(7, BotWizard.ActiveCount());
+        Assert.Contains("The party is full (8 wizards)", Toasts());
+        Click("REMOVE BOT", MenuCam);
+        Assert.Equal(6, BotWizard.ActiveCount());
+
+        // the demo lock: the locked mode buttons and StartMode itself refuse, the state stays Lobby
+        Click("PICK A GAME", MenuCam);
+        foreach (var b in new[] { "KING OF THE HILL", "KNOCK-OFF", "SHRINKING CIRCLE", "WILD LANDS" })
+        {
+            Click(b, MenuCam);
+            Assert.Equal(PartyState.Lobby, PartyManager.State);
+            Assert.EndsWith("is in the full game - wishlist Wobble Wizards on Steam!", Toasts().Last());
+        }
+        foreach (var m in new[] { PartyState.King, PartyState.KnockOff, PartyState.Shrinking, PartyState.Wild })
+        {
+            PartyManager.I.StartMode(m);
+            PlayerLoop.Step();
+            Assert.Equal(PartyState.Lobby, PartyManager.State);
+            Assert.StartsWith(m + " is in the full game", Toasts().Last());
+        }
+
+        // Hot Potion from its button; the pause menu opens on Escape
+        Click("HOT POTION", MenuCam);
+        Until(() => PartyManager.State == PartyState.HotPotion);
+        PlayerLoop.Step(120);
+        Press(KeyCode.Escape);
+        PlayerLoop.Step(15);
+        Assert.True(PauseMenu3D.Open);
+        Assert.True(HasButton("END PARTY"));
+        Click("RESUME", PlayerCam);
+        Assert.False(PauseMenu3D.Open);
+
+        // knocked out: the wizard spectates for the rest of the round
+        Combatant.Local.Damage(9999f, null);
+        PlayerLoop.Step(10);
+        Assert.True(Spectator.Active);
+        Assert.True(Spectator.OutOfRound);
+
+        // end the party from the pause menu: back to the main menu
+        Press(KeyCode.Escape);
+        PlayerLoop.Step(15);
+        Click("END PARTY", PlayerCam);
+        Until(() => !Lobby.I.Connected && HasButton("PLAY ALONE"));
+        Assert.Equal("You left the game.", Lobby.I.Status);
+        Assert.False(Lobby.I.Playing);
+    }
+
+    [Fact]
+    public void CelebrationAndAwardsFollowTheRoundStats()
+    {
+        Boot();
+        Lobby.I.StartSolo();                 // what PLAY ALONE calls
+        Until(() => BotWizard.ActiveCount() == 3);
+        var pm = PartyManager.I;
+        var me = Combatant.Local;
+        var bots = BotWizard.AllBots.Where(b => b.Active).Select(b => b.GetComponent<Combatant>()).ToList();
+        pm.Celebrate(new[] { me });
+        PlayerLoop.Step();
+        Assert.True(me.Has(EffectType.Giant) && me.Has(EffectType.Dancing));
+        Assert.All(bots, b => Assert.True(b.Has(EffectType.Chicken)));
+
+        // each title goes to the highest total of its stat, at most five titles, stats cleared after
+        pm.Stat(bots[0], "ko", 2); pm.Stat(bots[1], "ko", 3);
+        pm.Stat(me, "stomp"); pm.Stat(bots[2], "pie", 4); pm.Stat(bots[0], "yeet");
+        pm.Stat(me, "wobble"); pm.Stat(bots[1], "self");
+        pm.ShowAwards();
+        PlayerLoop.Step();
+        var awards = ((IList)typeof(AwardsUI).GetField("awards", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+            .Cast<object>().Select(a => a.GetType().GetField("title").GetValue(a) + "|" + a.GetType().GetField("name").GetValue(a)).ToList();
+        Assert.Equal(new[] { "Knockout King|" + bots[1].Name, "Most Wobbled|" + me.Name, "Self-Destructor|" + bots[1].Name,
+            "Master Yeeter|" + bots[0].Name, "Head Stomper|" + me.Name }, awards);
+        pm.ShowAwards();                      // nothing left to award: the cards stay as they were
+        Assert.Equal(5, ((IList)typeof(AwardsUI).GetField("awards", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count);
+    }
+}
