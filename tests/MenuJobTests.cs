@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json.Nodes;
@@ -22,12 +24,11 @@ public class MenuJobTests
     static string ProfileFile(string home) => Path.Combine(home, "unity3d", "DefaultCompany", "Game", "wizard_profile.json");
     static JsonObject ReadProfile(string home) => (JsonObject)JsonNode.Parse(File.ReadAllText(ProfileFile(home)));
 
-    // Runs the menu until -menushot ends it, in the given config folder; its log.
-    static string RunMenu(string home, string flags = null)
+    // Runs the menu in the given config folder until -menushot ends it.
+    static void RunMenu(string home)
     {
-        using var run = new GameRun(flags ?? MenuShot, home);
+        using var run = new GameRun(MenuShot, home);
         Assert.Equal(0, run.WaitExit());
-        return run.Log;
     }
 
     // Job 1: -menushot shoots the main menu and the run ends by itself; job 6: with no error in its log.
@@ -110,7 +111,7 @@ public class MenuJobTests
         public void Dispose()
         {
             Application.logMessageReceived -= OnLog;
-            PlayerLoop.Reset();
+            PlayerLoop.Reset();                            // also frees the port a solo host took
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldHome);
         }
 
@@ -171,7 +172,7 @@ public class MenuJobTests
             Click("BACK");
             Assert.Equal(Main, Labels());
             Click("WISHLIST ON STEAM");
-            Assert.Contains("Log OpenURL: " + Demo.StoreUrl, log);
+            lock (log) Assert.Contains("Log OpenURL: " + Demo.StoreUrl, log);
 
             var file = ProfileFile(home);
             if (File.Exists(file)) File.Delete(file);
@@ -180,13 +181,115 @@ public class MenuJobTests
             Assert.Equal(Profile.Data.gold, (int)ReadProfile(home)["gold"]);
         }
 
+        // Job 5, the party lobby's DISCORD button (the main menu's is an IMGUI button): PLAY ALONE, then DISCORD.
+        // The solo host listens on port 7777, so this waits until no other run holds it (and tries again if one took it).
+        [Fact]
+        public void DiscordButtonPrintsTheInvite()
+        {
+            for (int attempt = 0; attempt < 5 && !Labels().Contains("DISCORD"); attempt++)
+            {
+                WaitPortFree();
+                Boot();
+                Click("PLAY ALONE");
+                for (int i = 0; i < 300 && !Labels().Contains("DISCORD") && Lobby.I.Connected; i++) PlayerLoop.Step();
+            }
+            Click("DISCORD");
+            lock (log) Assert.Contains("Log OpenURL: " + Lobby.DiscordInvite, log);
+        }
+
+        static void WaitPortFree()
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(180); DateTime.UtcNow < until; Thread.Sleep(200))
+            {
+                try { var l = new TcpListener(IPAddress.Loopback, Lobby.Port); l.Start(); l.Stop(); return; }
+                catch (SocketException) { }
+            }
+        }
+
+        // Job 3: a first start loads the defaults (those of the RESET button) from empty PlayerPrefs; Save writes
+        // the set_* keys, and the next start loads them back.
+        [Fact]
+        public void SettingsLoadDefaultsAndSurviveARestart()
+        {
+            var gs = FreshStart();
+            gs.GetMethod("Load").Invoke(null, null);
+            Assert.Equal(new object[] { 1f, 0.8f, 1f, 1f, 2.2f, 75f, 1f, false, false, true, 2, 1, 1f, true, true }, Settings(gs));
+            var changed = new object[] { 0.5f, 0.3f, 0.7f, 0.2f, 4.5f, 90f, 0f, true, true, false, 0, 3, 2f, false, false };
+            for (int i = 0; i < Fields.Length; i++) gs.GetField(Fields[i]).SetValue(null, changed[i]);
+            gs.GetMethod("Save").Invoke(null, null);
+            Assert.Equal(0.3f, PlayerPrefs.GetFloat("set_music"));
+            Assert.Equal(3, PlayerPrefs.GetInt("set_fpscap"));
+
+            var next = FreshStart();
+            next.GetMethod("Load").Invoke(null, null);
+            Assert.Equal(changed, Settings(next));
+        }
+
+        static readonly string[] Fields = { "Master", "Music", "Sfx", "Voice", "Sensitivity", "Fov", "Shake", "InvertY", "ShowFps",
+            "VSync", "Quality", "FpsCap", "PadSensitivity", "AimAssist", "Vibration" };
+        static object[] Settings(Type gs) => Fields.Select(f => gs.GetField(f).GetValue(null)).ToArray();
+
+        // GameSettings as a new start of the game has it: Game.dll and the engine stand-in loaded afresh, their statics new.
+        static Type FreshStart() =>
+            new Restart().LoadFromAssemblyPath(typeof(Lobby).Assembly.Location).GetType("GameSettings");
+
+        sealed class Restart : AssemblyLoadContext
+        {
+            public Restart() : base(true) { }
+            protected override Assembly Load(AssemblyName n) => n.Name == "Stubs"
+                ? LoadFromAssemblyPath(Path.Combine(Path.GetDirectoryName(typeof(Lobby).Assembly.Location), "Stubs.dll")) : null;
+        }
+
+        // Job 4: buying with enough gold takes the gold, owns the item and equips it (the look code changes).
+        [Fact]
+        public void BuyingTakesTheGoldOwnsAndEquips()
+        {
+            Profile.Load();
+            var d = Profile.Data;
+            var robe = Cosmetics.All.First(i => i.category == "Robes" && i.price > 0 && !Cosmetics.Owned(i));
+            var kept = (d.level, d.gold);
+            (d.level, d.gold) = (robe.level, robe.price + 5);
+            string look = d.look;
+            Assert.True(Cosmetics.Buy(robe));
+            Assert.Equal(5, d.gold);
+            Assert.True(Cosmetics.Owned(robe) && Cosmetics.Equipped(robe));
+            Assert.Equal(robe.index, WizardLook.Decode(d.look).robe);
+            Assert.Equal(look.Substring(look.IndexOf('|')), d.look.Substring(d.look.IndexOf('|')));
+            (d.level, d.gold) = kept;
+        }
+
+        // Cosmetics.Buy refuses too little gold, a level above the wizard's, a missing achievement and an owned
+        // item, and then changes nothing.
+        [Fact]
+        public void RefusedPurchasesChangeNothing()
+        {
+            Profile.Load();
+            var d = Profile.Data;
+            Cosmetics.Item Unowned(Func<Cosmetics.Item, bool> f) => Cosmetics.All.First(i => !Cosmetics.Owned(i) && i.price > 0 && f(i));
+            var cheap = Unowned(i => i.achievement == null);
+            var high = Unowned(i => i.achievement == null && i.level > 1);
+            var locked = Unowned(i => i.achievement != null);
+            var owned = Cosmetics.All.First(Cosmetics.Owned);
+            var kept = (d.level, d.gold);
+            foreach (var (item, level, gold) in new[] { (cheap, 99, cheap.price - 1), (high, high.level - 1, 99999),
+                (locked, 99, 99999), (owned, 99, 99999) })
+            {
+                d.level = level;
+                d.gold = gold;
+                var before = (d.look, d.owned.Count);
+                Assert.False(Cosmetics.Buy(item), item.id);
+                Assert.Equal((gold, before), (d.gold, (d.look, d.owned.Count)));
+            }
+            (d.level, d.gold) = kept;
+        }
+
         // Job 6: the music's three themes are composed and playing, and every sound effect has samples; no error.
         [Fact]
         public void MusicIsComposedAndSoundsAreSynthesised()
         {
             Boot();
             var sources = MusicPlayer.I.GetComponents<AudioSource>();
-            for (var until = DateTime.UtcNow.AddSeconds(60); sources.Any(s => s.clip == null) && DateTime.UtcNow < until;)
+            for (var until = DateTime.UtcNow.AddSeconds(120); sources.Any(s => s.clip == null) && DateTime.UtcNow < until;)
             {
                 Thread.Sleep(20);
                 PlayerLoop.Step();

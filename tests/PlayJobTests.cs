@@ -14,8 +14,12 @@ using Object = UnityEngine.Object;
 [Collection("engine")]
 public class PlayJobTestsInProcess
 {
+    static readonly List<string> Log = new List<string>();
+    static PlayJobTestsInProcess() { Application.logMessageReceived += (m, st, t) => { lock (Log) Log.Add(m); }; }
+
     static void Boot()
     {
+        lock (Log) Log.Clear();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", GameRun.NewDir("pj"));
         PlayerLoop.Reset();
         Lobby.DevMode = false;
@@ -26,7 +30,19 @@ public class PlayJobTestsInProcess
     static void Until(Func<bool> done, int frames = 900)
     {
         for (int i = 0; i < frames && !done(); i++) PlayerLoop.Step();
-        Assert.True(done());
+        lock (Log) Assert.True(done(), "status '" + Lobby.I?.Status + "', log:\n" + string.Join("\n", Log.TakeLast(15)));
+    }
+
+    /// <summary>Starts a session; another game on this machine may hold port 7777 for a while.</summary>
+    static void Hosted(Action start)
+    {
+        for (var until = DateTime.UtcNow.AddMinutes(3); ; System.Threading.Thread.Sleep(2000))
+        {
+            start();
+            PlayerLoop.Step();
+            if (Unity.Netcode.NetworkManager.Singleton.IsListening) return;
+            Assert.True(DateTime.UtcNow < until, "could not host: " + Lobby.I.Status);
+        }
     }
 
     static void Press(KeyCode key)
@@ -74,7 +90,7 @@ public class PlayJobTestsInProcess
     public void PracticeSpawnsOnTheFloorAndPlaysFreely()
     {
         Boot();
-        Lobby.I.StartPractice();             // what -practice calls
+        Hosted(() => Lobby.I.StartPractice());  // what -practice calls
         Until(() => Lobby.I.Playing && Combatant.Local != null);
         PlayerLoop.Step(90);
         var me = Combatant.Local;
@@ -95,7 +111,7 @@ public class PlayJobTestsInProcess
     public void DevKeysF2ToF10WorkForTheHostWithDev()
     {
         Boot();
-        Lobby.I.StartPractice();
+        Hosted(() => Lobby.I.StartPractice());
         Until(() => Lobby.I.Playing && Combatant.Local != null);
         PlayerLoop.Step(30);
         var me = Combatant.Local;
@@ -147,7 +163,7 @@ public class PlayJobTestsInProcess
     public void PlayAloneLobbyBotsDemoLockModeSpectateAndEndParty()
     {
         Boot();
-        Click("PLAY ALONE", MenuCam);
+        Hosted(() => Click("PLAY ALONE", MenuCam));
         Until(() => PartyManager.InLobby && BotWizard.ActiveCount() == 3);
         Assert.True(Lobby.I.Playing);
 
@@ -204,7 +220,7 @@ public class PlayJobTestsInProcess
     public void CelebrationAndAwardsFollowTheRoundStats()
     {
         Boot();
-        Lobby.I.StartSolo();                 // what PLAY ALONE calls
+        Hosted(() => Lobby.I.StartSolo());      // what PLAY ALONE calls
         Until(() => BotWizard.ActiveCount() == 3);
         var pm = PartyManager.I;
         var me = Combatant.Local;
@@ -226,5 +242,115 @@ public class PlayJobTestsInProcess
             "Master Yeeter|" + bots[0].Name, "Head Stomper|" + me.Name }, awards);
         pm.ShowAwards();                      // nothing left to award: the cards stay as they were
         Assert.Equal(5, ((IList)typeof(AwardsUI).GetField("awards", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count);
+    }
+}
+
+/// <summary>Game runs on the fixed port 7777: run one at a time, and apart from every other test.</summary>
+[CollectionDefinition("port7777", DisableParallelization = true)]
+public class Port7777Runs { }
+
+/// <summary>
+/// The single-process play jobs that have a flag: the built host runs with the game's own flags,
+/// and the test reads the AUTOTEST and TRAILER lines the game prints.
+/// </summary>
+[Collection("port7777")]
+public class PlayJobTests
+{
+    /// <summary>Starts the game and waits for its first expected line. Another game on this
+    /// machine may hold port 7777 for a while: the run is then tried again.</summary>
+    static GameRun Start(string flags, string first, double seconds = 60)
+    {
+        for (var until = DateTime.UtcNow.AddMinutes(3); ; System.Threading.Thread.Sleep(2000))
+        {
+            var run = new GameRun(flags);
+            var line = run.WaitFor(first + "|could not listen on", seconds);
+            if (line != null && !line.Contains("could not listen on")) return run;
+            run.Dispose();
+            Assert.True(line != null && DateTime.UtcNow < until, "no line matching " + first + " in:\n" + run.Log);
+        }
+    }
+
+    /// <summary>The "AUTOTEST MODE t=.. state=.. line=.. || fighters" lines of a -modetest run.</summary>
+    static List<string> ModeLines(GameRun run, string mode) => run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST " + mode + " t=")).ToList();
+
+    static IEnumerable<int> Hps(string line) =>
+        System.Text.RegularExpressions.Regex.Matches(line, @" hp(-?\d+) ").Select(m => int.Parse(m.Groups[1].Value));
+
+    [Fact]
+    public void ModeTestBrawlFightsWithThreeBotsAndEndsByItself()
+    {
+        using var run = Start("-modetest Brawl", @"AUTOTEST lobby t=\d+ bots: Bot0 .*; Bot1 .*; Bot2 ");
+        Assert.NotNull(run.WaitFor("AUTOTEST mode started Brawl bots 3", 30));
+        Assert.Equal(0, run.WaitExit(60));
+        var lines = ModeLines(run, "Brawl");
+        Assert.Equal(4, lines.Count);
+        Assert.All(lines, l => Assert.Contains("state=Brawl line=BRAWL  -  first to 5 knockouts", l));
+        Assert.Contains(lines, l => Hps(l).Any(hp => hp < 100));
+        Assert.Contains(lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @" ko[1-9]| d[1-9]"));
+    }
+
+    [Fact]
+    public void ModeTestHotPotionPassesTheBombAndSpectatesTheKnockedOut()
+    {
+        using var run = Start("-modetest HotPotion", "AUTOTEST mode started HotPotion bots 3");
+        Assert.Equal(0, run.WaitExit(60));
+        var lines = ModeLines(run, "HotPotion");
+        Assert.All(lines, l => Assert.Matches(@"state=HotPotion line=Hot Potion  -  Round \d/3 \| ", l));
+        var holders = lines.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"Hot potion: (.+?)  \(").Groups[1].Value).Distinct();
+        Assert.True(holders.Count() >= 2, run.Log);
+        // the fuse ran out at least once: the holder exploded
+        Assert.Contains(lines, l => Hps(l).Contains(0));
+        var spect = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST spectating=")).ToList();
+        Assert.Equal(4, spect.Count);
+        Assert.All(spect, l => Assert.True(!l.EndsWith("dead=True") || l.StartsWith("AUTOTEST spectating=True"), l));
+    }
+
+    [Fact]
+    public void ModeTestSoccerMovesTheBallOnThePitch()
+    {
+        using var run = Start("-modetest Soccer", "AUTOTEST mode started Soccer bots 3");
+        Assert.Equal(0, run.WaitExit(60));
+        var lines = ModeLines(run, "Soccer");
+        Assert.Equal(4, lines.Count);
+        Assert.All(lines, l => Assert.Matches(@"state=Soccer line=Wizard Soccer  -  \d+s \| RED \d  :  \d BLUE", l));
+        var balls = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST trace")).Select(l => l.Substring(l.IndexOf("ball"))).Distinct();
+        Assert.True(balls.Count() > 2);
+        // the fighters stay on the pitch (its top is at y 0)
+        Assert.All(lines, l => Assert.All(System.Text.RegularExpressions.Regex.Matches(l, @"@\(-?\d+, (-?\d+), ").Select(m => int.Parse(m.Groups[1].Value)),
+            y => Assert.InRange(y, -2, 4)));
+    }
+
+    [Fact]
+    public void ModeTestKingIsRefusedByTheDemoAndTheGameShotEndsTheRun()
+    {
+        using var run = Start("-modetest King -gameshot -shots " + GameRun.NewDir("shots"), "AUTOTEST mode started King bots 3");
+        Assert.Matches("AUTOTEST cursor None visible True lobby True", run.WaitFor("AUTOTEST cursor", 20));
+        Assert.NotNull(run.WaitFor("AUTOTEST shot game_hud", 5));
+        Assert.Equal(0, run.WaitExit(20));
+    }
+
+    [Fact]
+    public void PracticeWithTheVirtualGamepadWalksThrowsAndPauses()
+    {
+        using var run = Start("-practice -padtest", "AUTOTEST pad moved");
+        var moved = System.Text.RegularExpressions.Regex.Match(run.Lines.ToArray().First(l => l.StartsWith("AUTOTEST pad moved")),
+            @"moved ([\d.]+) m, turned (\d+) deg, usingPad True");
+        Assert.True(moved.Success && float.Parse(moved.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 1f
+            && int.Parse(moved.Groups[2].Value) > 10, run.Log);
+        Assert.Matches(@"AUTOTEST pad throws [1-9]", run.WaitFor("AUTOTEST pad throws", 10));
+        Assert.NotNull(run.WaitFor("AUTOTEST pad wand mode True", 10));
+        Assert.NotNull(run.WaitFor("AUTOTEST pad pause open True", 10));
+        Assert.Equal(0, run.WaitExit(20));
+    }
+
+    [Theory]
+    [InlineData("-trailer", @"TRAILER done: \d+ frames")]
+    [InlineData("-thumbnail", "TRAILER thumbnails done")]
+    [InlineData("-keyart", "TRAILER keyart done")]
+    public void CaptureToolsStageTheirShotsAndEnd(string flag, string done)
+    {
+        using var run = Start("-practice " + flag + " " + GameRun.NewDir("cap"), "TRAILER screen 1280x720", 40);
+        Assert.NotNull(run.WaitFor(done, 150));
+        Assert.Equal(0, run.WaitExit(20));
     }
 }

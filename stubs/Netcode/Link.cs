@@ -32,6 +32,7 @@ namespace Unity.Netcode
             this.tcp = tcp;
             this.queue = queue;
             tcp.NoDelay = true;
+            tcp.SendTimeout = 5000;   // a peer that stops reading is dropped rather than freezing the game
             stream = tcp.GetStream();
         }
 

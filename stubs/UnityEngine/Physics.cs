@@ -88,7 +88,18 @@ namespace UnityEngine
         public bool enabled { get => on; set { if (on == value) return; on = value; if (!m_destroyed) RefreshState(); } }
         internal override bool EngineEnabledSelf => on;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => this == null ? null : GetComponentInParent<Rigidbody>();
+        /// <summary>The nearest Rigidbody on this object or above it.</summary>
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                if (this == null) return null;
+                for (var t = transform; t != null; t = t.m_parent)
+                    foreach (var c in t.gameObject.components)
+                        if (c is Rigidbody rb && !rb.m_destroyed) return rb;
+                return null;
+            }
+        }
         public Bounds bounds
         {
             get { var e = PhysicsWorld.Get(this); return new Bounds((e.min + e.max) * 0.5f, e.max - e.min); }
@@ -99,6 +110,18 @@ namespace UnityEngine
             return d <= 0f ? position : position - n * d;
         }
         internal virtual Shape WorldShape() => new Shape { a = transform.position, b = transform.position };
+
+        /// <summary>The world pose of a local point, the world rotation and the lossy scale, in one walk up the hierarchy.</summary>
+        internal void Pose(Vector3 local, out Vector3 point, out Quaternion rotation, out Vector3 scale)
+        {
+            point = local; rotation = Quaternion.identity; scale = Vector3.one;
+            for (var t = transform; t != null; t = t.m_parent)
+            {
+                point = t.m_localPosition + t.m_localRotation * Vector3.Scale(t.m_localScale, point);
+                rotation = t.m_localRotation * rotation;
+                scale = Vector3.Scale(t.m_localScale, scale);
+            }
+        }
         internal void Changed() => PhysicsWorld.Moved(this);
         internal override void EngineEnable() { PhysicsWorld.Add(this); }
         internal override void EngineDisable() { PhysicsWorld.Remove(this); }
@@ -114,10 +137,10 @@ namespace UnityEngine
         public Vector3 size { get => m_size; set { m_size = value; Changed(); } }
         internal override Shape WorldShape()
         {
-            var s = transform.lossyScale;
+            Pose(center, out var c, out var q, out var s);
             return new Shape
             {
-                box = true, c = transform.TransformPoint(center), q = transform.rotation,
+                box = true, c = c, q = q,
                 h = new Vector3(MathF.Abs(size.x * s.x), MathF.Abs(size.y * s.y), MathF.Abs(size.z * s.z)) * 0.5f,
             };
         }
@@ -130,8 +153,7 @@ namespace UnityEngine
         public float radius { get => m_radius; set { m_radius = value; Changed(); } }
         internal override Shape WorldShape()
         {
-            var s = transform.lossyScale;
-            var c = transform.TransformPoint(center);
+            Pose(center, out var c, out _, out var s);
             return new Shape { a = c, b = c, r = radius * MathF.Max(MaxAbs(s.x, s.y), MathF.Abs(s.z)) };
         }
     }
@@ -146,12 +168,11 @@ namespace UnityEngine
         public int direction { get => m_direction; set { m_direction = value; Changed(); } }
         internal override Shape WorldShape()
         {
-            var s = transform.lossyScale;
+            Pose(center, out var c, out var q, out var s);
             float along = direction == 0 ? s.x : direction == 2 ? s.z : s.y;
             float r = radius * (direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z));
             float half = MathF.Max(0f, height * MathF.Abs(along) * 0.5f - r);
-            var axis = transform.rotation * (direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up);
-            var c = transform.TransformPoint(center);
+            var axis = q * (direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up);
             return new Shape { a = c - axis * half, b = c + axis * half, r = r };
         }
     }
@@ -178,10 +199,9 @@ namespace UnityEngine
         internal override Shape WorldShape()
         {
             // The controller's capsule stays upright whatever the rotation.
-            var s = transform.lossyScale;
+            Pose(center, out var c, out _, out var s);
             float r = radius * MaxAbs(s.x, s.z);
             float half = MathF.Max(0f, height * MathF.Abs(s.y) * 0.5f - r);
-            var c = transform.TransformPoint(center);
             return new Shape { a = c - Vector3.up * half, b = c + Vector3.up * half, r = r };
         }
     }
@@ -669,6 +689,15 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- the fixed step
 
+        public static long P0, P1, P2, P3, Sub, Own, Oth;
+        public static string Bench()
+        {
+            var arr = colliders.ToArray(); var sw = System.Diagnostics.Stopwatch.StartNew(); var r = "";
+            for (int i = 0; i < 20; i++) foreach (var c in arr) c.WorldShape(); r += "shape " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
+            for (int i = 0; i < 20; i++) foreach (var c in arr) { var b = c.attachedRigidbody; } r += " body " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
+            for (int i = 0; i < 20; i++) { Sync(); foreach (var c in arr) Get(c); } r += " get " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
+            return r;
+        }
         internal static void Step(float dt)
         {
             var now = new Dictionary<Pair, Touch>();
@@ -686,6 +715,8 @@ namespace UnityEngine
                 if (!groups.TryGetValue(rb, out var l)) groups[rb] = l = new List<Collider>();
                 l.Add(c);
             }
+            var boxes = new Dictionary<Rigidbody, Entry>();
+            foreach (var g in groups) boxes[g.Key] = Union(g.Value);
             foreach (var body in bodies.ToArray())
             {
                 if (body == null) continue;
@@ -708,8 +739,9 @@ namespace UnityEngine
                     }
                 }
                 var p0 = body.transform.position;
-                MoveBody(body, mine, statics, groups, now, dt);
+                MoveBody(body, mine, statics, groups, boxes, now, dt);
                 Shift(mine, body.transform.position - p0);
+                if (groups.ContainsKey(body)) boxes[body] = Union(mine);
             }
             // OnCollisionEnter once per pair that started touching in this step, on both sides.
             foreach (var kv in now)
@@ -753,7 +785,14 @@ namespace UnityEngine
                 if (cache.TryGetValue(c, out var e)) { e.s = Moved(e.s, d); e.min += d; e.max += d; cache[c] = e; }
         }
 
-        static void MoveBody(Rigidbody body, List<Collider> mine, List<Collider> statics, Dictionary<Rigidbody, List<Collider>> groups, Dictionary<Pair, Touch> now, float dt)
+        static Entry Union(List<Collider> cols)
+        {
+            var u = new Entry { min = Vector3.one * float.MaxValue, max = Vector3.one * float.MinValue };
+            foreach (var c in cols) { var e = Get(c); u.min = Vector3.Min(u.min, e.min); u.max = Vector3.Max(u.max, e.max); }
+            return u;
+        }
+
+        static void MoveBody(Rigidbody body, List<Collider> mine, List<Collider> statics, Dictionary<Rigidbody, List<Collider>> groups, Dictionary<Rigidbody, Entry> boxes, Dictionary<Pair, Touch> now, float dt)
         {
             var tr = body.transform;
             var disp = body.linearVelocity * dt;
@@ -779,11 +818,17 @@ namespace UnityEngine
                 if (!o.isTrigger && Overlap(Get(o), lo, hi) && !Related(tr, o.transform)) others.Add(new KeyValuePair<Collider, Rigidbody>(o, null));
             foreach (var g in groups)
             {
-                if (g.Key == body || g.Key == null || Related(tr, g.Key.transform)) continue;
+                if (g.Key == body || g.Key == null || !Overlap(boxes[g.Key], lo - pad, hi + pad) || Related(tr, g.Key.transform)) continue;
                 foreach (var o in g.Value)
                     if (!o.isTrigger && Overlap(Get(o), lo, hi) && !Related(tr, o.transform)) others.Add(new KeyValuePair<Collider, Rigidbody>(o, g.Key));
             }
             if (others.Count == 0) { tr.position += disp; return; }
+            // Only own shapes that come near one of those take part.
+            var near = Union(others.ConvertAll(kv => kv.Key));
+            near.min -= pad; near.max += pad;
+            for (int k = own.Count - 1; k >= 0; k--)
+                if (!Overlap(near, Vector3.Min(shapes[k].min, shapes[k].min + disp), Vector3.Max(shapes[k].max, shapes[k].max + disp)))
+                { own.RemoveAt(k); shapes.RemoveAt(k); }
             var start = tr.position;
             float mu = round ? 0.05f : 0.6f;
             int steps = Math.Clamp((int)MathF.Ceiling(disp.magnitude / MathF.Max(size * 0.5f, 0.01f)), 1, 64);
@@ -809,7 +854,7 @@ namespace UnityEngine
                             var vb = dyn ? ob.linearVelocity : o is CharacterController occ ? occ.velocity : Vector3.zero;
                             var key = new Pair(own[k], o);
                             if (!now.ContainsKey(key)) now[key] = new Touch { a = own[k], b = o, point = pt, normal = n, va = body.linearVelocity, vb = vb };
-                            if (sd >= 0f) continue;
+                            if (sd >= -1e-5f) continue;
                             float ia = 1f / body.mass, ib = dyn ? 1f / ob.mass : 0f, share = ia / (ia + ib);
                             tr.position += n * (-sd * share);
                             if (dyn)
