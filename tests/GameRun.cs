@@ -5,6 +5,9 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+// Game runs share port 7777 and the engine's static state: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Starts the built host as a child process with the game's own flags, its own config folder and
 /// services folder, and reads the player log lines it prints.

@@ -22,8 +22,8 @@ public class GameplayTests
     /// <summary>A fresh -practice game with a fresh profile; returns the local wizard.</summary>
     static Combatant Practice()
     {
+        PlayerLoop.Reset();                                   // the last game's player saves its profile here
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", GameRun.NewDir("gp"));
-        PlayerLoop.Reset();
         // The game's statics outlive a Reset: a new process would load its profile afresh.
         typeof(Profile).GetProperty("Data").SetValue(null, null);
         FirstPersonController.MenuOpen = false;
@@ -358,6 +358,8 @@ public class GameplayTests
         var from = me.transform.position;
         StandAndAim(from, from + new Vector3(0, 1.6f, -10f));
         from = me.transform.position;
+        foreach (var h in Physics.RaycastAll(from + Vector3.up, new Vector3(0, 0, -1), 7f, ~0, QueryTriggerInteraction.Ignore))
+            Console.WriteLine("DBG blink " + h.collider.name + " < " + (h.collider.transform.parent ? h.collider.transform.parent.name : "-") + " d " + h.distance + " mine " + h.collider.transform.IsChildOf(me.transform));
         Cast(Spell.Blink);
         Assert.InRange(Vector3.Distance(from, me.transform.position), 6.5f, 7.5f);
         Assert.True(me.transform.position.z < from.z - 6.5f);

@@ -29,7 +29,11 @@ namespace UnityEngine
         /// <summary>A clip of lengthSamples frames; a non-streamed clip with a reader is filled by it at once, a streamed one is read as it plays.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
-            if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
+            if (lengthSamples <= 0 || channels <= 0 || frequency <= 0)
+            {
+                Debug.LogError("AudioClip.Create: length, channels and frequency must be larger than 0");
+                return null;
+            }
             var c = new AudioClip
             {
                 name = name, samples = lengthSamples, channels = channels, frequency = frequency, stream = stream,

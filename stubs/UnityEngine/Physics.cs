@@ -689,15 +689,6 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- the fixed step
 
-        public static long P0, P1, P2, P3, Sub, Own, Oth;
-        public static string Bench()
-        {
-            var arr = colliders.ToArray(); var sw = System.Diagnostics.Stopwatch.StartNew(); var r = "";
-            for (int i = 0; i < 20; i++) foreach (var c in arr) c.WorldShape(); r += "shape " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
-            for (int i = 0; i < 20; i++) foreach (var c in arr) { var b = c.attachedRigidbody; } r += " body " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
-            for (int i = 0; i < 20; i++) { Sync(); foreach (var c in arr) Get(c); } r += " get " + sw.Elapsed.TotalMilliseconds / 20; sw.Restart();
-            return r;
-        }
         internal static void Step(float dt)
         {
             var now = new Dictionary<Pair, Touch>();
@@ -769,6 +760,7 @@ namespace UnityEngine
         // A message goes to the collider's object and to its body's object when that is another one.
         static void Deliver(Collider c, string message, object arg)
         {
+            if (c == null) return;
             var go = c.gameObject;
             PlayerLoop.SendMessage(go, message, arg);
             var rb = c.attachedRigidbody;
