@@ -1,31 +1,19 @@
 using System;
 using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.Runtime.CompilerServices;
+using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using UnityEngine;
 using Xunit;
 
 /// The stand-in Discord client (stubs/Discord), spoken to as DiscordPresence does: frames of opcode, length and JSON over the local pipe.
 public class DiscordTests
 {
-    static string Repo([CallerFilePath] string here = "") => Path.GetDirectoryName(Path.GetDirectoryName(here));
-
-    /// The stand-in's dll: beside the tests when they reference it, else built once into a temp folder.
-    static string StandIn()
-    {
-        string beside = Path.Combine(AppContext.BaseDirectory, "DiscordStandIn.dll");
-        if (File.Exists(beside)) return beside;
-        string art = Path.Combine(Path.GetTempPath(), "discord-standin-build");
-        var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{Path.Combine(Repo(), "stubs", "Discord", "DiscordStandIn.csproj")}\" --artifacts-path \"{art}\" -v q")
-            { RedirectStandardOutput = true });
-        string log = build.StandardOutput.ReadToEnd();
-        build.WaitForExit();
-        Assert.True(build.ExitCode == 0, log);
-        return Path.Combine(art, "bin", "DiscordStandIn", "debug", "DiscordStandIn.dll");
-    }
+    static readonly string StandIn = Path.Combine(AppContext.BaseDirectory, "DiscordStandIn.dll");
 
     static void Send(Stream s, int op, string json)
     {
@@ -48,7 +36,7 @@ public class DiscordTests
     public void HandshakeGetsReadyAndActivityIsPrintedAndAcknowledged()
     {
         string pipeName = "discord-ipc-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        using var standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{StandIn()}\" {pipeName}") { RedirectStandardOutput = true });
+        using var standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{StandIn}\" {pipeName}") { RedirectStandardOutput = true });
         try
         {
             Assert.StartsWith("Discord stand-in listening", standIn.StandardOutput.ReadLine());
@@ -77,7 +65,7 @@ public class DiscordTests
     public void CommandBeforeHandshakeIsClosed()
     {
         string pipeName = "discord-ipc-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        using var standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{StandIn()}\" {pipeName}") { RedirectStandardOutput = true });
+        using var standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{StandIn}\" {pipeName}") { RedirectStandardOutput = true });
         try
         {
             standIn.StandardOutput.ReadLine();
@@ -87,5 +75,63 @@ public class DiscordTests
             Assert.Equal(2, Receive(pipe).op);
         }
         finally { standIn.Kill(); standIn.WaitForExit(); File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName)); }   // a killed listener leaves its socket file
+    }
+
+    /// Issue 12's job: a running game with a DiscordPresence component (added as its Boot adds it; Boot's Windows
+    /// check is left aside) shows its activity in the stand-in client listening on discord-ipc-0.
+    [Collection("port7777")]
+    public class Presence : OnlineJobTests.Game
+    {
+        static string Pipe0 => Path.Combine(Path.GetTempPath(), "CoreFxPipe_discord-ipc-0");
+
+        string[] Said() => Logged.Split('\n').Where(l => l.Contains("Discord presence")).ToArray();
+
+        void Start()
+        {
+            Boot("discord");
+            new GameObject("DiscordPresence").AddComponent<DiscordPresence>();
+        }
+
+        /// The player closes the game: the presence's threads end (OnApplicationQuit).
+        void Quit()
+        {
+            Lobby.I.QuitSoon();
+            PlayerLoop.Step(90);
+        }
+
+        [Fact]
+        public void GameShowsTheMenuThenItsPartyInTheStandInClient()
+        {
+            var got = new List<string>();
+            using var client = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{StandIn}\"") { RedirectStandardOutput = true } };
+            client.OutputDataReceived += (_, e) => { if (e.Data != null) lock (got) got.Add(e.Data); };
+            bool Sent(string pattern) { lock (got) return got.Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, "^SET_ACTIVITY .*" + pattern)); }
+            client.Start();
+            client.BeginOutputReadLine();
+            try
+            {
+                Assert.True(StepUntil(() => { lock (got) return got.Count > 0; }, 10));
+                Start();
+                Assert.True(StepUntil(() => Said().Length == 3 && Sent("\"details\":\"In the main menu\""), 20), Logged);
+                Assert.Equal(new[] { "Log Discord presence: connected to discord-ipc-0", "Log Discord presence: ready",
+                    "Log Discord presence: status shown" }, Said().Order());   // the reader may log "ready" before "connected"
+                Click("PLAY ALONE");
+                Assert.True(StepUntil(() => Sent(@"""details"":""In the party lobby"",""state"":""Solo vs 3 bots"".*""party"":\{""id"":""ww-\d+"",""size"":\[4,8\]\}"), 30),
+                    string.Join("\n", got));
+                Quit();
+            }
+            finally { client.Kill(); client.WaitForExit(); File.Delete(Pipe0); }   // a killed listener leaves its socket file
+        }
+
+        [Fact]
+        public void WithNoClientListeningTheGameRunsOnQuietly()
+        {
+            Start();
+            var until = DateTime.UtcNow.AddSeconds(4);                 // the presence tries discord-ipc-0 to 9 meanwhile
+            for (int frame = 0; frame < 300 || DateTime.UtcNow < until; frame++) PlayerLoop.Step();
+            Assert.Empty(Said());
+            Assert.DoesNotContain(Logged.Split('\n'), l => l.StartsWith("Error") || l.StartsWith("Exception"));
+            Quit();
+        }
     }
 }

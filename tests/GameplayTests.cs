@@ -13,9 +13,17 @@ using Object = UnityEngine.Object;
 /// its camera and presses the keys and mouse buttons the game's own Update reads.
 /// </summary>
 [Collection("engine")]
-public class GameplayTests
+public class GameplayTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+
+    /// <summary>Leaves no game and no loaded profile behind for the next engine test.</summary>
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        typeof(Profile).GetProperty("Data").SetValue(null, null);
+        FirstPersonController.MenuOpen = false;
+    }
 
     // ---------- the start and the player's hands ----------
 
@@ -24,9 +32,12 @@ public class GameplayTests
     {
         PlayerLoop.Reset();                                   // the last game's player saves its profile here
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", GameRun.NewDir("gp"));
-        // The game's statics outlive a Reset: a new process would load its profile afresh.
+        // The game's statics outlive a Reset; a new process would start them afresh.
         typeof(Profile).GetProperty("Data").SetValue(null, null);
         FirstPersonController.MenuOpen = false;
+        Spectator.SetOut(false);
+        DuelManager.InMyDuel = false;
+        Combatant.KnockbackScale = 1f;
         Lobby.DevMode = false;
         PlayerLoop.Boot(typeof(Lobby).Assembly);
         PlayerLoop.Step(30);
@@ -313,6 +324,7 @@ public class GameplayTests
 
     static void Cast(Spell s)
     {
+        Seconds(0.25f);                                       // the gap between any two casts
         Press(KeyCode.Alpha1 + (int)s);
         Assert.Equal(s, PlayerWand.Selected);
         Click(0);
@@ -358,8 +370,6 @@ public class GameplayTests
         var from = me.transform.position;
         StandAndAim(from, from + new Vector3(0, 1.6f, -10f));
         from = me.transform.position;
-        foreach (var h in Physics.RaycastAll(from + Vector3.up, new Vector3(0, 0, -1), 7f, ~0, QueryTriggerInteraction.Ignore))
-            Console.WriteLine("DBG blink " + h.collider.name + " < " + (h.collider.transform.parent ? h.collider.transform.parent.name : "-") + " d " + h.distance + " mine " + h.collider.transform.IsChildOf(me.transform));
         Cast(Spell.Blink);
         Assert.InRange(Vector3.Distance(from, me.transform.position), 6.5f, 7.5f);
         Assert.True(me.transform.position.z < from.z - 6.5f);
@@ -406,5 +416,57 @@ public class GameplayTests
         Until(() => meteor == null, 300);
         Assert.True(dummy.Health < hp - 10f);
         Assert.True(dummy.Has(EffectType.Burn));
+    }
+
+    // ---------- the rules the jobs rest on ----------
+
+    [Theory]
+    [InlineData(Ingredient.GlowShroom, Ingredient.MoonDew, PotionType.Healing)]
+    [InlineData(Ingredient.MoonDew, Ingredient.GlowShroom, PotionType.Healing)]
+    [InlineData(Ingredient.ShadowCrystal, Ingredient.EmberRoot, PotionType.Fire)]
+    [InlineData(Ingredient.WindFeather, Ingredient.VoidPearl, PotionType.Vortex)]   // a pair out of a secret triple is its own recipe
+    [InlineData(Ingredient.EmberRoot, Ingredient.MoonDew, PotionType.None)]
+    [InlineData(Ingredient.MoonDew, Ingredient.MoonDew, PotionType.None)]
+    public void BrewPairsMatchInEitherOrderElseSludge(Ingredient a, Ingredient b, PotionType brewed)
+        => Assert.Equal(brewed, PotionLibrary.Brew(a, b));
+
+    [Fact]
+    public void BrewTriplesFindOnlySecretsInAnyOrder()
+    {
+        Assert.Equal(PotionType.Phoenix, PotionLibrary.Brew(Ingredient.StarDust, Ingredient.EmberRoot, Ingredient.GlowShroom));
+        Assert.Equal(PotionType.RainbowChaos, PotionLibrary.Brew(Ingredient.EmberRoot, Ingredient.BubbleFruit, Ingredient.StarDust));
+        Assert.Equal(PotionType.None, PotionLibrary.Brew(Ingredient.GlowShroom, Ingredient.MoonDew, Ingredient.WindFeather));
+        Assert.Equal(PotionType.None, PotionLibrary.Brew(Ingredient.StarDust, Ingredient.StarDust, Ingredient.EmberRoot));
+    }
+
+    /// <summary>Drops a bottle (no thrower) beside the dummy and waits for it to shatter on the floor.</summary>
+    static void DropBeside(PotionType t, float dx)
+    {
+        var tp = ThrownPotion.Launch(t, null, Dummy.transform.position + new Vector3(dx, 0.6f, 0), Vector3.down * 3f, true);
+        Until(() => tp == null, 120);
+    }
+
+    [Fact]
+    public void SplashFallsOffToHalfAtItsRadiusAndCombosConsumeTheirEffect()
+    {
+        Practice();
+        var dummy = Dummy;
+        // 2.5 m aside: 12 x Lerp(1, 0.5, 2.66 / 3.8) = 7.8 frost damage and the slow
+        DropBeside(PotionType.Frost, 2.5f);
+        Assert.InRange(dummy.Health, 100f - 8.2f, 100f - 7.5f);
+        Assert.True(dummy.Has(EffectType.Slow));
+        float hp = dummy.Health;
+        DropBeside(PotionType.Frost, 4.5f);                   // beyond the 3.8 m radius
+        Assert.Equal(hp, dummy.Health);
+
+        // Lightning on a slowed wizard: SHATTER (32) uses the slow up; the next one is the plain
+        // splash, whose damage falls off squared (28 x 0.5^2 = 7)
+        PotionLibrary.Splash(PotionType.Lightning, dummy, dummy.transform.position, 0.5f, null);
+        PlayerLoop.Step();
+        Assert.Equal(hp - 32f, dummy.Health, 3);
+        Assert.False(dummy.Has(EffectType.Slow));
+        Assert.Contains("SHATTER!", Floaters());
+        PotionLibrary.Splash(PotionType.Lightning, dummy, dummy.transform.position, 0.5f, null);
+        Assert.Equal(hp - 39f, dummy.Health, 3);
     }
 }

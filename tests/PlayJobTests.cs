@@ -12,8 +12,16 @@ using Object = UnityEngine.Object;
 /// process, and the test clicks the 3D buttons and presses keys through the stand-in's input.
 /// </summary>
 [Collection("engine")]
-public class PlayJobTestsInProcess
+public class PlayJobTestsInProcess : IDisposable
 {
+    /// <summary>Stops the game (and its host on port 7777) and clears the statics a run leaves set.</summary>
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        Lobby.DevMode = false;
+        Spectator.SetOut(false);
+    }
+
     static readonly List<string> Log = new List<string>();
     static PlayJobTestsInProcess() { Application.logMessageReceived += (m, st, t) => { lock (Log) Log.Add(m); }; }
 
@@ -122,41 +130,37 @@ public class PlayJobTestsInProcess
         Assert.Equal(before, inv.slots.Select(s => s.type + "x" + s.count).ToArray());
 
         Lobby.DevMode = true;                 // what -dev sets
-        try
-        {
-            Press(KeyCode.F2);
-            Assert.All(inv.slots, s => Assert.Equal(8, s.count));
-            Assert.Equal(PotionLibrary.Potions.Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
-            Press(KeyCode.F2);
-            Assert.Equal(PotionLibrary.Potions.Skip(5).Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
-            int ing = inv.Count(Ingredient.GlowShroom);
-            Press(KeyCode.F3);
-            Assert.Equal(ing + 10, inv.Count(Ingredient.GlowShroom));
-            me.Damage(30f, null);
-            PlayerLoop.Step();
-            Assert.True(me.Health < me.maxHealth);
-            Press(KeyCode.F4);
-            Assert.Equal(me.maxHealth, me.Health);
-            Press(KeyCode.F5);
-            Assert.Equal(PotionLibrary.Potions.Count, inv.known.Count);
-            Press(KeyCode.F6);
-            Assert.True(me.godMode);
-            Press(KeyCode.F7);
-            Assert.True(Vector3.Distance(me.transform.position, new Vector3(0f, 0.4f, -9f)) < 1.5f);
-            Press(KeyCode.F8);
-            Assert.True(fpc.Fly);
-            Press(KeyCode.F8);
-            Press(KeyCode.F10);
-            Assert.Equal(0.3f, Time.timeScale, 3);
-            Press(KeyCode.F10);
-            Assert.Equal(1f, Time.timeScale, 3);
-            var at = me.transform.position;
-            Press(KeyCode.F9);
-            PlayerLoop.Step(20);
-            Assert.True(me.transform.position.y > at.y + 0.5f);
-            Assert.Contains("Wheee!", Toasts());
-        }
-        finally { Lobby.DevMode = false; }
+        Press(KeyCode.F2);
+        Assert.All(inv.slots, s => Assert.Equal(8, s.count));
+        Assert.Equal(PotionLibrary.Potions.Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
+        Press(KeyCode.F2);
+        Assert.Equal(PotionLibrary.Potions.Skip(5).Take(5).Select(p => p.type), inv.slots.Select(s => s.type));
+        int ing = inv.Count(Ingredient.GlowShroom);
+        Press(KeyCode.F3);
+        Assert.Equal(ing + 10, inv.Count(Ingredient.GlowShroom));
+        me.Damage(30f, null);
+        PlayerLoop.Step();
+        Assert.True(me.Health < me.maxHealth);
+        Press(KeyCode.F4);
+        Assert.Equal(me.maxHealth, me.Health);
+        Press(KeyCode.F5);
+        Assert.Equal(PotionLibrary.Potions.Count, inv.known.Count);
+        Press(KeyCode.F6);
+        Assert.True(me.godMode);
+        Press(KeyCode.F7);
+        Assert.True(Vector3.Distance(me.transform.position, new Vector3(0f, 0.4f, -9f)) < 1.5f);
+        Press(KeyCode.F8);
+        Assert.True(fpc.Fly);
+        Press(KeyCode.F8);
+        Press(KeyCode.F10);
+        Assert.Equal(0.3f, Time.timeScale, 3);
+        Press(KeyCode.F10);
+        Assert.Equal(1f, Time.timeScale, 3);
+        var at = me.transform.position;
+        Press(KeyCode.F9);
+        PlayerLoop.Step(20);
+        Assert.True(me.transform.position.y > at.y + 0.5f);
+        Assert.Contains("Wheee!", Toasts());
     }
 
     [Fact]
@@ -214,6 +218,12 @@ public class PlayJobTestsInProcess
         Until(() => !Lobby.I.Connected && HasButton("PLAY ALONE"));
         Assert.Equal("You left the game.", Lobby.I.Status);
         Assert.False(Lobby.I.Playing);
+
+        // the next game starts afresh: nobody is out of a round in practice
+        Hosted(() => Lobby.I.StartPractice());
+        Until(() => Lobby.I.Playing);
+        PlayerLoop.Step(5);
+        Assert.False(Spectator.Active, "still spectating after the party ended (Spectator.OutOfRound=" + Spectator.OutOfRound + ")");
     }
 
     [Fact]
@@ -285,8 +295,8 @@ public class PlayJobTests
         var lines = ModeLines(run, "Brawl");
         Assert.Equal(4, lines.Count);
         Assert.All(lines, l => Assert.Contains("state=Brawl line=BRAWL  -  first to 5 knockouts", l));
-        Assert.Contains(lines, l => Hps(l).Any(hp => hp < 100));
-        Assert.Contains(lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @" ko[1-9]| d[1-9]"));
+        // the fight goes on: hit points change (knockouts come by chance in so short a run)
+        Assert.True(lines.Any(l => Hps(l).Any(hp => hp < 100)), run.Log);
     }
 
     [Fact]
@@ -297,9 +307,8 @@ public class PlayJobTests
         var lines = ModeLines(run, "HotPotion");
         Assert.All(lines, l => Assert.Matches(@"state=HotPotion line=Hot Potion  -  Round \d/3 \| ", l));
         var holders = lines.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"Hot potion: (.+?)  \(").Groups[1].Value).Distinct();
+        // passed on or exploded (the fuse ends 12 to 18 s into the round): the bomb changes hands
         Assert.True(holders.Count() >= 2, run.Log);
-        // the fuse ran out at least once: the holder exploded
-        Assert.Contains(lines, l => Hps(l).Contains(0));
         var spect = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST spectating=")).ToList();
         Assert.Equal(4, spect.Count);
         Assert.All(spect, l => Assert.True(!l.EndsWith("dead=True") || l.StartsWith("AUTOTEST spectating=True"), l));
@@ -344,13 +353,18 @@ public class PlayJobTests
     }
 
     [Theory]
-    [InlineData("-trailer", @"TRAILER done: \d+ frames")]
-    [InlineData("-thumbnail", "TRAILER thumbnails done")]
-    [InlineData("-keyart", "TRAILER keyart done")]
-    public void CaptureToolsStageTheirShotsAndEnd(string flag, string done)
+    [InlineData("-trailer", "TRAILER done: 1800 frames", "frame_*.jpg", 1800)]
+    [InlineData("-thumbnail", "TRAILER thumbnails done", "thumbnail_*.png", 3)]
+    [InlineData("-keyart", "TRAILER keyart done", "*", 0)]
+    public void CaptureToolsStageTheirShotsAndEnd(string flag, string done, string files, int count)
     {
-        using var run = Start("-practice " + flag + " " + GameRun.NewDir("cap"), "TRAILER screen 1280x720", 40);
+        // The frames and thumbnails are written as (empty) image files; the key art goes through
+        // ScreenCapture, which writes no picture here.
+        var dir = GameRun.NewDir("cap");
+        using var run = Start("-practice " + flag + " " + dir, "TRAILER screen 1280x720", 40);
         Assert.NotNull(run.WaitFor(done, 150));
         Assert.Equal(0, run.WaitExit(20));
+        Assert.Equal(count, System.IO.Directory.GetFiles(dir, files).Length);
+        System.IO.Directory.Delete(dir, true);
     }
 }

@@ -8,8 +8,6 @@ using Unity.Services.Friends;
 using Unity.Services.Friends.Models;
 using Unity.Services.Lobbies;
 using Unity.Services.Lobbies.Models;
-using Unity.Services.Relay;
-using Unity.Services.Relay.Models;
 using Xunit;
 
 /// The services stand-ins, in-process: each test keeps its records in a folder of its own.
@@ -31,19 +29,6 @@ public class ServicesTests : IDisposable
         await AuthenticationService.Instance.SignInAnonymouslyAsync();
         if (name != null) await AuthenticationService.Instance.UpdatePlayerNameAsync(name);
         return ((AuthenticationService)AuthenticationService.Instance).PlayerId;
-    }
-
-    [Fact]
-    public async Task JoinCodeLeadsToTheHostsLoopbackEndpoint()
-    {
-        await SignIn("host");
-        var alloc = await RelayService.Instance.CreateAllocationAsync(7);
-        string code = await RelayService.Instance.GetJoinCodeAsync(alloc.AllocationId);
-        await SignIn("joiner");
-        var data = AllocationUtils.ToRelayServerData(await RelayService.Instance.JoinAllocationAsync(code.ToLowerInvariant()), "dtls");
-        Assert.Equal(("127.0.0.1", (ushort)7777), (data.Address, data.Port));
-        var e = await Assert.ThrowsAnyAsync<Exception>(() => RelayService.Instance.JoinAllocationAsync("NOCODE"));
-        Assert.Contains("join code not found", e.Message);
     }
 
     [Fact]

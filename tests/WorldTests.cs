@@ -233,4 +233,163 @@ public class WorldTests
         Assert.Equal(kc.maxHealth, kc.Health);
         Assert.True(Vector3.Distance(king.transform.position, home) < 1.5f);
     }
+
+    // ---------- job 7: slapstick ----------
+
+    [Fact]
+    public void GustAtTheFeetTurnsTheWizardIntoARagdollThatGetsUp()
+    {
+        var me = Practice();
+        var rag = me.GetComponent<PlayerRagdoll>();
+        PlayerLoop.Step(30);
+        Press(KeyCode.Alpha2);                                      // the start kit's Gust slot
+        Assert.Equal(PotionType.Gust, Inv.Selected.type);
+        Fpc.SetPitch(80f);
+        Click();
+        Until(() => rag.Active, 60);
+        var doll = Object.FindFirstObjectByType<WizardRagdoll>();
+        Assert.NotNull(doll);
+        Assert.True(me.Health < me.maxHealth);                      // 6 x falloff
+        Assert.False(Net.body.gameObject.activeSelf);
+        Assert.True(Fpc.Ragdolled);
+        Assert.False(me.GetComponent<CharacterController>().enabled);
+        Assert.Equal(1, Profile.Stat("ragdolled"));
+        Assert.True(doll.Torso.linearVelocity.y > 1f || doll.Torso.position.y > 1.2f);
+
+        // It flops, lands, and the wizard gets up again within 4 s.
+        Until(() => !rag.Active, 260);
+        PlayerLoop.Step();
+        Assert.True(doll == null);
+        Assert.True(Net.body.gameObject.activeSelf);
+        Assert.False(Fpc.Ragdolled);
+        Assert.True(me.GetComponent<CharacterController>().enabled);
+        Assert.InRange(me.transform.position.y, -0.1f, 1.5f);
+    }
+
+    [Fact]
+    public void DanceStompYeetSpeechBubblesAndTheFlyingHat()
+    {
+        var me = Practice();
+        PlayerLoop.Step(60);                                        // past the first yeet's 1.1 s wait
+
+        // T dances with a line in a speech bubble.
+        Press(KeyCode.T);
+        Assert.Equal(WizardAnim.Dance, (WizardAnim)Field(Net.Wizard, "oneShot"));
+        var dances = (string[])Field(typeof(Lines), "Dances");
+        Assert.Contains(Bubbles(), b => dances.Contains(b));
+
+        // F yeets the wizard in front (a bot added as the menu's ADD BOT does) into a tumble, with a
+        // YEET!; a wobbled wizard may lose his hat to the nearest wizard (45%, so tried a few times).
+        Place(new Vector3(6f, 0.05f, -6f), new Vector3(6f, 0f, 0f));
+        PartyManager.I.AddBot();
+        PlayerLoop.Step(5);
+        var bot = BotWizard.AllBots.First(b => b.Active);
+        var botWiz = HatFX.WizardOf(bot.GetComponent<Combatant>());
+        Assert.True(botWiz.HatVisible);
+        bool hatFlew = false;
+        for (int i = 0; i < 10 && !hatFlew; i++)
+        {
+            bot.Place(me.transform.position + me.transform.forward * 1.5f, Quaternion.LookRotation(-me.transform.forward));
+            PlayerLoop.Step(8);
+            Press(KeyCode.F);
+            Assert.Contains(Bubbles(), b => b == "YEET!" || b == "BEGONE!");
+            Assert.True(bot.GetComponent<Rigidbody>().linearVelocity.magnitude > 5f);
+            PlayerLoop.Step(3);
+            hatFlew = Object.FindFirstObjectByType<HatFlight>() != null;
+            if (!hatFlew) PlayerLoop.Step(60);
+        }
+        Assert.True(hatFlew);
+        Assert.False(botWiz.HatVisible);
+        PlayerLoop.Step(70);                                        // a one-second flight onto my head
+        Assert.Equal(1, Net.Wizard.StackCount);
+        Until(() => botWiz.HatVisible, 420);                         // he grows his own back after 7 s
+
+        // Falling onto the training dummy stomps it flat: 8 damage, SPLAT!, and a bounce.
+        var dummy = Named<Combatant>("Training Dummy");
+        Place(dummy.transform.position + new Vector3(0f, 3.2f, 0f), dummy.transform.position + Vector3.forward);
+        foreach (var col in Named<NameTag3D>("NameTag_Training Dummy").GetComponentsInChildren<Collider>()) col.enabled = false; // TEMP
+        var trace = new List<string>();
+        for (int i = 0; i < 60 && !dummy.Has(EffectType.Flat); i++) { PlayerLoop.Step(); trace.Add(me.transform.position.y.ToString("F2")); }
+        var under = string.Join(",", Physics.RaycastAll(me.transform.position + Vector3.up * 0.2f, Vector3.down, 3f).Where(h => !h.collider.transform.IsChildOf(me.transform)).Select(h => h.collider.name + "/" + h.collider.transform.root.name + "@" + h.point.y.ToString("F2")))
+            + " overlap: " + string.Join(",", Physics.OverlapSphere(me.transform.position + Vector3.down * 0.1f, 0.45f).Where(h => !h.transform.IsChildOf(me.transform)).Select(h => h.name + "/" + h.transform.root.name));
+        Assert.True(dummy.Has(EffectType.Flat), under + string.Join(" ", trace) + " dummy " + dummy.transform.position + " me " + me.transform.position + " hp " + dummy.Health);
+        Assert.Equal(dummy.maxHealth - 8f, dummy.Health, 2);
+        Assert.True((float)Field(Fpc, "verticalVelocity") > 5f);
+        PlayerLoop.Step();
+        Assert.Contains(Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None), t => t.text == "SPLAT!");
+    }
+
+    // ---------- job 8: world props ----------
+
+    [Fact]
+    public void PortalJumpPadTrampolineAndLava()
+    {
+        var me = Practice();
+        var portal = Named<Portal>("Portal");
+        Place(portal.transform.position + Vector3.up * 0.05f, portal.transform.position + portal.transform.forward);
+        Until(() => Vector3.Distance(me.transform.position, portal.destination.position) < 1f, 10);
+        Assert.Equal("Alchemy Hut", BannerTitle);
+
+        var pad = Named<JumpPad>("JumpPad");
+        Place(pad.transform.position + Vector3.up * 0.05f, Vector3.zero);
+        Until(() => me.transform.position.y > 3f, 60);              // 15 up
+
+        var shroom = Named<TrampolineMushroom>("TrampolineMushroom");
+        Place(shroom.transform.position + Vector3.up * 0.05f, Vector3.zero);
+        Until(() => me.transform.position.y > 4f, 60);              // 19 up
+
+        var lava = Named<LavaPool>("LavaPool");
+        Place(lava.transform.position + Vector3.up * 0.05f, Vector3.zero);
+        float hp = me.Health;
+        Until(() => me.Health <= hp - 5f, 40);                       // 5 every 0.5 s, and burning
+        Assert.True(me.Has(EffectType.Burn));
+        PlayerLoop.Step(60);
+        Assert.True(me.Health <= hp - 10f - 3f);
+    }
+
+    [Fact]
+    public void BarrelExplodesAndComesBackTrainingDummyTakesHits()
+    {
+        var me = Practice();
+
+        // A Fire potion thrown at the barrel's feet sets it off: a blast that hurts and ragdolls
+        // those near; it is back 15 s later.
+        var barrel = Named<ExplodingBarrel>("ExplodingBarrel");
+        var keg = barrel.GetComponent<Collider>();
+        var visual = barrel.transform.Find("BarrelVisual").gameObject;
+        Place(barrel.transform.position + new Vector3(-3f, 0.05f, 0f), barrel.transform.position, 45f);
+        Press(KeyCode.Alpha1);
+        Assert.Equal(PotionType.Fire, Inv.Selected.type);
+        float hp = me.Health;
+        Click();
+        Until(() => !visual.activeSelf, 60);
+        Assert.False(keg.enabled);
+        PlayerLoop.Step(2);
+        Assert.True(me.Health < hp);
+        Assert.True(me.GetComponent<PlayerRagdoll>().Active);
+        PlayerLoop.Step(840);
+        Assert.False(visual.activeSelf);
+        Until(() => visual.activeSelf, 60);
+        Assert.True(keg.enabled);
+
+        // Wobble Blasts hit the dummy (5 each) and count as hits; the big knock tumbles it, and it
+        // stands up again 2.6 s later.
+        var dummy = Named<Combatant>("Training Dummy");
+        var drb = dummy.GetComponent<Rigidbody>();
+        Until(() => !me.GetComponent<PlayerRagdoll>().Active, 300);
+        Wand(Spell.WobbleBlast);
+        int hits = Profile.Stat("hit");
+        for (int i = 0; i < 2; i++)
+        {
+            Until(() => PlayerWand.CooldownLeft(Spell.WobbleBlast) == 0f, 120);
+            Place(dummy.transform.position + new Vector3(0f, 0.05f, -4f), dummy.transform.position);
+            Click();
+        }
+        Assert.Equal(dummy.maxHealth - 10f, dummy.Health, 2);
+        Assert.Equal(hits + 2, Profile.Stat("hit"));
+        Assert.False(drb.freezeRotation);
+        PlayerLoop.Step(165);
+        Assert.True(drb.freezeRotation);
+        Assert.True(Vector3.Dot(dummy.transform.up, Vector3.up) > 0.99f);
+    }
 }

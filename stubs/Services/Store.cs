@@ -127,7 +127,7 @@ namespace Unity.Services.Core
         internal static bool Alive(int pid, long started)
         {
             if (pid == Pid) return true;
-            try { using (var p = Process.GetProcessById(pid)) return !p.HasExited && p.StartTime.ToUniversalTime().Ticks == started; }
+            try { using (var p = Process.GetProcessById(pid)) return !p.HasExited && Math.Abs(p.StartTime.ToUniversalTime().Ticks - started) < TimeSpan.TicksPerSecond; }
             catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }
         }
