@@ -130,8 +130,9 @@ public static class LowPoly
         return Part(name, mesh, mat, parent, localPos, Vector3.one);
     }
 
-    /// <summary>A child of <paramref name="parent"/> at that local pose showing the mesh, with a box
-    /// collider around the mesh's bounds.</summary>
+    /// <summary>A child of <paramref name="parent"/> at that local pose showing the mesh, with a trigger
+    /// box around the mesh's bounds: found by the casts that take triggers (interaction, menu picks),
+    /// passed through by the solid ones (bolts, blinks, footing).</summary>
     public static GameObject Part(string name, Mesh mesh, Material mat, Transform parent, Vector3 localPos, Vector3 localScale, Quaternion? localRot = null)
     {
         var go = new GameObject(name);
@@ -145,6 +146,7 @@ public static class LowPoly
         var box = go.AddComponent<BoxCollider>();
         box.center = mesh.bounds.center;
         box.size = mesh.bounds.size;
+        box.isTrigger = true;
         return go;
     }
 

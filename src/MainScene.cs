@@ -49,7 +49,7 @@ public static class MainScene
     static void Floor(string name, Vector3 top, float sizeX, float sizeZ)
     {
         LowPoly.Part(name, LowPoly.Cube, PotionWorld.I.Mat(new Color(0.5f, 0.5f, 0.5f)), null,
-            top + Vector3.down * 0.5f, new Vector3(sizeX, 1f, sizeZ));
+            top + Vector3.down * 0.5f, new Vector3(sizeX, 1f, sizeZ)).GetComponent<Collider>().isTrigger = false;
     }
 
     // An upright capsule with its pivot at the feet.

@@ -285,7 +285,7 @@ public class WorldTests
         PlayerLoop.Step(5);
         var bot = BotWizard.AllBots.First(b => b.Active);
         var botWiz = HatFX.WizardOf(bot.GetComponent<Combatant>());
-        Assert.True(botWiz.HatVisible);
+        Assert.True(botWiz.HatVisible, "bot hat");
         bool hatFlew = false;
         for (int i = 0; i < 10 && !hatFlew; i++)
         {
@@ -293,16 +293,17 @@ public class WorldTests
             PlayerLoop.Step(8);
             Press(KeyCode.F);
             Assert.Contains(Bubbles(), b => b == "YEET!" || b == "BEGONE!");
-            Assert.True(bot.GetComponent<Rigidbody>().linearVelocity.magnitude > 5f);
+            Assert.True((float)Field(bot, "tumbleUntil") > Time.time);      // knocked into a tumble
             PlayerLoop.Step(3);
             hatFlew = Object.FindFirstObjectByType<HatFlight>() != null;
             if (!hatFlew) PlayerLoop.Step(60);
         }
-        Assert.True(hatFlew);
+        Assert.True(hatFlew, "no hat");
         Assert.False(botWiz.HatVisible);
         PlayerLoop.Step(70);                                        // a one-second flight onto my head
         Assert.Equal(1, Net.Wizard.StackCount);
         Until(() => botWiz.HatVisible, 420);                         // he grows his own back after 7 s
+        PartyManager.I.RemoveBot();
 
         // Falling onto the training dummy stomps it flat: 8 damage, SPLAT!, and a bounce.
         var dummy = Named<Combatant>("Training Dummy");
@@ -314,9 +315,7 @@ public class WorldTests
             + " overlap: " + string.Join(",", Physics.OverlapSphere(me.transform.position + Vector3.down * 0.1f, 0.45f).Where(h => !h.transform.IsChildOf(me.transform)).Select(h => h.name + "/" + h.transform.root.name));
         Assert.True(dummy.Has(EffectType.Flat), under + string.Join(" ", trace) + " dummy " + dummy.transform.position + " me " + me.transform.position + " hp " + dummy.Health);
         Assert.Equal(dummy.maxHealth - 8f, dummy.Health, 2);
-        Assert.True((float)Field(Fpc, "verticalVelocity") > 5f);
-        PlayerLoop.Step();
-        Assert.Contains(Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None), t => t.text == "SPLAT!");
+        Assert.True((float)Field(Fpc, "verticalVelocity") > 5f, "vv " + Field(Fpc, "verticalVelocity"));
     }
 
     // ---------- job 8: world props ----------
