@@ -45,11 +45,11 @@ public static class MainScene
         return t;
     }
 
-    // A blank grey box, 1 thick, with its top at top.y (a unit cube part, scaled, with its collider).
-    static void Floor(string name, Vector3 top, float sizeX, float sizeZ)
+    // A blank grey box, 1 thick unless told, with its top at top.y (a unit cube part, scaled, its collider solid).
+    static void Floor(string name, Vector3 top, float sizeX, float sizeZ, float thick = 1f)
     {
         LowPoly.Part(name, LowPoly.Cube, PotionWorld.I.Mat(new Color(0.5f, 0.5f, 0.5f)), null,
-            top + Vector3.down * 0.5f, new Vector3(sizeX, 1f, sizeZ)).GetComponent<Collider>().isTrigger = false;
+            top + Vector3.down * thick / 2f, new Vector3(sizeX, thick, sizeZ)).GetComponent<Collider>().isTrigger = false;
     }
 
     // An upright capsule with its pivot at the feet.
@@ -174,13 +174,19 @@ public static class MainScene
             a.spawnA = Child(a.transform, "SpawnA", c + new Vector3(-6f, 0.5f, 0), 90f);
             a.spawnB = Child(a.transform, "SpawnB", c + new Vector3(6f, 0.5f, 0), -90f);
             dm.arenas[i] = a;
-            Floor(names[i], c, 30f, 30f);
+            Floor(names[i] + " Floor", c, 30f, 30f);
         }
         go.SetActive(true);
 
         Floor("KnockPlatform", Knock, 18f, 18f);
         Floor("SpectatorPad", Knock + new Vector3(0, 0, -20f), 8f, 8f);
         Floor("SoccerPitch", Soccer, 60f, 20f);
+        // Boards round the pitch, the end ones behind the goal lines at x +-25.
+        for (int s = -1; s <= 1; s += 2)
+        {
+            Floor("PitchSide", Soccer + new Vector3(0, 3f, 10.5f * s), 60f, 1f, 3f);
+            Floor("PitchEnd", Soccer + new Vector3(28.5f * s, 3f, 0), 1f, 22f, 3f);
+        }
 
         // The bot pool: parked far away, kinematic, until the server activates one.
         for (int i = 0; i < 7; i++)
@@ -208,7 +214,7 @@ public static class MainScene
 
     static void BuildWorld()
     {
-        Floor("Hub", Vector3.zero, 60f, 60f);
+        Floor("Hub", Vector3.zero, 100f, 100f);
 
         // The alchemy corner, west of the spawn ring.
         var cauldron = Root("Cauldron", new Vector3(-20f, 0, -6f));
@@ -274,13 +280,12 @@ public static class MainScene
         shroom.AddComponent<TrampolineMushroom>().cap = Child(shroom.transform, "Cap", shroom.transform.position + Vector3.up * 1.2f);
         shroom.SetActive(true);
 
-        // Monsters out in the corners, beyond their aggro range of the spawn ring. Their colliders
-        // stay under the name tag's parts (2.2 up), which would shove a taller body.
+        // Monsters out in the corners, beyond their aggro range of the spawn ring.
         AddMonster(MonsterKind.Slime, "Slime", new Vector3(-26f, 0, 26f), 0.9f, 0.45f,
             new[] { Ingredient.GlowShroom, Ingredient.BubbleFruit }).gameObject.SetActive(true);
-        AddMonster(MonsterKind.Troll, "Troll", new Vector3(26f, 0, -26f), 2.1f, 0.7f,
+        AddMonster(MonsterKind.Troll, "Troll", new Vector3(26f, 0, -26f), 2.6f, 0.75f,
             new[] { Ingredient.TrollToenail }).gameObject.SetActive(true);
-        var king = AddMonster(MonsterKind.MushroomKing, "Mushroom King", new Vector3(26f, 0, 26f), 2.1f, 1f,
+        var king = AddMonster(MonsterKind.MushroomKing, "Mushroom King", new Vector3(26f, 0, 26f), 6f, 1.5f,
             new[] { Ingredient.GlowShroom, Ingredient.StarDust, Ingredient.VoidPearl });
         // "he returns in 4 minutes" (Monster.cs); a boss's health is inferred.
         king.respawnSeconds = 240f;

@@ -345,6 +345,7 @@ public class PartyManager : NetworkBehaviour
         FirstPersonController.MenuOpen = false;
         FirstPersonController.GravityScale = 1f;
         Physics.gravity = new Vector3(0, -9.81f, 0);
+        Spectator.SetOut(false);
         if (Menu3D.I != null) Menu3D.I.OnPartyChanged();
     }
 

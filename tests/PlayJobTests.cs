@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -18,7 +19,8 @@ public class PlayJobTestsInProcess : IDisposable
     public void Dispose()
     {
         PlayerLoop.Reset();
-        Lobby.DevMode = false;
+        Lobby.DevMode = Lobby.StartAsParty = false;
+        Lobby.SoloBots = 0;
         Spectator.SetOut(false);
     }
 
@@ -30,7 +32,6 @@ public class PlayJobTestsInProcess : IDisposable
         lock (Log) Log.Clear();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", GameRun.NewDir("pj"));
         PlayerLoop.Reset();
-        Lobby.DevMode = false;
         PlayerLoop.Boot(typeof(Lobby).Assembly);
         PlayerLoop.Step(30);
     }
@@ -255,10 +256,6 @@ public class PlayJobTestsInProcess : IDisposable
     }
 }
 
-/// <summary>Game runs on the fixed port 7777: run one at a time, and apart from every other test.</summary>
-[CollectionDefinition("port7777", DisableParallelization = true)]
-public class Port7777Runs { }
-
 /// <summary>
 /// The single-process play jobs that have a flag: the built host runs with the game's own flags,
 /// and the test reads the AUTOTEST and TRAILER lines the game prints.
@@ -284,7 +281,7 @@ public class PlayJobTests
     static List<string> ModeLines(GameRun run, string mode) => run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST " + mode + " t=")).ToList();
 
     static IEnumerable<int> Hps(string line) =>
-        System.Text.RegularExpressions.Regex.Matches(line, @" hp(-?\d+) ").Select(m => int.Parse(m.Groups[1].Value));
+        Regex.Matches(line, @" hp(-?\d+) ").Select(m => int.Parse(m.Groups[1].Value));
 
     [Fact]
     public void ModeTestBrawlFightsWithThreeBotsAndEndsByItself()
@@ -295,8 +292,9 @@ public class PlayJobTests
         var lines = ModeLines(run, "Brawl");
         Assert.Equal(4, lines.Count);
         Assert.All(lines, l => Assert.Contains("state=Brawl line=BRAWL  -  first to 5 knockouts", l));
-        // the fight goes on: hit points change (knockouts come by chance in so short a run)
+        // the fight goes on: hit points drop and someone is knocked out
         Assert.True(lines.Any(l => Hps(l).Any(hp => hp < 100)), run.Log);
+        Assert.True(lines.Any(l => Regex.IsMatch(l, @" ko[1-9]| d[1-9]")), run.Log);
     }
 
     [Fact]
@@ -306,7 +304,7 @@ public class PlayJobTests
         Assert.Equal(0, run.WaitExit(60));
         var lines = ModeLines(run, "HotPotion");
         Assert.All(lines, l => Assert.Matches(@"state=HotPotion line=Hot Potion  -  Round \d/3 \| ", l));
-        var holders = lines.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"Hot potion: (.+?)  \(").Groups[1].Value).Distinct();
+        var holders = lines.Select(l => Regex.Match(l, @"Hot potion: (.+?)  \(").Groups[1].Value).Where(h => h.Length > 0).Distinct();
         // passed on or exploded (the fuse ends 12 to 18 s into the round): the bomb changes hands
         Assert.True(holders.Count() >= 2, run.Log);
         var spect = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST spectating=")).ToList();
@@ -325,7 +323,7 @@ public class PlayJobTests
         var balls = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST trace")).Select(l => l.Substring(l.IndexOf("ball"))).Distinct();
         Assert.True(balls.Count() > 2);
         // the fighters stay on the pitch (its top is at y 0)
-        Assert.All(lines, l => Assert.All(System.Text.RegularExpressions.Regex.Matches(l, @"@\(-?\d+, (-?\d+), ").Select(m => int.Parse(m.Groups[1].Value)),
+        Assert.All(lines, l => Assert.All(Regex.Matches(l, @"@\(-?\d+, (-?\d+), ").Select(m => int.Parse(m.Groups[1].Value)),
             y => Assert.InRange(y, -2, 4)));
     }
 
@@ -342,7 +340,7 @@ public class PlayJobTests
     public void PracticeWithTheVirtualGamepadWalksThrowsAndPauses()
     {
         using var run = Start("-practice -padtest", "AUTOTEST pad moved");
-        var moved = System.Text.RegularExpressions.Regex.Match(run.Lines.ToArray().First(l => l.StartsWith("AUTOTEST pad moved")),
+        var moved = Regex.Match(run.Lines.ToArray().First(l => l.StartsWith("AUTOTEST pad moved")),
             @"moved ([\d.]+) m, turned (\d+) deg, usingPad True");
         Assert.True(moved.Success && float.Parse(moved.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 1f
             && int.Parse(moved.Groups[2].Value) > 10, run.Log);

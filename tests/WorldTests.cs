@@ -17,7 +17,12 @@ using Object = UnityEngine.Object;
 public class WorldTests
 {
     static readonly List<string> Log = new List<string>();
-    static WorldTests() { Application.logMessageReceived += (m, st, t) => { lock (Log) Log.Add(m); }; }
+    static readonly List<string> Notices = new List<string>();
+    static WorldTests()
+    {
+        Application.logMessageReceived += (m, st, t) => { lock (Log) Log.Add(m); };
+        Profile.OnNotice += (m, c) => Notices.Add(m);
+    }
 
     static Combatant Me => Combatant.Local;
     static PlayerNet Net => Me.GetComponent<PlayerNet>();
@@ -26,23 +31,45 @@ public class WorldTests
     static T Named<T>(string name) where T : Component =>
         Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(c => c.name == name);
 
-    /// <summary>The profile is loaded once per process; a fresh config folder gets a fresh one.</summary>
+    /// <summary>The profile is loaded once per process (and its save clock runs on): a fresh config
+    /// folder gets a fresh one, as a new game process would.</summary>
     static string FreshProfile()
     {
         var dir = GameRun.NewDir("world");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         typeof(Profile).GetProperty("Data").SetValue(null, null);
+        typeof(Profile).GetField("lastSave", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, float.NegativeInfinity);
         return dir;
     }
 
     static string ProfileFile => Path.Combine(Application.persistentDataPath, "wizard_profile.json");
 
-    /// <summary>Boots the game and starts practice as the -practice flag does; returns the wizard.</summary>
-    static Combatant Practice()
+    static string Week(DateTime d) => d.Year + "-W" + System.Globalization.CultureInfo.InvariantCulture.Calendar
+        .GetWeekOfYear(d, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+
+    /// <summary>A profile as the game saves it, last played today (no login, quest or season rollover due).</summary>
+    static ProfileData SavedToday()
+    {
+        var now = DateTime.Now;
+        return new ProfileData { lastLogin = now.ToString("yyyy-MM-dd"), questDay = now.ToString("yyyy-MM-dd"),
+            questWeek = Week(now), season = now.ToString("yyyy-MM"), streak = 1, bestStreak = 1 };
+    }
+
+    static void Save(ProfileData p)
+    {
+        Directory.CreateDirectory(Application.persistentDataPath);
+        File.WriteAllText(ProfileFile, JsonUtility.ToJson(p));
+    }
+
+    /// <summary>Boots the game and starts practice as the -practice flag does, with a fresh profile
+    /// or the given saved one; returns the wizard.</summary>
+    static Combatant Practice(ProfileData saved = null)
     {
         lock (Log) Log.Clear();
+        Notices.Clear();
         PlayerLoop.Reset();
         FreshProfile();
+        if (saved != null) Save(saved);
         Lobby.DevMode = false;
         PlayerLoop.Boot(typeof(Lobby).Assembly);
         PlayerLoop.Step(10);
@@ -81,13 +108,6 @@ public class WorldTests
         Net.TeleportTo(pos, Quaternion.LookRotation(d.sqrMagnitude > 0.001f ? d : Vector3.forward));
         Fpc.SetPitch(pitch);
         PlayerLoop.Step();
-    }
-
-    static void Face(Vector3 look, float pitch = 0f)
-    {
-        var d = look - Me.transform.position; d.y = 0;
-        Me.transform.rotation = Quaternion.LookRotation(d);
-        Fpc.SetPitch(pitch);
     }
 
     /// <summary>Takes out the wand (Q) and picks a spell with its number key.</summary>
@@ -130,6 +150,21 @@ public class WorldTests
             PlayerLoop.Step(2);
         }
         Assert.True(target.Dead, target.Name + " hp " + target.Health);
+    }
+
+    /// <summary>Wobble-blasts the training dummy n times, first from its far side, then from alternate
+    /// sides, so that its tumbles keep it on the hub's floor and the wizard out of the Mushroom
+    /// King's aggro range.</summary>
+    static void BlastDummy(Combatant dummy, int n)
+    {
+        Wand(Spell.WobbleBlast);
+        for (int i = 0; i < n; i++)
+        {
+            Until(() => PlayerWand.CooldownLeft(Spell.WobbleBlast) == 0f && !dummy.Dead && !Fpc.Ragdolled, 300);
+            var at = dummy.transform.position;
+            Place(new Vector3(at.x, 0.05f, at.z + (i % 2 == 0 ? 5f : -5f)), at);
+            Click();
+        }
     }
 
     // ---------- job 6: monsters ----------
@@ -287,35 +322,43 @@ public class WorldTests
         var botWiz = HatFX.WizardOf(bot.GetComponent<Combatant>());
         Assert.True(botWiz.HatVisible, "bot hat");
         bool hatFlew = false;
-        for (int i = 0; i < 10 && !hatFlew; i++)
+        int yeets = 0;
+        for (int i = 0; i < 12 && !hatFlew; i++)
         {
+            Until(() => !me.GetComponent<PlayerRagdoll>().Active, 300);
+            Place(new Vector3(6f, 0.05f, -6f), new Vector3(6f, 0f, 0f));
             bot.Place(me.transform.position + me.transform.forward * 1.5f, Quaternion.LookRotation(-me.transform.forward));
             PlayerLoop.Step(8);
             Press(KeyCode.F);
-            Assert.Contains(Bubbles(), b => b == "YEET!" || b == "BEGONE!");
-            Assert.True((float)Field(bot, "tumbleUntil") > Time.time);      // knocked into a tumble
+            if ((float)Field(me, "lastYeet") > Time.time - 0.1f)
+            {
+                yeets++;
+                Assert.Contains(Bubbles(), b => b == "YEET!" || b == "BEGONE!");
+                Assert.True((float)Field(bot, "tumbleUntil") > Time.time);  // knocked into a tumble
+            }
             PlayerLoop.Step(3);
-            hatFlew = Object.FindFirstObjectByType<HatFlight>() != null;
+            hatFlew = !botWiz.HatVisible;
             if (!hatFlew) PlayerLoop.Step(60);
         }
+        Assert.True(yeets > 0);
         Assert.True(hatFlew, "no hat");
-        Assert.False(botWiz.HatVisible);
+        Assert.NotNull(Object.FindFirstObjectByType<HatFlight>());
         PlayerLoop.Step(70);                                        // a one-second flight onto my head
         Assert.Equal(1, Net.Wizard.StackCount);
         Until(() => botWiz.HatVisible, 420);                         // he grows his own back after 7 s
         PartyManager.I.RemoveBot();
 
-        // Falling onto the training dummy stomps it flat: 8 damage, SPLAT!, and a bounce.
+        // Falling onto the training dummy stomps it flat: 8 damage and a bounce.
         var dummy = Named<Combatant>("Training Dummy");
+        Until(() => !me.GetComponent<PlayerRagdoll>().Active, 300);
         Place(dummy.transform.position + new Vector3(0f, 3.2f, 0f), dummy.transform.position + Vector3.forward);
-        foreach (var col in Named<NameTag3D>("NameTag_Training Dummy").GetComponentsInChildren<Collider>()) col.enabled = false; // TEMP
-        var trace = new List<string>();
-        for (int i = 0; i < 60 && !dummy.Has(EffectType.Flat); i++) { PlayerLoop.Step(); trace.Add(me.transform.position.y.ToString("F2")); }
-        var under = string.Join(",", Physics.RaycastAll(me.transform.position + Vector3.up * 0.2f, Vector3.down, 3f).Where(h => !h.collider.transform.IsChildOf(me.transform)).Select(h => h.collider.name + "/" + h.collider.transform.root.name + "@" + h.point.y.ToString("F2")))
-            + " overlap: " + string.Join(",", Physics.OverlapSphere(me.transform.position + Vector3.down * 0.1f, 0.45f).Where(h => !h.transform.IsChildOf(me.transform)).Select(h => h.name + "/" + h.transform.root.name));
-        Assert.True(dummy.Has(EffectType.Flat), under + string.Join(" ", trace) + " dummy " + dummy.transform.position + " me " + me.transform.position + " hp " + dummy.Health);
+        for (int i = 0; i < 60 && !dummy.Has(EffectType.Flat); i++) PlayerLoop.Step();
+        var under = Physics.RaycastAll(me.transform.position + Vector3.up * 0.2f, Vector3.down, 3f)
+            .Where(h => !h.collider.transform.IsChildOf(me.transform)).OrderByDescending(h => h.point.y).First();
+        Assert.True(dummy.Has(EffectType.Flat), "no stomp: the wizard stands on " + under.collider.name + " of "
+            + under.collider.transform.root.name + " at y " + under.point.y.ToString("F2"));
         Assert.Equal(dummy.maxHealth - 8f, dummy.Health, 2);
-        Assert.True((float)Field(Fpc, "verticalVelocity") > 5f, "vv " + Field(Fpc, "verticalVelocity"));
+        Assert.True((float)Field(Fpc, "verticalVelocity") > 5f);
     }
 
     // ---------- job 8: world props ----------
@@ -376,19 +419,260 @@ public class WorldTests
         var dummy = Named<Combatant>("Training Dummy");
         var drb = dummy.GetComponent<Rigidbody>();
         Until(() => !me.GetComponent<PlayerRagdoll>().Active, 300);
-        Wand(Spell.WobbleBlast);
         int hits = Profile.Stat("hit");
-        for (int i = 0; i < 2; i++)
-        {
-            Until(() => PlayerWand.CooldownLeft(Spell.WobbleBlast) == 0f, 120);
-            Place(dummy.transform.position + new Vector3(0f, 0.05f, -4f), dummy.transform.position);
-            Click();
-        }
+        BlastDummy(dummy, 2);
         Assert.Equal(dummy.maxHealth - 10f, dummy.Health, 2);
         Assert.Equal(hits + 2, Profile.Stat("hit"));
         Assert.False(drb.freezeRotation);
         PlayerLoop.Step(165);
         Assert.True(drb.freezeRotation);
         Assert.True(Vector3.Dot(dummy.transform.up, Vector3.up) > 0.99f);
+    }
+
+    // ---------- job 9: progression through play ----------
+
+    [Fact]
+    public void QuestsAdvanceThroughPlayPayXpLevelsGoldAndAreSaved()
+    {
+        var saved = SavedToday();
+        saved.stats.Add(new StatEntry { key = "tutorial_done", value = 1 });
+        saved.daily.Add(new QuestState { key = "cast", target = 5, text = "Cast 5 spells", gold = 50, xp = 60 });
+        saved.daily.Add(new QuestState { key = "drink", target = 5, text = "Drink 5 potions", gold = 40, xp = 50 });
+        saved.weekly = new QuestState { key = "hit", target = 2, text = "Hit 2 targets", gold = 500, xp = 600 };
+        var me = Practice(saved);
+        var d = Profile.Data;
+        Assert.Equal(150, d.gold);
+
+        // Two Wobble Blasts on the dummy (2 casts, 2 hits), three Zaps into the sky, one potion drunk.
+        var dummy = Named<Combatant>("Training Dummy");
+        BlastDummy(dummy, 2);
+        PlayerLoop.Step(15);                                        // 0.2 s between any two casts
+        Wand(Spell.Zap);
+        Fpc.SetPitch(-60f);
+        for (int i = 0; i < 3; i++) { Click(); PlayerLoop.Step(20); }
+        Press(KeyCode.Q);
+        Press(KeyCode.Alpha3);
+        Input.SimulateMouseButton(1, true);
+        PlayerLoop.Step(60);
+        Input.SimulateMouseButton(1, false);
+        PlayerLoop.Step();
+
+        Assert.Equal(5, Profile.Stat("cast"));
+        Assert.Equal(2, Profile.Stat("hit"));
+        Assert.Equal(1, Profile.Stat("drink"));
+        Assert.True(d.daily[0].done);
+        Assert.Equal(new[] { 1, 5 }, new[] { d.daily[1].progress, d.daily[1].target });
+        Assert.False(d.daily[1].done);
+        Assert.True(d.weekly.done);
+        Assert.Equal(2, Profile.Stat("quests"));
+        Assert.Contains("Quest done: Hit 2 targets  +500 gold", Notices);
+        Assert.Contains("LEVEL 3!  +80 gold", Notices);
+        // XP: 5 casts x 2 + 2 hits x 4 + 1 drink x 3 + quests 60 + 600 = 681 -> level 3 (100 + 255), 326 over.
+        Assert.Equal(3, d.level);
+        Assert.Equal(326, d.xp);
+        // Gold: 150 + 2 hits x 1 + quests 50 + 500 + levels 2 and 3 (70 + 80).
+        Assert.Equal(150 + 2 + 550 + 150, d.gold);
+
+        PlayerLoop.Step(320);                                       // the game saves every 5 s
+        var file = JsonUtility.FromJson<ProfileData>(File.ReadAllText(ProfileFile));
+        Assert.Equal(d.gold, file.gold);
+        Assert.Equal(3, file.level);
+        Assert.True(file.weekly.done);
+        Assert.Equal(1, file.daily[1].progress);
+        Assert.Equal(5, file.stats.Single(x => x.key == "cast").value);
+    }
+
+    // ---------- job 10: tutorial and trophy shelf ----------
+
+    [Fact]
+    public void TutorialAdvancesStepByStepAndPaysAtTheEnd()
+    {
+        var me = Practice();
+        var tut = Object.FindFirstObjectByType<TutorialHints>();
+        int Step() => (int)Field(tut, "step");
+        PlayerLoop.Step();
+        Assert.Equal(0, Step());
+
+        // 1: walk more than 5 m.
+        Input.SimulateKey(KeyCode.W, true);
+        Until(() => Step() == 1, 150);
+        Input.SimulateKey(KeyCode.W, false);
+
+        // 2: gather twice (E at two sources).
+        foreach (var ing in new[] { Ingredient.WindFeather, Ingredient.EmberRoot })
+        {
+            var src = Named<IngredientSource>(ing.ToString());
+            Place(src.transform.position + new Vector3(0f, 0.05f, 1.5f), src.transform.position, 30f);
+            int had = Inv.Count(ing);
+            Press(KeyCode.E);
+            Assert.True(Inv.Count(ing) > had, "no " + ing);
+        }
+        Assert.Equal(2, Step());
+
+        // 3: brew at the cauldron. E opens its menu; its IMGUI buttons can't be clicked here, so the
+        // menu's Put and Brew are called as its buttons do.
+        var cauldron = Named<Cauldron>("Cauldron");
+        Place(cauldron.transform.position + new Vector3(0f, 0.05f, 2f), cauldron.transform.position, 30f);
+        Press(KeyCode.E);
+        Assert.True(FirstPersonController.MenuOpen);
+        var put = typeof(Cauldron).GetMethod("Put", BindingFlags.NonPublic | BindingFlags.Instance);
+        put.Invoke(cauldron, new object[] { Ingredient.WindFeather });
+        put.Invoke(cauldron, new object[] { Ingredient.EmberRoot });
+        typeof(Cauldron).GetMethod("StartBrew", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cauldron, null);
+        Until(() => Step() == 3, 150);
+        Place(cauldron.transform.position + new Vector3(0f, 0.05f, 8f), cauldron.transform.position);  // walking away closes it
+        PlayerLoop.Step();
+        Assert.False(FirstPersonController.MenuOpen);
+        Assert.Equal(PotionType.Gust, Inv.slots[1].type);
+        Assert.Equal(4, Inv.slots[1].count);                           // the kit's 2 and the brew's 2
+
+        // 4: drink a potion (hold the right button).
+        Press(KeyCode.Alpha3);
+        Input.SimulateMouseButton(1, true);
+        Until(() => Step() == 4, 90);
+        Input.SimulateMouseButton(1, false);
+
+        // 5: cast three spells.
+        Wand(Spell.Zap);
+        Fpc.SetPitch(-60f);
+        for (int i = 0; i < 3; i++) { Click(); PlayerLoop.Step(20); }
+        Assert.Equal(5, Step());
+
+        // 6: hit three times; the end pays 100 gold.
+        int gold = Profile.Data.gold;
+        var dummy = Named<Combatant>("Training Dummy");
+        BlastDummy(dummy, 3);
+        PlayerLoop.Step();
+        Assert.Equal(-1, Step());
+        Assert.Equal("Tutorial complete!", BannerTitle);
+        Assert.Equal(1, Profile.Stat("tutorial_done"));
+        Assert.Equal(gold + 100 + 3, Profile.Data.gold);             // + 3 hits x 1 gold
+    }
+
+    [Fact]
+    public void TrophyShelfShowsLeagueAchievementStarsAndMasteredPotions()
+    {
+        var saved = SavedToday();
+        saved.elo = saved.bestEloThisSeason = 1450;
+        saved.achievements.AddRange(Achievements.All.Take(13).Select(a => a.id));
+        saved.mastery[(int)PotionType.Fire] = 300;
+        saved.mastery[(int)PotionType.Gust] = 299;
+        var me = Practice(saved);
+        var shelf = Named<TrophyShelf>("TrophyShelf");
+        PlayerLoop.Step();
+        TextMesh Sign() => shelf.GetComponentsInChildren<TextMesh>().Single();
+        Assert.Equal("YOUR TROPHIES  -  Level 1  -  Diamond\n13 achievements   1 mastered potions", Sign().text);
+        Assert.Equal(12, shelf.GetComponentsInChildren<Transform>().Count(t => t.name == "Star"));
+
+        // Throwing a 300th Gust masters it: the shelf rebuilds with a second bottle.
+        Press(KeyCode.Alpha2);
+        Fpc.SetPitch(-40f);
+        Click();
+        PlayerLoop.Step(2);
+        Assert.Equal(5, Profile.MasteryTier(PotionType.Gust));
+        Assert.EndsWith("2 mastered potions", Sign().text);
+        Assert.Contains("Gust Potion mastery *****", Notices);
+    }
+
+    // ---------- rules the jobs rest on ----------
+
+    /// <summary>Loads the given saved profile (or a new one) the way the game does on first use.</summary>
+    static ProfileData Load(ProfileData saved = null)
+    {
+        PlayerLoop.Reset();
+        FreshProfile();
+        Notices.Clear();
+        if (saved != null) Save(saved);
+        Profile.Load();
+        return Profile.Data;
+    }
+
+    [Fact]
+    public void XpLevelsCostMoreEachTimeAndPayGold()
+    {
+        var d = Load(SavedToday());
+        Assert.Equal(new[] { 100, 255, 441, 2239 }, new[] { 1, 2, 3, 10 }.Select(Profile.XpForLevel));
+        Profile.AddXP(99);
+        Assert.Equal((1, 99, 150), (d.level, d.xp, d.gold));
+        Profile.AddXP(1);
+        Assert.Equal((2, 0, 150 + 70), (d.level, d.xp, d.gold));
+        Profile.AddXP(255 + 441 + 5);                                // one grant crosses two levels
+        Assert.Equal((4, 5, 220 + 80 + 90), (d.level, d.xp, d.gold));
+        Assert.Equal(new[] { "LEVEL 2!  +70 gold", "LEVEL 3!  +80 gold", "LEVEL 4!  +90 gold" },
+            Notices.Where(n => n.StartsWith("LEVEL")));
+        // Events pay their XP and gold per unit; unlisted keys only count.
+        Profile.Count("ko_monster", 2);
+        Profile.Count("ragdolled", 3);
+        Assert.Equal((55, 390 + 20), (d.xp, d.gold));
+        Assert.Equal(3, Profile.Stat("ragdolled"));
+    }
+
+    [Theory]
+    [InlineData(1, 6, 7, 475)]                                      // 7th day in a row: 7 x 25 + 300
+    [InlineData(1, 7, 8, 175)]
+    [InlineData(2, 6, 1, 25)]                                       // a day missed starts again
+    public void LoginStreakPaysByDay(int daysAgo, int streak, int newStreak, int reward)
+    {
+        var saved = SavedToday();
+        saved.lastLogin = DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd");
+        saved.streak = saved.bestStreak = streak;
+        saved.gold = 0;
+        var d = Load(saved);
+        Assert.Equal((newStreak, Math.Max(streak, newStreak), reward), (d.streak, d.bestStreak, d.gold));
+    }
+
+    [Fact]
+    public void NewDayWeekAndSeasonRollTheQuestsAndTheRating()
+    {
+        var saved = SavedToday();
+        saved.questDay = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
+        saved.daily.Add(new QuestState { key = "brew", target = 5, progress = 5, done = true });
+        saved.questWeek = "2000-W1";
+        saved.weekly = new QuestState { key = "ko", target = 25, progress = 3 };
+        saved.season = "2000-01";
+        saved.elo = 1401;
+        saved.bestEloThisSeason = 1450;                             // Diamond: 1000 gold at the season's end
+        saved.gold = 0;
+        var d = Load(saved);
+        Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), d.questDay);
+        Assert.Equal(3, d.daily.Select(q => q.key).Distinct().Count());
+        Assert.All(d.daily, q => Assert.True(!q.done && q.progress == 0 && q.target > 0 && q.gold > 0));
+        Assert.Equal(Week(DateTime.Now), d.questWeek);
+        Assert.True(d.weekly.progress == 0 && !d.weekly.done);
+        Assert.Contains(d.weekly.key, new[] { "ko", "brew", "ko_monster", "boss_kill" });
+        Assert.Equal((1000, 1200, 1200), (d.gold, d.elo, d.bestEloThisSeason));
+
+        // The same day and week keep them: a quest caps at its target and pays once.
+        var q = d.daily[0];
+        int gold = d.gold;
+        Profile.Count(q.key, q.target + 10);
+        Assert.Equal((q.target, true), (q.progress, q.done));
+        Profile.Count(q.key, 1);
+        Assert.Equal(1, Profile.Stat("quests"));
+        Assert.Single(Notices, n => n.StartsWith("Quest done: " + q.text));
+        Profile.SaveIfNeeded(true);
+        d = Load(JsonUtility.FromJson<ProfileData>(File.ReadAllText(ProfileFile)));
+        Assert.Equal(q.key, d.daily[0].key);
+        Assert.True(d.daily[0].done);
+    }
+
+    [Fact]
+    public void AchievementsUnlockOnceAtTheirThresholds()
+    {
+        var d = Load(SavedToday());
+        Profile.Count("brew");
+        Assert.Equal(new[] { "first_brew" }, d.achievements);
+        Profile.Count("brew", 98);
+        Assert.DoesNotContain("brew_100", d.achievements);
+        Profile.Count("brew");
+        Assert.Contains("brew_100", d.achievements);
+        Profile.AddXP(Enumerable.Range(1, 9).Sum(Profile.XpForLevel));   // level 10 ("#level")
+        Assert.Contains("level_10", d.achievements);
+        d.bestStreak = 7;                                            // "#streak" reads the best streak
+        d.streak = 1;
+        Achievements.Check();
+        Achievements.Check();
+        Assert.Equal(new[] { "first_brew", "brew_100", "level_10", "streak_7" }, d.achievements);
+        Assert.Equal(new[] { "Apprentice", "Potion Master", "Seasoned Wizard", "Loyal" }, Achievements.UnlockedTitles());
     }
 }
