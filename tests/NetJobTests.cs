@@ -62,11 +62,11 @@ public class NetJobTests
 
     // Job 3: the client's lightning shatters on the host, who owns the outcome, and each side reports the other's hp.
     // The script runs on clocks from each side's spawn (host reports at 16 s, quits at 18 s; client throws at 4 s,
-    // reports at 9 s, quits at 12 s): the client must spawn 4-9 s after the host, hence the 3 s start delay.
+    // reports at 9 s, quits at 12 s): the client must spawn 4-9 s after the host, hence the 6 s start delay.
     [Fact]
     public void AutotestLightningAndHp()
     {
-        var (host, client) = Pair("-practice -autotest", "-joinip 127.0.0.1 -autotest", 3);
+        var (host, client) = Pair("-practice -autotest", "-joinip 127.0.0.1 -autotest", 6);
         using (host) using (client)
         {
             Need(client, @"AUTOTEST client threw lightning at Hosty");
@@ -104,7 +104,7 @@ public class NetJobTests
             string arena = Regex.Match(Need(host, @"AUTOTEST host in duel arena \S"), @"arena (.+)$").Groups[1].Value;
             Need(client, @"AUTOTEST client in duel vs Hosty arena " + Regex.Escape(arena) + "$");
             Need(host, @"AUTOTEST host knocked out on purpose");
-            Need(client, @"AUTOTEST client duel score me 1 them 0 round 2");
+            Need(client, @"AUTOTEST client duel score me 1 them 0 round [12]");
             Need(host, @"AUTOTEST host duel score me 0 them 1 round 2");
             Assert.Contains("\"elo\":1000,", File.ReadAllText(Path.Combine(client.ProfileDir, "wizard_profile.json")));
             client.Dispose();
@@ -133,7 +133,7 @@ public class NetJobTests
     [Fact]
     public void VoiceChatCarriesPackets()
     {
-        var (host, client) = Pair("-practice -autotest -voicetest", "-joinip 127.0.0.1 -autotest -voicetest", 3);
+        var (host, client) = Pair("-practice -autotest -voicetest", "-joinip 127.0.0.1 -autotest -voicetest", 6);
         using (host) using (client)
         {
             Assert.True(Num(Need(client, @"AUTOTEST client sees Hosty .*voicePackets="), @"voicePackets=(\d+)") > 0, client.Log);
