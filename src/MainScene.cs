@@ -215,6 +215,10 @@ public static class MainScene
     static void BuildWorld()
     {
         Floor("Hub", Vector3.zero, 100f, 100f);
+        // PotionWorld's spawn points, a slot per client (OwnerClientId % 4), so a joiner never lands inside the host.
+        PotionWorld.I.spawnPoints = new Transform[4];
+        for (int i = 0; i < 4; i++)
+            PotionWorld.I.spawnPoints[i] = Child(PotionWorld.I.transform, "Spawn" + i, new Vector3(i % 2 * -3f, 1f, i / 2 * -3f));
 
         // The alchemy corner, west of the spawn ring.
         var cauldron = Root("Cauldron", new Vector3(-20f, 0, -6f));
