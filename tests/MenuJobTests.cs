@@ -125,20 +125,8 @@ public class MenuJobTests
             PlayerLoop.Step(5);
         }
 
-        static string[] Labels() => Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None)
-            .Select(b => b.name.Substring("Button_".Length)).ToArray();
-
-        // A person's click: the pointer on the button, the left button down for a frame, then up.
-        static void Click(string label)
-        {
-            var b = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(x => x.name == "Button_" + label);
-            Input.SimulateMousePosition(MenuCamera.Instance.Cam.WorldToScreenPoint(b.transform.position));
-            PlayerLoop.Step();
-            Input.SimulateMouseButton(0, true);
-            PlayerLoop.Step();
-            Input.SimulateMouseButton(0, false);
-            PlayerLoop.Step(2);
-        }
+        static string[] Labels() => MenuButtons.Labels();
+        static void Click(string label) => MenuButtons.Click(label);
 
         static readonly string[] Main =
         { "PLAY ALONE", "WISHLIST ON STEAM", "PUBLIC LOBBIES", "CREATE PARTY", "JOIN PARTY", "FRIENDS", "SHOP", "SETTINGS", "QUIT" };

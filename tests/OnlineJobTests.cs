@@ -54,20 +54,8 @@ public static class OnlineJobTests
             Lobby.I.NameInput = name;
         }
 
-        protected static string[] Labels() => Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None)
-            .Select(b => b.name.Substring("Button_".Length)).ToArray();
-
-        /// A person's click: the pointer on the button, the left button down for a frame, then up.
-        protected static void Click(string label)
-        {
-            var b = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(x => x.name == "Button_" + label);
-            Input.SimulateMousePosition(MenuCamera.Instance.Cam.WorldToScreenPoint(b.transform.position));
-            PlayerLoop.Step();
-            Input.SimulateMouseButton(0, true);
-            PlayerLoop.Step();
-            Input.SimulateMouseButton(0, false);
-            PlayerLoop.Step(2);
-        }
+        protected static string[] Labels() => MenuButtons.Labels();
+        protected static void Click(string label) => MenuButtons.Click(label);
 
         protected string Logged { get { lock (Log) return string.Join("\n", Log); } }
 

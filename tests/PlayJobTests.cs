@@ -62,17 +62,7 @@ public class PlayJobTestsInProcess : IDisposable
         PlayerLoop.Step();
     }
 
-    /// <summary>Points the mouse at the button through the given camera and clicks it.</summary>
-    static void Click(string label, Camera cam)
-    {
-        var btn = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(b => b.name == "Button_" + label);
-        Input.SimulateMousePosition(cam.WorldToScreenPoint(btn.transform.position));
-        PlayerLoop.Step();
-        Input.SimulateMouseButton(0, true);
-        PlayerLoop.Step();
-        Input.SimulateMouseButton(0, false);
-        PlayerLoop.Step(2);
-    }
+    static void Click(string label, Camera cam) => MenuButtons.Click(label, cam);
 
     static Camera MenuCam => MenuCamera.Instance.Cam;
     static Camera PlayerCam => Combatant.Local.GetComponent<PlayerNet>().cameraRoot.GetComponent<Camera>();

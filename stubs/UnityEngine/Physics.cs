@@ -232,28 +232,23 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic) return;
-            dv += mode switch
-            {
-                ForceMode.Force => force * (Time.fixedDeltaTime / m),
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / m,
-                _ => force,
-            };
+            if (!isKinematic) dv += Change(force, mode);
         }
 
         // The body is treated as a unit inertia scaled by mass: plain, but spins the right way.
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic) return;
-            dw += mode switch
-            {
-                ForceMode.Force => torque * (Time.fixedDeltaTime / m),
-                ForceMode.Acceleration => torque * Time.fixedDeltaTime,
-                ForceMode.Impulse => torque / m,
-                _ => torque,
-            };
+            if (!isKinematic) dw += Change(torque, mode);
         }
+
+        // The velocity change a push makes in one step, by its mode.
+        Vector3 Change(Vector3 push, ForceMode mode) => mode switch
+        {
+            ForceMode.Force => push * (Time.fixedDeltaTime / m),
+            ForceMode.Acceleration => push * Time.fixedDeltaTime,
+            ForceMode.Impulse => push / m,
+            _ => push,
+        };
 
         internal override void EngineEnable() { PhysicsWorld.AddBody(this); }
         internal override void EngineDisable() { PhysicsWorld.RemoveBody(this); }
