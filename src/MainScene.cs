@@ -184,8 +184,8 @@ public static class MainScene
         // Boards round the pitch, the end ones behind the goal lines at x +-25.
         for (int s = -1; s <= 1; s += 2)
         {
-            Floor("PitchSide", Soccer + new Vector3(0, 3f, 10.5f * s), 60f, 1f, 3f);
-            Floor("PitchEnd", Soccer + new Vector3(28.5f * s, 3f, 0), 1f, 22f, 3f);
+            Floor("PitchSide", Soccer + new Vector3(0, 6f, 10.5f * s), 60f, 1f, 6f);
+            Floor("PitchEnd", Soccer + new Vector3(28.5f * s, 6f, 0), 1f, 22f, 6f);
         }
 
         // The bot pool: parked far away, kinematic, until the server activates one.
