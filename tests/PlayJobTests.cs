@@ -218,6 +218,39 @@ public class PlayJobTestsInProcess : IDisposable
     }
 
     [Fact]
+    public void BrawlKnockoutsScoreAndTheFifthWinsTheMatch()
+    {
+        Boot();
+        Hosted(() => Lobby.I.StartSolo());
+        Until(() => BotWizard.ActiveCount() == 3);
+        PartyManager.I.StartMode(PartyState.Brawl);
+        PlayerLoop.Step();
+        var me = Combatant.Local;
+        var bot = BotWizard.AllBots.First(b => b.Active).GetComponent<Combatant>();
+        me.godMode = true;                      // DevKeys' F6: the bots can't knock me out meanwhile
+
+        // a knockout scores for the fighter who landed it and counts a death for the fallen
+        bot.Damage(9999f, me);
+        Assert.Equal(1, me.Kills);
+        Assert.Equal(1, bot.Deaths);
+        Assert.Equal(0, bot.Kills);
+
+        // the fifth wins the match: a celebration, then everyone's score starts again from 0
+        for (int i = 1; i < Combatant.KillsToWin; i++)
+        {
+            Until(() => !bot.Dead);
+            bot.Damage(9999f, me);
+        }
+        PlayerLoop.Step();
+        Assert.Equal(Combatant.KillsToWin, me.Kills);
+        Assert.True(me.Has(EffectType.Giant) && me.Has(EffectType.Dancing));
+        PlayerLoop.Step(5 * 60 + 10);
+        Assert.Equal(0, me.Kills);
+        Assert.Equal(0, bot.Deaths);
+        Assert.False(me.Has(EffectType.Giant));
+    }
+
+    [Fact]
     public void CelebrationAndAwardsFollowTheRoundStats()
     {
         Boot();
@@ -282,9 +315,9 @@ public class PlayJobTests
         var lines = ModeLines(run, "Brawl");
         Assert.Equal(4, lines.Count);
         Assert.All(lines, l => Assert.Contains("state=Brawl line=BRAWL  -  first to 5 knockouts", l));
-        // the fight goes on: hit points drop and someone is knocked out
+        // the fight goes on: hit points drop (whether a knockout lands in 24 s is up to the bots;
+        // BrawlKnockoutsScoreAndTheFifthWinsTheMatch counts them)
         Assert.True(lines.Any(l => Hps(l).Any(hp => hp < 100)), run.Log);
-        Assert.True(lines.Any(l => Regex.IsMatch(l, @" ko[1-9]| d[1-9]")), run.Log);
     }
 
     [Fact]

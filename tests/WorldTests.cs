@@ -349,14 +349,13 @@ public class WorldTests
         PartyManager.I.RemoveBot();
 
         // Falling onto the training dummy stomps it flat: 8 damage and a bounce.
+        // The bot's potions (a Balloon floats the wizard up) wear off first, and a wizard they
+        // knocked out stands up again: the dead stomp no one.
         var dummy = Named<Combatant>("Training Dummy");
-        Until(() => !me.GetComponent<PlayerRagdoll>().Active, 300);
+        Until(() => !me.Dead && !me.GetComponent<PlayerRagdoll>().Active && !me.effects.Values.Any(t => t > Time.time), 600);
         Place(dummy.transform.position + new Vector3(0f, 3.2f, 0f), dummy.transform.position + Vector3.forward);
         for (int i = 0; i < 60 && !dummy.Has(EffectType.Flat); i++) PlayerLoop.Step();
-        var under = Physics.RaycastAll(me.transform.position + Vector3.up * 0.2f, Vector3.down, 3f)
-            .Where(h => !h.collider.transform.IsChildOf(me.transform)).OrderByDescending(h => h.point.y).First();
-        Assert.True(dummy.Has(EffectType.Flat), "no stomp: the wizard stands on " + under.collider.name + " of "
-            + under.collider.transform.root.name + " at y " + under.point.y.ToString("F2"));
+        Assert.True(dummy.Has(EffectType.Flat), "no stomp: the wizard is at " + me.transform.position);
         Assert.Equal(dummy.maxHealth - 8f, dummy.Health, 2);
         Assert.True((float)Field(Fpc, "verticalVelocity") > 5f);
     }
