@@ -345,9 +345,14 @@ public class PlayJobTests
         Assert.All(lines, l => Assert.Matches(@"state=Soccer line=Wizard Soccer  -  \d+s \| RED \d  :  \d BLUE", l));
         var balls = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST trace")).Select(l => l.Substring(l.IndexOf("ball"))).Distinct();
         Assert.True(balls.Count() > 2);
-        // the fighters stay on the pitch (its top is at y 0)
-        Assert.All(lines, l => Assert.All(Regex.Matches(l, @"@\(-?\d+, (-?\d+), ").Select(m => int.Parse(m.Groups[1].Value)),
-            y => Assert.InRange(y, -2, 4)));
+        // the fighters stay on the pitch, 60 by 20 round (0, 0, 1200) inside its boards, on it or in
+        // the air above it
+        Assert.All(lines, l => Assert.All(Regex.Matches(l, @"@\((-?\d+), (-?\d+), (-?\d+)\)"), m =>
+        {
+            Assert.InRange(int.Parse(m.Groups[1].Value), -29, 29);
+            Assert.True(int.Parse(m.Groups[2].Value) >= -2, l);
+            Assert.InRange(int.Parse(m.Groups[3].Value), 1189, 1211);
+        }));
     }
 
     [Fact]
