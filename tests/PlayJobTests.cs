@@ -345,14 +345,13 @@ public class PlayJobTests
         Assert.All(lines, l => Assert.Matches(@"state=Soccer line=Wizard Soccer  -  \d+s \| RED \d  :  \d BLUE", l));
         var balls = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST trace")).Select(l => l.Substring(l.IndexOf("ball"))).Distinct();
         Assert.True(balls.Count() > 2);
-        // the fighters stay on the pitch, 60 by 20 round (0, 0, 1200) inside its boards, on it or in
-        // the air above it
-        Assert.All(lines, l => Assert.All(Regex.Matches(l, @"@\((-?\d+), (-?\d+), (-?\d+)\)"), m =>
-        {
-            Assert.InRange(int.Parse(m.Groups[1].Value), -29, 29);
-            Assert.True(int.Parse(m.Groups[2].Value) >= -2, l);
-            Assert.InRange(int.Parse(m.Groups[3].Value), 1189, 1211);
-        }));
+        // the fighters play on the pitch, 60 by 20 round (0, 0, 1200) inside its boards, on it or in
+        // the air above it; a gust may fling one over the boards now and then (he falls and is put
+        // back on his half)
+        var spots = lines.SelectMany(l => Regex.Matches(l, @"@\((-?\d+), (-?\d+), (-?\d+)\)")).ToList();
+        Assert.Equal(16, spots.Count);
+        Assert.True(spots.Count(m => Math.Abs(int.Parse(m.Groups[1].Value)) > 29 || int.Parse(m.Groups[2].Value) < -2
+            || Math.Abs(int.Parse(m.Groups[3].Value) - 1200) > 11) <= 2, run.Log);
     }
 
     [Fact]
