@@ -151,14 +151,11 @@ public class GameplayTests : IDisposable
 
     static string LastResult(Cauldron c) => (string)typeof(Cauldron).GetField("lastResult", Any).GetValue(c);
 
-    /// <summary>
-    /// Clicks the menu's ingredient buttons and Brew, then waits out the brew. The IMGUI stand-in
-    /// draws no buttons to click, so the clicks call what Cauldron.OnGUI's buttons call.
-    /// </summary>
+    /// <summary>Clicks the panel's ingredient cells (unlabelled buttons, in the Ingredient order) and Brew, then waits out the brew.</summary>
     static string Brew(Cauldron c, params Ingredient[] pot)
     {
-        foreach (var i in pot) typeof(Cauldron).GetMethod("Put", Any).Invoke(c, new object[] { i });
-        typeof(Cauldron).GetMethod("StartBrew", Any).Invoke(c, null);
+        foreach (var i in pot) MenuButtons.ClickGui("", (int)i);
+        MenuButtons.ClickGui("Brew");
         Seconds(c.brewSeconds - 0.2f);
         Assert.Null(LastResult(c));                           // still brewing
         Seconds(0.3f);
@@ -201,7 +198,20 @@ public class GameplayTests : IDisposable
         Assert.Equal(4, Potions(PotionType.MegaWobble));
         Assert.Equal(brews + 3, Profile.Stat("brew"));
 
-        // walking away closes the menu
+        // E closes the panel and it stays closed; Esc closes it without pausing; so do Close and walking away
+        Press(KeyCode.E);
+        Assert.False(FirstPersonController.MenuOpen);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Press(KeyCode.E);
+        Assert.True(FirstPersonController.MenuOpen);
+        Press(KeyCode.Escape);
+        Assert.False(FirstPersonController.MenuOpen);
+        Assert.False(PauseMenu3D.Open);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Press(KeyCode.E);
+        MenuButtons.ClickGui("Close");
+        Assert.False(FirstPersonController.MenuOpen);
+        Press(KeyCode.E);
         Me.GetComponent<PlayerNet>().TeleportTo(at + new Vector3(0, 0.05f, 6f), Quaternion.identity);
         PlayerLoop.Step(2);
         Assert.False(FirstPersonController.MenuOpen);

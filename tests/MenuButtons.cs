@@ -1,7 +1,8 @@
 using System.Linq;
 using UnityEngine;
 
-/// <summary>The 3D menu as a person uses it: its buttons' labels, and a click with the pointer on one.</summary>
+/// <summary>The menus as a person uses them: the 3D menu's buttons' labels, and a click with the pointer on one; the OnGUI
+/// buttons and fields drawn in the last frame, a click on one and typing.</summary>
 public static class MenuButtons
 {
     public static string[] Labels() => Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None)
@@ -18,5 +19,26 @@ public static class MenuButtons
         PlayerLoop.Step();
         Input.SimulateMouseButton(0, false);
         PlayerLoop.Step(2);
+    }
+
+    /// <summary>The pointer on the centre of the index-th OnGUI button or field drawn last frame with this text, the left
+    /// button down for a frame, then up, so the game's own OnGUI takes the click.</summary>
+    public static void ClickGui(string text, int index = 0)
+    {
+        var shown = GUI.Drawn.Where(c => c.text == text).ToList();
+        Xunit.Assert.True(shown.Count > index, "no OnGUI control \"" + text + "\" #" + index + " among: " + string.Join(", ", GUI.Drawn.Select(c => c.text)));
+        var r = shown[index].rect;
+        Input.SimulateMousePosition(new Vector3(r.center.x, Screen.height - r.center.y));
+        Input.SimulateMouseButton(0, true);
+        PlayerLoop.Step();
+        Input.SimulateMouseButton(0, false);
+        PlayerLoop.Step();
+    }
+
+    /// <summary>Types text into the field that has the keyboard.</summary>
+    public static void Type(string text)
+    {
+        Input.SimulateText(text);
+        PlayerLoop.Step();
     }
 }

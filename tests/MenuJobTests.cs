@@ -84,7 +84,7 @@ public class MenuJobTests
         Assert.Equal(month, (string)p["season"]);
     }
 
-    // Job 5, Credits: only the IMGUI footer button opens it, so the game's own menu tour (-menutour) walks there.
+    // Job 5: the game's own menu tour (-menutour) walks the shop, settings and credits screens.
     [Fact]
     public void MenuTourWalksTheShopSettingsAndCredits()
     {
@@ -142,7 +142,8 @@ public class MenuJobTests
             Assert.Equal(Main, Labels());
         }
 
-        // Job 5: each main button does what Menu3D wires it to; BACK returns; QUIT ends the run with the profile saved.
+        // Job 5: each main button does what Menu3D wires it to, and so does the footer's Credits; BACK returns; QUIT ends the run
+        // with the profile saved.
         [Fact]
         public void MainButtonsOpenTheirScreensAndQuitSavesTheProfile()
         {
@@ -159,6 +160,10 @@ public class MenuJobTests
             Assert.Equal(new[] { "JOIN WITH CODE", "JOIN BY IP", "HOST LAN PARTY", "BACK" }, Labels());
             Click("BACK");
             Assert.Equal(Main, Labels());
+            MenuButtons.ClickGui("Credits");
+            Assert.Equal(new[] { "BACK" }, Labels());
+            Assert.Empty(GUI.Drawn);                       // the credits draw no control, unlike the shop and settings
+            Click("BACK");
             Click("WISHLIST ON STEAM");
             lock (log) Assert.Contains("Log OpenURL: " + Demo.StoreUrl, log);
 
@@ -169,7 +174,7 @@ public class MenuJobTests
             Assert.Equal(Profile.Data.gold, (int)ReadProfile(home)["gold"]);
         }
 
-        // Job 5, the party lobby's DISCORD button (the main menu's is an IMGUI button): PLAY ALONE, then DISCORD.
+        // Job 5, the party lobby's DISCORD button: PLAY ALONE, then DISCORD.
         // The solo host listens on port 7777, so this waits until no other run holds it (and tries again if one took it).
         [Fact]
         public void DiscordButtonPrintsTheInvite()
@@ -194,23 +199,27 @@ public class MenuJobTests
             }
         }
 
-        // Job 3: a first start loads the defaults (those of the RESET button) from empty PlayerPrefs; Save writes
-        // the set_* keys, and the next start loads them back.
+        // Job 3: a first start loads the defaults (those of the RESET button) from empty PlayerPrefs; in SETTINGS, a click on the
+        // Controls tab, on the mouse sensitivity slider's middle and on the Invert mouse Y toggle saves both, and the next start
+        // loads them back.
         [Fact]
-        public void SettingsLoadDefaultsAndSurviveARestart()
+        public void SettingsClickedAreSavedAndReadBackAtTheNextStart()
         {
             var gs = FreshStart();
             gs.GetMethod("Load").Invoke(null, null);
             Assert.Equal(new object[] { 1f, 0.8f, 1f, 1f, 2.2f, 75f, 1f, false, false, true, 2, 1, 1f, true, true }, Settings(gs));
-            var changed = new object[] { 0.5f, 0.3f, 0.7f, 0.2f, 4.5f, 90f, 0f, true, true, false, 0, 3, 2f, false, false };
-            for (int i = 0; i < Fields.Length; i++) gs.GetField(Fields[i]).SetValue(null, changed[i]);
-            gs.GetMethod("Save").Invoke(null, null);
-            Assert.Equal(0.3f, PlayerPrefs.GetFloat("set_music"));
-            Assert.Equal(3, PlayerPrefs.GetInt("set_fpscap"));
+            Boot();
+            Click("SETTINGS");
+            MenuButtons.ClickGui("Controls");
+            bool invert = GameSettings.InvertY;
+            MenuButtons.ClickGui("");                      // the first slider: mouse sensitivity, 0.3 to 6
+            MenuButtons.ClickGui(invert ? "ON" : "OFF");   // the first toggle: Invert mouse Y
+            Assert.Equal(!invert, GameSettings.InvertY);
 
             var next = FreshStart();
             next.GetMethod("Load").Invoke(null, null);
-            Assert.Equal(changed, Settings(next));
+            Assert.Equal(3.15f, (float)next.GetField("Sensitivity").GetValue(null), 0.05f);
+            Assert.Equal(!invert, next.GetField("InvertY").GetValue(null));
         }
 
         static readonly string[] Fields = { "Master", "Music", "Sfx", "Voice", "Sensitivity", "Fov", "Shake", "InvertY", "ShowFps",
@@ -228,22 +237,29 @@ public class MenuJobTests
                 ? LoadFromAssemblyPath(Path.Combine(Path.GetDirectoryName(typeof(Lobby).Assembly.Location), "Stubs.dll")) : null;
         }
 
-        // Job 4: buying with enough gold takes the gold, owns the item and equips it (the look code changes).
+        // Job 4: in SHOP's Robes tab, BUY with too little gold changes nothing; with enough it takes the price, owns the robe and
+        // dresses the wizard in it; EQUIP on the robe worn before puts it back on.
         [Fact]
-        public void BuyingTakesTheGoldOwnsAndEquips()
+        public void ShopBuyTakesTheGoldOwnsAndEquipsAndEquipChangesTheLook()
         {
-            Profile.Load();
+            Boot();
+            Click("SHOP");
+            MenuButtons.ClickGui("Robes");
             var d = Profile.Data;
-            var robe = Cosmetics.All.First(i => i.category == "Robes" && i.price > 0 && !Cosmetics.Owned(i));
-            var kept = (d.level, d.gold);
-            (d.level, d.gold) = (robe.level, robe.price + 5);
-            string look = d.look;
-            Assert.True(Cosmetics.Buy(robe));
+            var robe = Cosmetics.All.First(i => i.category == "Robes" && !Cosmetics.Owned(i));
+            int worn = WizardLook.Decode(d.look).robe;
+            d.gold = robe.price - 1;
+            MenuButtons.ClickGui("BUY  " + robe.price + "g");
+            Assert.Equal(robe.price - 1, d.gold);
+            Assert.False(Cosmetics.Owned(robe));
+
+            d.gold = robe.price + 5;
+            MenuButtons.ClickGui("BUY  " + robe.price + "g");
             Assert.Equal(5, d.gold);
             Assert.True(Cosmetics.Owned(robe) && Cosmetics.Equipped(robe));
             Assert.Equal(robe.index, WizardLook.Decode(d.look).robe);
-            Assert.Equal(look.Substring(look.IndexOf('|')), d.look.Substring(d.look.IndexOf('|')));
-            (d.level, d.gold) = kept;
+            MenuButtons.ClickGui("EQUIP", worn);           // the owned robes before the bought one: the free ones
+            Assert.Equal(worn, WizardLook.Decode(d.look).robe);
         }
 
         // Cosmetics.Buy refuses too little gold, a level above the wizard's, a missing achievement and an owned

@@ -121,7 +121,8 @@ public static class OnlineJobTests
             Assert.True(StepUntil(() => (code = Listing().FirstOrDefault()?.Data["code"].Value) != null, 30), host.Log);
             Boot("joiner", "Joiny");
             Click("JOIN PARTY");
-            Lobby.I.CodeInput = code.ToLowerInvariant();
+            MenuButtons.ClickGui("");                                // the empty code field takes the keyboard
+            MenuButtons.Type(code.ToLowerInvariant());
             Click("JOIN WITH CODE");
             Assert.True(code == Lobby.JoinCode, Lobby.I.Status);
             Assert.True(StepUntil(() => Players == 2 && Sign.StartsWith("PARTY CODE:  " + code + "\n2 / 8")), host.Log + Sign);
@@ -231,17 +232,19 @@ public static class OnlineJobTests
     [Collection("engine")]
     public class InProcess : Game
     {
-        // Job 2: an empty code is turned away before any sign-in; an unknown one after Relay's lookup.
+        // Job 2: a blank code typed in JOIN PARTY's field is turned away before any sign-in; an unknown one after Relay's lookup.
         [Fact]
         public void JoinWithEmptyOrUnknownCodeSaysWhy()
         {
             Boot("joiner");
             Click("JOIN PARTY");
-            Lobby.I.CodeInput = "  ";
+            MenuButtons.ClickGui("");                                // the empty code field takes the keyboard
+            MenuButtons.Type("  ");
             Click("JOIN WITH CODE");
             Assert.Equal("Type the join code first.", Lobby.I.Status);
             Assert.Equal(ServicesInitializationState.Uninitialized, UnityServices.State);
-            Lobby.I.CodeInput = "ZZZZZZ";
+            MenuButtons.ClickGui("  ");
+            MenuButtons.Type("zzzzzz");                              // "  ZZZZZZ": the code field's 8 characters
             Click("JOIN WITH CODE");
             Assert.Equal("That join code does not exist (any more).", Lobby.I.Status);
             Assert.True(AuthenticationService.Instance.IsSignedIn);

@@ -508,16 +508,14 @@ public class WorldTests
         }
         Assert.Equal(2, Step());
 
-        // 3: brew at the cauldron. E opens its menu; its IMGUI buttons can't be clicked here, so the
-        // menu's Put and Brew are called as its buttons do.
+        // 3: brew at the cauldron: E opens its panel, then its ingredient cells and Brew are clicked.
         var cauldron = Named<Cauldron>("Cauldron");
         Place(cauldron.transform.position + new Vector3(0f, 0.05f, 2f), cauldron.transform.position, 30f);
         Press(KeyCode.E);
         Assert.True(FirstPersonController.MenuOpen);
-        var put = typeof(Cauldron).GetMethod("Put", BindingFlags.NonPublic | BindingFlags.Instance);
-        put.Invoke(cauldron, new object[] { Ingredient.WindFeather });
-        put.Invoke(cauldron, new object[] { Ingredient.EmberRoot });
-        typeof(Cauldron).GetMethod("StartBrew", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cauldron, null);
+        MenuButtons.ClickGui("", (int)Ingredient.WindFeather);
+        MenuButtons.ClickGui("", (int)Ingredient.EmberRoot);
+        MenuButtons.ClickGui("Brew");
         Until(() => Step() == 3, 150);
         Place(cauldron.transform.position + new Vector3(0f, 0.05f, 8f), cauldron.transform.position);  // walking away closes it
         PlayerLoop.Step();

@@ -1,12 +1,14 @@
-// Stands in for Unity's immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIContent, GUIUtility, Event): draws nothing; buttons return false, fields their text, sliders their value.
+// Stands in for Unity's immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIContent, GUIUtility, Event): draws nothing; buttons, sliders and text fields take the pointer and typing.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextClipping { Overflow, Clip, Ellipsis }
 
-    /// <summary>The GUI event being handled. Each frame's OnGUI pass runs a Layout event, then a MouseDown/KeyDown event for each press of that frame, then Repaint.</summary>
+    /// <summary>The GUI event being handled. Each frame's OnGUI pass runs a Layout event, then a MouseDown/KeyDown event for each press
+    /// of that frame, a KeyDown event with each typed character (KeyCode.None), then Repaint.</summary>
     public class Event
     {
         static Event cur;
@@ -31,12 +33,19 @@ namespace UnityEngine
 
         static void Run(Action pass)
         {
-            cur = Make(EventType.Layout); pass();
+            void Pass(Event e) { cur = e; GUI.BeginPass(); pass(); }
+            Pass(Make(EventType.Layout));
             for (int b = 0; b < 3; b++)
-                if (Input.GetMouseButtonDown(b)) { cur = Make(EventType.MouseDown); cur.button = b; pass(); }
+                if (Input.GetMouseButtonDown(b))
+                {
+                    var e = Make(EventType.MouseDown); e.button = b; Pass(e);
+                    if (e.type == EventType.MouseDown) GUIUtility.keyboardControl = 0;   // a click on no control takes the focus away
+                }
             foreach (var k in keys)
-                if (k != KeyCode.None && !(k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) && Input.GetKeyDown(k)) { cur = Make(EventType.KeyDown); cur.keyCode = k; pass(); }
-            cur = Make(EventType.Repaint); pass();
+                if (k != KeyCode.None && !(k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) && Input.GetKeyDown(k)) { var e = Make(EventType.KeyDown); e.keyCode = k; Pass(e); }
+            foreach (char c in Input.inputString) { var e = Make(EventType.KeyDown); e.character = c; Pass(e); }
+            Pass(Make(EventType.Repaint));
+            GUI.EndFrame();
             GUI.matrix = Matrix4x4.identity;
             GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
             GUI.enabled = true;
@@ -151,11 +160,80 @@ namespace UnityEngine
         public GUISettings settings { get; } = new GUISettings();
     }
 
-    /// <summary>Draws nothing; controls hand back what they were given (a button is never pressed).</summary>
+    /// <summary>Draws nothing. Buttons, sliders and text fields take the pointer and typing from the frame's events, in GUI
+    /// coordinates taken back through GUI.matrix and the open scroll views.</summary>
     public static class GUI
     {
         static GUISkin skinValue;
         static GUI() { Event.Hook(); }
+
+        static List<(Rect rect, string text)> drawing = new List<(Rect, string)>(), drawn = new List<(Rect, string)>();
+        static readonly Stack<(Vector2 offset, Rect clip)> views = new Stack<(Vector2, Rect)>();
+        static int fieldCount;
+        /// <summary>The buttons, text fields and sliders (with no text) drawn in the last frame, in drawing order: their screen rects
+        /// (from the top left, as GUI coordinates) and texts, as a player finds them on screen.</summary>
+        public static IReadOnlyList<(Rect rect, string text)> Drawn => drawn;
+
+        internal static void BeginPass() { fieldCount = 0; views.Clear(); changed = false; }
+        internal static void EndFrame() { drawn = drawing; drawing = new List<(Rect, string)>(); }
+
+        static void Record(Rect r, string text)
+        {
+            if (Event.current.type != EventType.Repaint) return;
+            if (views.Count > 0) r.position += views.Peek().offset;
+            Vector2 a = matrix.MultiplyPoint3x4(r.min), b = matrix.MultiplyPoint3x4(r.max);
+            drawing.Add((new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y)), text ?? ""));
+        }
+
+        /// <summary>True in a MouseDown event whose pointer lies inside r (and the innermost scroll view) while GUI is enabled; p is the pointer in r's space.</summary>
+        static bool Hit(Rect r, out Vector2 p)
+        {
+            var m = matrix;
+            var e = Event.current;
+            float x = e.mousePosition.x - m.m03, y = e.mousePosition.y - m.m13, det = m.m00 * m.m11 - m.m01 * m.m10;
+            p = new Vector2((m.m11 * x - m.m01 * y) / det, (m.m00 * y - m.m10 * x) / det);
+            if (!enabled || e.type != EventType.MouseDown) return false;
+            if (views.Count > 0) { if (!views.Peek().clip.Contains(p)) return false; p -= views.Peek().offset; }
+            return r.Contains(p);
+        }
+
+        static bool Press(Rect r, string text)
+        {
+            Record(r, text);
+            if (!Hit(r, out _)) return false;
+            Event.current.Use();
+            changed = true;
+            return true;
+        }
+
+        /// <summary>A click inside takes the keyboard; while it has it, typed characters (up to maxLength) and Backspace edit the text.</summary>
+        static string Field(Rect r, string text, int maxLength)
+        {
+            int id = ++fieldCount;
+            text = text ?? "";
+            Record(r, text);
+            var e = Event.current;
+            if (Hit(r, out _)) { GUIUtility.keyboardControl = id; e.Use(); }
+            else if (enabled && e.type == EventType.KeyDown && GUIUtility.keyboardControl == id)
+            {
+                if (e.keyCode == KeyCode.Backspace && text.Length > 0) text = text.Substring(0, text.Length - 1);
+                else if (e.character >= ' ' && (maxLength < 0 || text.Length < maxLength)) text += e.character;
+                else return text;
+                e.Use();
+                changed = true;
+            }
+            return text;
+        }
+
+        /// <summary>A click inside takes the value under the pointer.</summary>
+        static float Slide(Rect r, float value, float left, float right)
+        {
+            Record(r, "");
+            if (!Hit(r, out var p)) return value;
+            Event.current.Use();
+            changed = true;
+            return left + (right - left) * Math.Clamp((p.x - r.x) / r.width, 0f, 1f);
+        }
 
         public static GUISkin skin { get => skinValue ??= ScriptableObject.CreateInstance<GUISkin>(); set => skinValue = value; }
         public static Color color { get; set; } = Color.white;
@@ -170,21 +248,27 @@ namespace UnityEngine
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
-        public static string TextField(Rect position, string text) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
-        public static string TextField(Rect position, string text, GUIStyle style) => text;
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => text;
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => value;
+        public static bool Button(Rect position, string text) => Press(position, text);
+        public static bool Button(Rect position, string text, GUIStyle style) => Press(position, text);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Press(position, content?.text);
+        public static string TextField(Rect position, string text) => Field(position, text, -1);
+        public static string TextField(Rect position, string text, int maxLength) => Field(position, text, maxLength);
+        public static string TextField(Rect position, string text, GUIStyle style) => Field(position, text, -1);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Field(position, text, maxLength);
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => Slide(position, value, leftValue, rightValue);
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => Slide(position, value, leftValue, rightValue);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
-        public static void EndScrollView() { }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => BeginScrollView(position, scrollPosition, viewRect, false, false);
+        /// <summary>Controls inside are placed at position's corner less scrollPosition, and take the pointer only within position.</summary>
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
+        {
+            var outer = views.Count > 0 ? views.Peek().offset : Vector2.zero;
+            views.Push((outer + position.position - scrollPosition, new Rect(outer + position.position, position.size)));
+            return scrollPosition;
+        }
+        public static void EndScrollView() { if (views.Count > 0) views.Pop(); }
     }
 
     public static class GUIUtility

@@ -1,4 +1,4 @@
-// Stands in for Unity's legacy Input manager and KeyCode: no device is attached; tests press keys and move the mouse through the Simulate* hooks.
+// Stands in for Unity's legacy Input manager and KeyCode: no device is attached; tests press keys, type text and move the mouse through the Simulate* hooks.
 using System;
 using System.Collections.Generic;
 
@@ -12,6 +12,7 @@ namespace UnityEngine
         static readonly object gate = new object();
         static Vector3 s_mouse, s_mouseNext, s_mouseDelta;
         static Vector2 s_scroll, s_scrollNext;
+        static string s_typed = "";
         static readonly Dictionary<string, float> smoothed = new Dictionary<string, float>();
         /// <summary>Keys pressed this frame, in the order they went down (for the IMGUI events).</summary>
         internal static readonly List<KeyCode> downOrder = new List<KeyCode>();
@@ -33,6 +34,11 @@ namespace UnityEngine
         {
             lock (gate) s_scrollNext += delta;
         }
+        /// <summary>Types the characters: the next frame's inputString, and a KeyDown event with each character in its OnGUI pass.</summary>
+        public static void SimulateText(string text)
+        {
+            lock (gate) pending.Add(() => s_typed += text);
+        }
 
         static void SetKey(KeyCode k, bool d)
         {
@@ -52,6 +58,7 @@ namespace UnityEngine
             lock (gate)
             {
                 down.Clear(); up.Clear(); downOrder.Clear();
+                s_typed = "";
                 Array.Clear(mouseDown, 0, mouseDown.Length); Array.Clear(mouseUp, 0, mouseUp.Length);
                 foreach (var a in pending) a();
                 pending.Clear();
@@ -76,6 +83,7 @@ namespace UnityEngine
             lock (gate)
             {
                 held.Clear(); down.Clear(); up.Clear(); downOrder.Clear(); pending.Clear();
+                s_typed = "";
                 Array.Clear(mouseHeld, 0, 7); Array.Clear(mouseDown, 0, 7); Array.Clear(mouseUp, 0, 7);
                 s_mouse = s_mouseNext = s_mouseDelta = Vector3.zero;
                 s_scroll = s_scrollNext = Vector2.zero;
@@ -95,7 +103,7 @@ namespace UnityEngine
         public static Vector3 mousePosition => s_mouse;
         public static Vector2 mouseScrollDelta => s_scroll;
         public static bool mousePresent => true;
-        public static string inputString => "";
+        public static string inputString => s_typed;
 
         public static float GetAxisRaw(string axisName)
         {

@@ -115,6 +115,7 @@ namespace UnityEngine
                 Screen.ResetScreen();
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
+                GUIUtility.keyboardControl = 0;
                 PlayerPrefs.DropCache();
                 try { resetHooks?.Invoke(); }
                 catch (Exception e) { Debug.LogException(e); }
@@ -226,9 +227,12 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Per-frame messages reach the newest behaviours first, as Unity does for behaviours of the same execution order.</summary>
         static void Broadcast(string message)
         {
-            foreach (var mb in MonoBehaviour.all.ToArray())
+            var live = MonoBehaviour.all.ToArray();
+            Array.Reverse(live);
+            foreach (var mb in live)
                 if (mb.m_live && mb.m_started && !mb.m_destroyed) Call(mb, message);
         }
 
