@@ -46,18 +46,18 @@ public class Lobby : MonoBehaviour
 
     public static void ToggleFullscreen()
     {
-        if (Screen.fullScreenMode == FullScreenMode.ExclusiveFullScreen)
+        if (Screen.fullScreenMode == FullScreenMode.Windowed)
         {
             var r = Screen.currentResolution;
             Screen.SetResolution(r.width, r.height, FullScreenMode.FullScreenWindow);
         }
         else
         {
-            Screen.SetResolution(1280, 720, FullScreenMode.ExclusiveFullScreen);
+            Screen.SetResolution(1280, 720, FullScreenMode.Windowed);
         }
     }
 
-    public static bool IsFullscreen => Screen.fullScreenMode != FullScreenMode.ExclusiveFullScreen;
+    public static bool IsFullscreen => Screen.fullScreenMode != FullScreenMode.Windowed;
 
     public const string DiscordInvite = "https://discord.gg/example-invite";
 
@@ -390,11 +390,11 @@ public class Lobby : MonoBehaviour
     string FriendlyReason(string reason, string before)
     {
         // The first match wins: an unfinished connect attempt, then a deliberate leave, then the
-        // disconnect reason text. leftOnPurpose is cleared only when its branch is the one that
-        // answers.
+        // disconnect reason text. leftOnPurpose is spent by this stop, whichever branch answers.
+        bool left = leftOnPurpose; leftOnPurpose = false;
         if (before.StartsWith("Connecting") || before.StartsWith("Joining"))
             return "Could not join - check the code / IP and try again.";
-        if (leftOnPurpose) { leftOnPurpose = false; return "You left the game."; }
+        if (left) return "You left the game.";
         if (string.IsNullOrEmpty(reason)) return "The game ended.";
         var r = reason.ToLowerInvariant();
         // "host" matches many reason texts, so this test sits above the timeout and full-party
@@ -717,7 +717,7 @@ public class Lobby : MonoBehaviour
                     foreach (var b in list)
                     {
                         var c = b.GetComponent<Combatant>();
-                        // The first bot gets Chicken, the second BigHead and the rest Floaty, each
+                        // The first bot gets Chicken, the second BigHead and the rest Levitate, each
                         // for 20 s.
                         c.AddEffect(list.IndexOf(b) == 1 ? EffectType.BigHead : list.IndexOf(b) == 0 ? EffectType.Chicken : EffectType.Levitate, 20f);
                         c.Say(list.IndexOf(b) == 1 ? "MY HEAD FEELS BIG!" : list.IndexOf(b) == 0 ? "BAWK?!" : "WHEEE I'M FLOATING!");

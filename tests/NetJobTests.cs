@@ -194,6 +194,9 @@ public class NetJobTestsInProcess
             Boot();
             Lobby.I.IpInput = "127.0.0.1";
             Lobby.I.JoinIp();
+            Lobby.I.Leave();                                  // Cancel while "Connecting": that stop spends the leave
+            Until(() => !Lobby.I.Connected, 30);
+            Lobby.I.JoinIp();
             Until(() => Lobby.I.Playing, 60);
             Until(() => !Lobby.I.Connected, 90);
             PlayerLoop.Step(5);
