@@ -322,12 +322,13 @@ public class Combatant : NetworkBehaviour
         if (godMode) return;
         // Multipliers stack: Shield plus Giant takes 0.5 × 0.7 = 0.35 of the hit, Shield plus Tiny
         // 0.6.
+        float raw = amount;
         if (Has(EffectType.Shield)) amount *= 0.5f;
         if (Has(EffectType.Giant)) amount *= 0.7f;
         if (Has(EffectType.Tiny)) amount *= 1.2f;
         if (source != null && source != this) { lastAttacker = source; lastAttackTime = Time.time; OnHitBy?.Invoke(source); }
         // Any survivable hit pops the balloon, but the damage still applies in full.
-        if (Has(EffectType.Balloon) && amount < 9000f)
+        if (Has(EffectType.Balloon) && raw < 9000f)
         {
             RemoveEffect(EffectType.Balloon);
             Say("POP!");
@@ -336,7 +337,7 @@ public class Combatant : NetworkBehaviour
         // Hits of 9000 or more with no source are how falls out of the world arrive (Update sends
         // 9999 with null), so only those are flagged here; the same threshold keeps a fall from
         // popping a Balloon.
-        if (amount >= 9000f && source == null) fellToDeath = true; // fell out of the world
+        if (raw >= 9000f && source == null) fellToDeath = true; // fell out of the world
         health.Value = Mathf.Max(0f, health.Value - amount);
         // Shows the post-multiplier amount rounded up, even when it exceeds the health that was
         // left.

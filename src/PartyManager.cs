@@ -945,7 +945,7 @@ public class PartyManager : NetworkBehaviour
                 points[onHill] = v + 0.5f;          // 0.5 points per 0.5s tick
                 if (points[onHill] >= 25f) break;
             }
-            leader = null; float bp = -1;
+            leader = null; float bp = 0;
             foreach (var kv in points)
                 if (kv.Key != null && kv.Value > bp) { bp = kv.Value; leader = kv.Key; }
             Hud("King of the Hill  -  " + Mathf.CeilToInt(end - Time.time) + "s  -  " +

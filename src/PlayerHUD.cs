@@ -631,7 +631,7 @@ public class PlayerHUD : MonoBehaviour
         foreach (var c in players)
         {
             if (c == me) UI.Fill(new Rect(r.x + 10, y, w - 20, rowH - 2), new Color(1f, 0.75f, 0.4f, 0.15f));
-            GUI.Label(new Rect(r.x + 20, y, w - 200, rowH), c.Name + (c.IsOwnedByServer ? "  (host)" : ""), UI.Body);
+            GUI.Label(new Rect(r.x + 20, y, w - 200, rowH), c.Name + (c.isPlayer && c.IsOwnedByServer ? "  (host)" : ""), UI.Body);
             GUI.Label(new Rect(r.xMax - 170, y, 70, rowH), c.Kills.ToString(), UI.BodyRight);
             GUI.Label(new Rect(r.xMax - 90, y, 70, rowH), c.Deaths.ToString(), UI.BodyRight);
             y += rowH;

@@ -120,7 +120,7 @@ public class PlayerInventory : MonoBehaviour
 
     public bool HasRoomFor(PotionType t)
     {
-        foreach (var s in slots) if (s.Empty || (s.type == t && s.count < 8)) return true;
+        foreach (var s in slots) if (s.Empty || (s.type == t && !s.golden && s.count < 8)) return true;
         return false;
     }
 }

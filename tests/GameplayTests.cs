@@ -100,10 +100,10 @@ public class GameplayTests : IDisposable
         Assert.Equal(i, Inv.selected);
     }
 
-    static List<string> Toasts()
+    static List<string> Toasts(string field = "toasts")
     {
         var hud = Me.GetComponent<PlayerHUD>();
-        var list = (IList)typeof(PlayerHUD).GetField("toasts", Any).GetValue(hud);
+        var list = (IList)typeof(PlayerHUD).GetField(field, Any).GetValue(hud);
         return list.Cast<object>().Select(m => (string)m.GetType().GetField("text").GetValue(m)).ToList();
     }
 
@@ -468,5 +468,32 @@ public class GameplayTests : IDisposable
         Assert.Contains("SHATTER!", Floaters());
         PotionLibrary.Splash(PotionType.Lightning, dummy, dummy.transform.position, 0.5f, null);
         Assert.Equal(hp - 39f, dummy.Health, 3);
+    }
+
+    // A fall out of the world is told as a fall even when Shield halves its 9999.
+    [Fact]
+    public void AShieldedWizardsFallIsAFall()
+    {
+        Practice();
+        Me.AddEffect(EffectType.Shield, 10f);
+        Me.GetComponent<PlayerNet>().TeleportTo(new Vector3(0, -40f, 0), Quaternion.identity);
+        Until(() => Me.Dead, 60);
+        Assert.Contains("Gravity: 1  -  " + Me.Name + ": 0", Toasts("feed"));
+    }
+
+    // Normal potions never go on a golden stack, so it is no room for the pedestal's two.
+    [Fact]
+    public void PedestalFindsNoRoomOnAGoldenStackOfItsType()
+    {
+        Practice();
+        var ped = Object.FindObjectsByType<PotionPedestal>(FindObjectsSortMode.None).Single();
+        var held = typeof(PotionPedestal).GetField("potion", Any).GetValue(ped);
+        var type = (PotionType)(int)held.GetType().GetProperty("Value").GetValue(held);
+        var others = Enum.GetValues<PotionType>().Where(t => t != PotionType.None && t != type).ToArray();
+        for (int i = 0; i < Inv.slots.Length; i++)
+            Inv.slots[i] = new PotionStack { type = i == 0 ? type : others[i], count = i == 0 ? 1 : 8, golden = i == 0 };
+        var at = ped.transform.position;
+        StandAndAim(at + new Vector3(0, 0.05f, 2f), at + Vector3.up * 1.3f);
+        Assert.Equal("Hotbar full", Prompt);
     }
 }
