@@ -4,7 +4,7 @@ using Unity.Netcode.Components;
 using Unity.Netcode.Transports.UTP;
 
 /// <summary>
-/// The start: builds in code what the missing scene and prefabs held (../shared/scene.md), before
+/// The start: builds in code what the missing scene and prefabs held, before
 /// the scene loads. Each object is made inactive, given its components and fields, then activated,
 /// as Unity does with a prefab. Floors are blank placeholder boxes where the code places wizards.
 /// </summary>
@@ -71,7 +71,7 @@ public static class MainScene
         return go;
     }
 
-    // ---------- the player prefab (scene.md §3) ----------
+    // ---------- the player prefab ----------
 
     static GameObject PlayerPrefab()
     {
@@ -100,7 +100,7 @@ public static class MainScene
         return go;
     }
 
-    // ---------- the Lobby object (scene.md §8) ----------
+    // ---------- the Lobby object ----------
 
     static void BuildLobby(GameObject player)
     {
@@ -140,7 +140,7 @@ public static class MainScene
         Floor("Stage", Stage + new Vector3(0, 0.4f, 2f), 24f, 16f);
     }
 
-    // ---------- party, duels, bots, ball (scene.md §2, §4, §7) ----------
+    // ---------- party, duels, bots, ball ----------
 
     static void BuildParty()
     {
@@ -210,7 +210,7 @@ public static class MainScene
         ball.SetActive(true);
     }
 
-    // ---------- the hub's pieces (scene.md §2, §7) ----------
+    // ---------- the hub's pieces ----------
 
     static void BuildWorld()
     {
