@@ -280,6 +280,7 @@ public class WorldTests
         Press(KeyCode.Alpha2);                                      // the start kit's Gust slot
         Assert.Equal(PotionType.Gust, Inv.Selected.type);
         Fpc.SetPitch(80f);
+        PlayerLoop.Step();                                          // the camera takes the pitch in the controller's Update
         Click();
         Until(() => rag.Active, 60);
         var doll = Object.FindFirstObjectByType<WizardRagdoll>();
@@ -448,6 +449,7 @@ public class WorldTests
         PlayerLoop.Step(15);                                        // 0.2 s between any two casts
         Wand(Spell.Zap);
         Fpc.SetPitch(-60f);
+        PlayerLoop.Step();
         for (int i = 0; i < 3; i++) { Click(); PlayerLoop.Step(20); }
         Press(KeyCode.Q);
         Press(KeyCode.Alpha3);
@@ -532,6 +534,7 @@ public class WorldTests
         // 5: cast three spells.
         Wand(Spell.Zap);
         Fpc.SetPitch(-60f);
+        PlayerLoop.Step();
         for (int i = 0; i < 3; i++) { Click(); PlayerLoop.Step(20); }
         Assert.Equal(5, Step());
 
@@ -564,6 +567,7 @@ public class WorldTests
         // Throwing a 300th Gust masters it: the shelf rebuilds with a second bottle.
         Press(KeyCode.Alpha2);
         Fpc.SetPitch(-40f);
+        PlayerLoop.Step();
         Click();
         PlayerLoop.Step(2);
         Assert.Equal(5, Profile.MasteryTier(PotionType.Gust));
