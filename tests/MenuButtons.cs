@@ -13,7 +13,12 @@ public static class MenuButtons
     public static void Click(string label, Camera cam = null)
     {
         var b = Object.FindObjectsByType<MenuButton3D>(FindObjectsSortMode.None).Single(x => x.name == "Button_" + label);
-        Input.SimulateMousePosition((cam ?? MenuCamera.Instance.Cam).WorldToScreenPoint(b.transform.position));
+        ClickAt((cam ?? MenuCamera.Instance.Cam).WorldToScreenPoint(b.transform.position));
+    }
+
+    static void ClickAt(Vector3 screenPoint)
+    {
+        Input.SimulateMousePosition(screenPoint);
         PlayerLoop.Step();
         Input.SimulateMouseButton(0, true);
         PlayerLoop.Step();
@@ -21,18 +26,14 @@ public static class MenuButtons
         PlayerLoop.Step(2);
     }
 
-    /// <summary>The pointer on the centre of the index-th OnGUI button or field drawn last frame with this text, the left
-    /// button down for a frame, then up, so the game's own OnGUI takes the click.</summary>
+    /// <summary>The same click on the centre of the index-th OnGUI button, field or slider drawn last frame with this text,
+    /// so the game's own OnGUI takes it.</summary>
     public static void ClickGui(string text, int index = 0)
     {
         var shown = GUI.Drawn.Where(c => c.text == text).ToList();
         Xunit.Assert.True(shown.Count > index, "no OnGUI control \"" + text + "\" #" + index + " among: " + string.Join(", ", GUI.Drawn.Select(c => c.text)));
         var r = shown[index].rect;
-        Input.SimulateMousePosition(new Vector3(r.center.x, Screen.height - r.center.y));
-        Input.SimulateMouseButton(0, true);
-        PlayerLoop.Step();
-        Input.SimulateMouseButton(0, false);
-        PlayerLoop.Step();
+        ClickAt(new Vector3(r.center.x, Screen.height - r.center.y));
     }
 
     /// <summary>Types text into the field that has the keyboard.</summary>

@@ -188,11 +188,12 @@ namespace UnityEngine
         /// <summary>True in a MouseDown event whose pointer lies inside r (and the innermost scroll view) while GUI is enabled; p is the pointer in r's space.</summary>
         static bool Hit(Rect r, out Vector2 p)
         {
-            var m = matrix;
+            p = default;
             var e = Event.current;
+            if (!enabled || e.type != EventType.MouseDown) return false;
+            var m = matrix;
             float x = e.mousePosition.x - m.m03, y = e.mousePosition.y - m.m13, det = m.m00 * m.m11 - m.m01 * m.m10;
             p = new Vector2((m.m11 * x - m.m01 * y) / det, (m.m00 * y - m.m10 * x) / det);
-            if (!enabled || e.type != EventType.MouseDown) return false;
             if (views.Count > 0) { if (!views.Peek().clip.Contains(p)) return false; p -= views.Peek().offset; }
             return r.Contains(p);
         }
