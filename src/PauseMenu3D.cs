@@ -53,6 +53,8 @@ public class PauseMenu3D : MonoBehaviour
         var cam3 = cam.GetComponent<Camera>();
         var ray = cam3.ScreenPointToRay(Input.mousePosition);
         float best = float.MaxValue;
+        // Pushes the menu's pose (moved with the camera this frame) to the physics scene so the ray sees it.
+        Physics.SyncTransforms();
         // Triggers and every layer are hit, and only the nearest button under this menu counts, so
         // other colliders in front never block a button.
         foreach (var rh in Physics.RaycastAll(ray, 5f, ~0, QueryTriggerInteraction.Collide))

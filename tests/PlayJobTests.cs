@@ -196,8 +196,9 @@ public class PlayJobTestsInProcess : IDisposable
         Click("RESUME", PlayerCam);
         Assert.False(PauseMenu3D.Open);
 
-        // knocked out: the wizard spectates for the rest of the round
-        Combatant.Local.Damage(9999f, null);
+        // knocked out by a fall below the kill height, as a knock-off is: the wizard spectates for the rest of the round
+        // while its body goes on falling
+        Combatant.Local.TeleportTo(PartyManager.I.HillCenter + Vector3.down * 12f, Quaternion.identity);
         PlayerLoop.Step(10);
         Assert.True(Spectator.Active);
         Assert.True(Spectator.OutOfRound);
@@ -327,9 +328,13 @@ public class PlayJobTests
         Assert.Equal(0, run.WaitExit(60));
         var lines = ModeLines(run, "HotPotion");
         Assert.All(lines, l => Assert.Matches(@"state=HotPotion line=Hot Potion  -  Round \d/3 \| ", l));
-        var holders = lines.Select(l => Regex.Match(l, @"Hot potion: (.+?)  \(").Groups[1].Value).Where(h => h.Length > 0).Distinct();
-        // passed on or exploded (the fuse ends 12 to 18 s into the round): the bomb changes hands
-        Assert.True(holders.Count() >= 2, run.Log);
+        // the bomb changes hands or goes off (its fuse ends 12 to 18 s into the round): another holder, a later round (it
+        // starts with a fresh random holder), or a holder who died at 0 (a blast that ends the round leaves its line up)
+        var bomb = lines.Select(l => Regex.Match(l, @"Round (\d)/3 \| (?:Hot potion: (.+?)  \((\d+)\))?")).ToList();
+        string Deaths(int i) => Regex.Match(lines[i], Regex.Escape(bomb[i].Groups[2].Value) + @" hp-?\d+ ko\d+ d(\d+)").Groups[1].Value;
+        Assert.True(bomb.Select(m => m.Groups[2].Value).Where(h => h.Length > 0).Distinct().Count() >= 2
+            || bomb.Select(m => m.Groups[1].Value).Distinct().Count() >= 2
+            || bomb.Where((m, i) => m.Groups[3].Value == "0" && Deaths(i) != Deaths(0)).Any(), run.Log);
         var spect = run.Lines.ToArray().Where(l => l.StartsWith("AUTOTEST spectating=")).ToList();
         Assert.Equal(4, spect.Count);
         Assert.All(spect, l => Assert.True(!l.EndsWith("dead=True") || l.StartsWith("AUTOTEST spectating=True"), l));
