@@ -67,6 +67,8 @@ public static class ChaosProps
         Vector3 from = point + Vector3.up * 26;
         float t0 = Time.time;
         var spin = Random.rotation;
+        // The landing yaw is rolled once, so the cow eases toward the pose it lands in.
+        var land = Quaternion.Euler(0, Random.Range(0f, 360f), 0);
         SoundFX.PlayPitched(SoundFX.Moo, from, .9f, Random.Range(.9f, 1.2f));
         while (Time.time - t0 < 1.15f)
         {
@@ -74,13 +76,13 @@ public static class ChaosProps
             // Squaring u eases the fall in, so the cow starts slow and is fastest at impact, like
             // gravity.
             cowT.position = Vector3.Lerp(from, point, u * u);
-            cowT.rotation = Quaternion.Slerp(spin, Quaternion.Euler(0, Random.Range(0f, 1f), 0), u);
+            cowT.rotation = Quaternion.Slerp(spin, land, u);
             yield return null;
         }
         // The loop exits before u reaches 1, so this snaps the cow exactly onto the point before
         // the impact effects play.
         cowT.position = point;
-        cowT.rotation = Quaternion.Euler(0, Random.Range(0f, 360f), 0);
+        cowT.rotation = land;
         SoundFX.Play(SoundFX.Bonk, point);
         SoundFX.PlayPitched(SoundFX.Moo, point, 1f, .8f);
         PotionWorld.I.Burst(point + Vector3.up * .3f, new Color(.85f, .8f, .7f), 40, 6f, .25f, .8f, .3f, true);

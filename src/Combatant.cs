@@ -96,8 +96,12 @@ public class Combatant : NetworkBehaviour
 
     public void SetPlayerName(string n)
     {
-        // Only the owner may write the name; it is cut to 24 characters before conversion.
-        if (IsOwner) playerName.Value = new FixedString32Bytes(n.Length > 24 ? n.Substring(0, 24) : n);
+        // Only the owner may write the name; it is cut to 24 characters, then to the 29 UTF-8 bytes
+        // a FixedString32Bytes holds, never inside a character, before conversion.
+        if (n.Length > 24) n = n.Substring(0, 24);
+        while (System.Text.Encoding.UTF8.GetByteCount(n) > 29 || (n.Length > 0 && char.IsHighSurrogate(n[n.Length - 1])))
+            n = n.Substring(0, n.Length - 1);
+        if (IsOwner) playerName.Value = new FixedString32Bytes(n);
     }
 
     // -------- effects --------

@@ -452,11 +452,12 @@ public class CrazyWizard : MonoBehaviour
             held.localRotation = Quaternion.identity;
         }
 
-        // Own bodies cast no shadows; in first person this keeps the hand and wand out of the lens.
+        // A body hidden for first person casts only the held item's shadow, keeping the hand and
+        // wand out of the lens; a visible wizard's held item casts one as usual.
         foreach (var r in held.GetComponentsInChildren<Renderer>())
             r.shadowCastingMode = FirstPersonHidden
                 ? UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly
-                : UnityEngine.Rendering.ShadowCastingMode.Off;
+                : UnityEngine.Rendering.ShadowCastingMode.On;
     }
 
     /// <summary>Wand skins 0..4; out-of-range skins are clamped.</summary>

@@ -71,8 +71,9 @@ public static class FailCam
     /// <summary>Flushed wizards are just flung — the CAM shows the flight.</summary>
     public static void DrawGUI()
     {
-        Follow();
+        // Repaint comes once a frame, so the camera follows once a frame.
         if (Event.current.type != EventType.Repaint) return;
+        Follow();
         float sw = Screen.width;
         bool playing = cam != null && cam.enabled;
         // endTime starts at -9, so this is false until a real flight ends: Time.time + 9 is always

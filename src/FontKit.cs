@@ -27,15 +27,16 @@ public static class FontKit
     {
         // A cached material that was destroyed compares equal to null, so it is rebuilt here.
         if (mats.TryGetValue(f, out var m) && m != null) return m;
+        bool known = mats.ContainsKey(f);
         if (shader == null) shader = Resources.Load<Shader>("Text3D");
         if (shader == null) shader = Shader.Find("PotionDuels/Text3D");
         // If the Text3D shader cannot be found, this copies the font's own material instead.
         m = shader != null ? new Material(shader) : new Material(f.material);
         m.mainTexture = f.material.mainTexture;
         mats[f] = m;
-        // The font texture is rebuilt when new glyphs are added. Each created material registers
-        // one handler that keeps its texture current.
-        Font.textureRebuilt += (Font rebuilt) => { if (rebuilt == f && m != null) m.mainTexture = f.material.mainTexture; };
+        // The font texture is rebuilt when new glyphs are added. Each font registers one handler,
+        // on its first material, that keeps the font's current material's texture current.
+        if (!known) Font.textureRebuilt += (Font rebuilt) => { if (rebuilt == f && mats[f] != null) mats[f].mainTexture = f.material.mainTexture; };
         return m;
     }
 

@@ -851,8 +851,9 @@ public class Menu3D : MonoBehaviour
         foreach (var it in Cosmetics.All) if (it.category == category) items.Add(it);
         float row = 46f;
         string tryOn = null;
-        var mouse = Event.current.mousePosition;
         scroll = GUI.BeginScrollView(list, scroll, new Rect(0, 0, list.width - 20, Mathf.Max(list.height, items.Count * row)));
+        // Read inside the scroll view, so the pointer is in the rows' coordinates.
+        var mouse = Event.current.mousePosition;
         for (int i = 0; i < items.Count; i++)
         {
             var it = items[i];

@@ -72,6 +72,9 @@ public class NameTag3D : MonoBehaviour
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
     }
 
+    // The bar's copied material is this tag's own, so it goes with the tag.
+    void OnDestroy() { if (fillMat != null) Destroy(fillMat); }
+
     TextMesh MakeText(Vector3 pos, Color c)
     {
         var go = new GameObject("Name");

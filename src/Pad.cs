@@ -95,7 +95,7 @@ public class Pad : MonoBehaviour
             case "next": return ps ? "R1" : sw ? "R" : "RB";
             case "prev": return ps ? "L1" : sw ? "L" : "LB";
             case "pause": return ps ? "OPTIONS" : sw ? "+" : "MENU";
-            case "score": return ps ? "TOUCHPAD" : sw ? "-" : "VIEW";
+            case "score": return ps ? "SHARE" : sw ? "-" : "VIEW";
             case "talk": return "D-PAD DOWN";
             case "yes": return "D-PAD UP";
             case "no": return "D-PAD LEFT";
@@ -165,8 +165,9 @@ public class Pad : MonoBehaviour
         var kb = Keyboard.current;
         // Mouse movement over 2 px (squared 4), a left click, or any key returns control to mouse
         // and keyboard. This check runs after the pad check, so it wins when both happen in one
-        // frame.
-        if ((mouse != null && (mouse.delta.ReadValue().sqrMagnitude > 4f || mouse.leftButton.wasPressedThisFrame))
+        // frame. A left click while the pad's south button is held is the pad's own injected click.
+        if ((mouse != null && (mouse.delta.ReadValue().sqrMagnitude > 4f
+                || (mouse.leftButton.wasPressedThisFrame && !(g != null && g.buttonSouth.isPressed))))
             || (kb != null && kb.anyKey.wasPressedThisFrame))
             UsingPad = false;
 

@@ -337,13 +337,15 @@ public class PartyManager : NetworkBehaviour
     }
 
     /// <summary>
-    /// Gravity and the controller flags are static or global. They are reset here so leaving a
-    /// session mid-event does not carry low gravity or a locked menu into the next one.
+    /// Gravity, the knockback scale and the controller flags are static or global. They are reset
+    /// here so leaving a session mid-event does not carry low gravity, super wobble or a locked
+    /// menu into the next one.
     /// </summary>
     public override void OnNetworkDespawn()
     {
         FirstPersonController.MenuOpen = false;
         FirstPersonController.GravityScale = 1f;
+        Combatant.KnockbackScale = 1f;
         Physics.gravity = new Vector3(0, -9.81f, 0);
         Spectator.SetOut(false);
         if (Menu3D.I != null) Menu3D.I.OnPartyChanged();

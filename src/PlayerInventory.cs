@@ -31,7 +31,7 @@ public class PlayerInventory : MonoBehaviour
         // Grow short serialized arrays so every Ingredient index up to 15 is valid; Resize keeps
         // the existing counts.
         if (ingredients == null || ingredients.Length < 16) System.Array.Resize(ref ingredients, 16);
-        if (golden == null || golden.Length < 16) golden = new int[16];
+        if (golden == null || golden.Length < 16) System.Array.Resize(ref golden, 16);
         for (int i = 0; i < slots.Length; i++) if (slots[i] == null) slots[i] = new PotionStack();
     }
 

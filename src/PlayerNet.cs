@@ -302,7 +302,7 @@ public class PlayerNet : NetworkBehaviour, IInteractable
         }
         else
         {
-            if (IsServer) ServerCast(spell, origin, dir);
+            if (IsServer) { me.RemoveEffect(EffectType.Invisible); ServerCast(spell, origin, dir); }
             else CastRpc((int)spell, origin, dir);
         }
     }

@@ -91,7 +91,11 @@ public class PlayerRagdoll : MonoBehaviour
             // keep the player's transform under the ragdoll, resting on the ground below it
             Vector3 probe = torso + Vector3.up * 0.3f;
             Vector3 feet = torso - Vector3.up * 0.6f;
-            foreach (RaycastHit h in Physics.RaycastAll(probe, Vector3.down, 6.0f, ~0, QueryTriggerInteraction.Ignore))
+            // Hits come back unordered, so they are sorted nearest first: the first other hit is the
+            // highest ground under the torso.
+            var hits = Physics.RaycastAll(probe, Vector3.down, 6.0f, ~0, QueryTriggerInteraction.Ignore);
+            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit h in hits)
             {
                 // Skip the doll's and the player's own colliders so the ray reports ground.
                 if (h.collider.transform.IsChildOf(doll.transform) || h.collider.transform.IsChildOf(transform))

@@ -8,7 +8,7 @@ using UnityEngine;
 public static class Profile
 {
     static float lastSave;
-    static bool dirty;
+    static bool dirty, unreadable;
 
     public static ProfileData Data { get; private set; }
     public static int Version { get; private set; } // bumped on change
@@ -41,9 +41,11 @@ public static class Profile
         }
         catch { }
 
-        // An unreadable or unparsable file leaves Data null and a fresh profile is used; the next
-        // save then replaces that file.
+        // An unparsable file leaves Data null and a fresh profile is used; the next save then
+        // replaces that file. A file that exists but can't be read (locked, a read error) is kept:
+        // nothing is saved over it in this run.
         try { if (File.Exists(PathFile)) Data = JsonUtility.FromJson<ProfileData>(File.ReadAllText(PathFile)); }
+        catch (System.Exception e) when (e is IOException || e is System.UnauthorizedAccessException) { unreadable = true; }
         catch { }
         if (Data == null) Data = new ProfileData();
         // Resize keeps existing mastery counts while growing to 64 slots indexed by PotionType;
@@ -64,7 +66,7 @@ public static class Profile
 
     public static void SaveIfNeeded(bool force = false)
     {
-        if (Data == null || (!dirty && !force)) return;
+        if (Data == null || unreadable || (!dirty && !force)) return;
         // At most one write per 5 s of unscaled time, so saving still works while paused; force
         // skips both the dirty check and this throttle.
         if (!force && Time.unscaledTime - lastSave < 5f) return;
@@ -235,9 +237,9 @@ public static class Profile
                 pool.RemoveAt(idx);
             }
         }
-        var cal = CultureInfo.InvariantCulture.Calendar;
-        // Weeks start on Monday, and week 1 is the first week with four or more days in the year.
-        string week = System.DateTime.Now.Year + "-W" + cal.GetWeekOfYear(System.DateTime.Now, CalendarWeekRule.FirstFourDayWeek, System.DayOfWeek.Monday);
+        // ISO weeks: they start on Monday, week 1 is the first week with four or more days in the
+        // year, and a week that spans the new year keeps one key, with the year it belongs to.
+        string week = ISOWeek.GetYear(System.DateTime.Now) + "-W" + ISOWeek.GetWeekOfYear(System.DateTime.Now);
         if (Data.questWeek != week)
         {
             Data.questWeek = week;

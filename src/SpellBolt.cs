@@ -54,8 +54,10 @@ public class SpellBolt : MonoBehaviour
         Vector3 step = velocity * dt;
         transform.Rotate(Random.insideUnitSphere * 720f * dt);
         // Sweeping along this frame's step keeps a 42 m/s bolt from skipping through thin
-        // colliders between frames.
-        foreach (var hit in Physics.SphereCastAll(transform.position, 0.2f, step.normalized, step.magnitude, ~0, QueryTriggerInteraction.Ignore))
+        // colliders between frames. Hits come back unordered, so the nearest is taken first.
+        var hits = Physics.SphereCastAll(transform.position, 0.2f, step.normalized, step.magnitude, ~0, QueryTriggerInteraction.Ignore);
+        System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (var hit in hits)
         {
             // The caster's own colliders are skipped so the bolt doesn't burst in the caster's
             // hand at launch.

@@ -131,6 +131,8 @@ public class TrailerDirector : MonoBehaviour
         {
             // Grab after the frame, IMGUI overlay included, has fully rendered.
             yield return wait;
+            // Finish may have ended the recording while this waited for the frame's end.
+            if (!recording) yield break;
             // Separate grab instead of a blit in ours: writing into
             // targetTexture_ mid-frame confuses the URP UI overlay pass and
             // left the whole UI layer out of recordings.

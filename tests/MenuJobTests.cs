@@ -58,6 +58,15 @@ public class MenuJobTests
         p = ReadProfile(home);
         Assert.Equal(777, (int)p["gold"]);
         Assert.Equal(1, (int)p["streak"]);
+
+        // A start that finds the file locked by another program plays on, but saves nothing over it at its quit.
+        using (var run = new GameRun(MenuShot, home))
+        {
+            using (new FileStream(ProfileFile(home), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.NotNull(run.WaitFor("^AUTOTEST shot main_menu$"));
+            Assert.Equal(0, run.WaitExit());
+        }
+        Assert.Equal(777, (int)ReadProfile(home)["gold"]);
     }
 
     // Profile.CheckDayAndSeason: a login the day after extends the streak (the 7th day pays 25 * 7 + 300), a gap
@@ -237,8 +246,8 @@ public class MenuJobTests
                 ? LoadFromAssemblyPath(Path.Combine(Path.GetDirectoryName(typeof(Lobby).Assembly.Location), "Stubs.dll")) : null;
         }
 
-        // Job 4: in SHOP's Robes tab, BUY with too little gold changes nothing; with enough it takes the price, owns the robe and
-        // dresses the wizard in it; EQUIP on the robe worn before puts it back on.
+        // Job 4: in SHOP's Robes tab, the robe row under the pointer dresses the preview in it; BUY with too little gold changes
+        // nothing; with enough it takes the price, owns the robe and dresses the wizard in it; EQUIP on the robe worn before puts it back on.
         [Fact]
         public void ShopBuyTakesTheGoldOwnsAndEquipsAndEquipChangesTheLook()
         {
@@ -252,6 +261,9 @@ public class MenuJobTests
             MenuButtons.ClickGui("BUY  " + robe.price + "g");
             Assert.Equal(robe.price - 1, d.gold);
             Assert.False(Cosmetics.Owned(robe));
+            var tryOn = WizardLook.Decode(d.look);
+            tryOn.robe = robe.index;
+            Assert.Equal(tryOn.Encode(), typeof(Menu3D).GetField("tryOnCode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Menu3D.I));
 
             d.gold = robe.price + 5;
             MenuButtons.ClickGui("BUY  " + robe.price + "g");

@@ -383,7 +383,7 @@ public class PlayJobTests
     }
 
     [Theory]
-    [InlineData("-trailer", "TRAILER done: 1800 frames", "frame_*.jpg", 1801)]   // the last frame is grabbed too
+    [InlineData("-trailer", "TRAILER done: 1800 frames", "frame_*.jpg", 1800)]   // a file for each frame it logs
     [InlineData("-thumbnail", "TRAILER thumbnails done", "thumbnail_*.png", 3)]
     [InlineData("-keyart", "TRAILER keyart done", "*", 0)]
     public void CaptureToolsStageTheirShotsAndEnd(string flag, string done, string files, int count)

@@ -44,8 +44,7 @@ public class WorldTests
 
     static string ProfileFile => Path.Combine(Application.persistentDataPath, "wizard_profile.json");
 
-    static string Week(DateTime d) => d.Year + "-W" + System.Globalization.CultureInfo.InvariantCulture.Calendar
-        .GetWeekOfYear(d, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+    static string Week(DateTime d) => System.Globalization.ISOWeek.GetYear(d) + "-W" + System.Globalization.ISOWeek.GetWeekOfYear(d);
 
     /// <summary>A profile as the game saves it, last played today (no login, quest or season rollover due).</summary>
     static ProfileData SavedToday()
@@ -300,6 +299,20 @@ public class WorldTests
         Assert.False(Fpc.Ragdolled);
         Assert.True(me.GetComponent<CharacterController>().enabled);
         Assert.InRange(me.transform.position.y, -0.1f, 1.5f);
+
+        // On a deck 3 m over the floor (within the ground probe's reach), the wizard's feet stay on the deck, not under it.
+        var deck = new GameObject("Deck").AddComponent<BoxCollider>();
+        deck.size = new Vector3(60f, 1f, 60f);
+        deck.transform.position = me.transform.position + new Vector3(0f, 2.5f, 0f);
+        float top = deck.transform.position.y + 0.5f, low = float.MaxValue;
+        Place(new Vector3(me.transform.position.x, top + 0.05f, me.transform.position.z), me.transform.position + me.transform.forward, 80f);
+        PlayerLoop.Step(30);
+        Press(KeyCode.Alpha2);
+        Click();
+        Until(() => rag.Active, 60);
+        for (int i = 0; i < 260 && rag.Active; i++) { PlayerLoop.Step(); low = Mathf.Min(low, me.transform.position.y); }
+        Assert.False(rag.Active);
+        Assert.InRange(low, top - 0.001f, top + 10f);
     }
 
     [Fact]

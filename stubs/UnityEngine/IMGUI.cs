@@ -23,7 +23,9 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public int button { get; set; }
-        public Vector2 mousePosition { get; set; }
+        /// <summary>The pointer in the current GUI space: taken back through GUI.matrix and the open scroll views, as in Unity.</summary>
+        public Vector2 mousePosition { get => GUI.Local(screenMouse, out _); set => screenMouse = value; }
+        internal Vector2 screenMouse;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public void Use() { type = EventType.Used; }
@@ -185,17 +187,24 @@ namespace UnityEngine
             drawing.Add((new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y)), text ?? ""));
         }
 
+        /// <summary>A screen point (from the top left) taken back through GUI.matrix and the innermost scroll view; inView is false outside that view.</summary>
+        internal static Vector2 Local(Vector2 s, out bool inView)
+        {
+            var m = matrix;
+            float x = s.x - m.m03, y = s.y - m.m13, det = m.m00 * m.m11 - m.m01 * m.m10;
+            var p = new Vector2((m.m11 * x - m.m01 * y) / det, (m.m00 * y - m.m10 * x) / det);
+            inView = views.Count == 0 || views.Peek().clip.Contains(p);
+            return views.Count > 0 ? p - views.Peek().offset : p;
+        }
+
         /// <summary>True in a MouseDown event whose pointer lies inside r (and the innermost scroll view) while GUI is enabled; p is the pointer in r's space.</summary>
         static bool Hit(Rect r, out Vector2 p)
         {
             p = default;
             var e = Event.current;
             if (!enabled || e.type != EventType.MouseDown) return false;
-            var m = matrix;
-            float x = e.mousePosition.x - m.m03, y = e.mousePosition.y - m.m13, det = m.m00 * m.m11 - m.m01 * m.m10;
-            p = new Vector2((m.m11 * x - m.m01 * y) / det, (m.m00 * y - m.m10 * x) / det);
-            if (views.Count > 0) { if (!views.Peek().clip.Contains(p)) return false; p -= views.Peek().offset; }
-            return r.Contains(p);
+            p = Local(e.screenMouse, out bool inView);
+            return inView && r.Contains(p);
         }
 
         static bool Press(Rect r, string text)
