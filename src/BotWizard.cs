@@ -296,7 +296,7 @@ public class BotWizard : NetworkBehaviour
         {
             nextYeet = Time.time + (personality == Personality.Berserker ? 1.5f : 4f);
             // The cooldown is spent even when the 35% roll fails.
-            if (personality == Personality.Berserker || Random.value < 0.35f) { AnimRpc(1); me.Yeet(); }
+            if (personality == Personality.Berserker || Random.value < 0.35f) { AnimRpc((int)WizardAnim.Throw); me.Yeet(); }
         }
 
         // Only throwing is blocked here. Moving and yeeting above still run.
@@ -377,7 +377,7 @@ public class BotWizard : NetworkBehaviour
         {
             lastKills = me.Kills;
             if (personality == Personality.Showoff || Random.value < 0.35f)
-            { AnimRpc(Random.value < 0.6f ? 10 : 11); me.Say(Brag[Random.Range(0, Brag.Length)]); }
+            { AnimRpc((int)(Random.value < 0.6f ? WizardAnim.Dance : WizardAnim.Laugh)); me.Say(Brag[Random.Range(0, Brag.Length)]); }
         }
         else if (me.Kills < lastKills) lastKills = me.Kills;
         if (Time.time < nextQuirk) return;
@@ -390,10 +390,10 @@ public class BotWizard : NetworkBehaviour
             case Personality.Berserker when target != null && Random.value < 0.4f:
                 me.Say(Rage[Random.Range(0, Rage.Length)]); break;
             case Personality.Clumsy when Random.value < 0.3f:       // drinks something wrong
-                AnimRpc(2);
+                AnimRpc((int)WizardAnim.Drink);
                 PotionLibrary.Drink(Random.value < 0.5f ? FunnyPotions[Random.Range(0, FunnyPotions.Length)] : PotionLibrary.RandomPotion(), me);
                 me.Say(Random.value < 0.5f ? "OOPS!" : "WRONG BOTTLE!"); break;
-            case Personality.Showoff when target != null && Random.value < 0.3f: AnimRpc(12); me.Say(Lines.Taunt()); break;
+            case Personality.Showoff when target != null && Random.value < 0.3f: AnimRpc((int)WizardAnim.Taunt); me.Say(Lines.Taunt()); break;
         }
     }
 
@@ -436,7 +436,7 @@ public class BotWizard : NetworkBehaviour
         Vector3 v = (aim - from) / flight - 0.5f * Physics.gravity * flight;
         ThrownPotion.Launch(type, me, from, v, true, 1f);
         ThrowVisualRpc((int)type, from, v);
-        AnimRpc(1);
+        AnimRpc((int)WizardAnim.Throw);
     }
 
     void TrackVelocities()

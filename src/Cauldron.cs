@@ -200,8 +200,8 @@ public class Cauldron : MonoBehaviour, IInteractable
         bool firstTime = user != null && user.known.Add(result);
         // Each brew yields two potions. AddPotion reports how many did not fit, so with dropped =
         // 1 the message reads "1x ... (hotbar full, 1 lost)".
-        int dropped = user != null ? user.AddPotion(result, 2, gold) : 0;
-        int kept = 2 - dropped;
+        int dropped = user != null ? user.AddPotion(result, PotionLibrary.PotionsPerBrew, gold) : 0;
+        int kept = PotionLibrary.PotionsPerBrew - dropped;
         lastResult = (firstTime ? (info.secret ? "SECRET RECIPE! " : "New recipe! ") : "")
             + kept + "x " + (gold ? "Golden " : "") + info.name + (dropped > 0 ? " (hotbar full, " + dropped + " lost)" : "");
         lastResultColor = gold ? new Color(1f, 0.85f, 0.3f) : info.color;

@@ -68,7 +68,7 @@ public class DevKeys : MonoBehaviour
             foreach (PotionStack s in inv.slots) { s.type = PotionType.None; s.count = 0; }
             // The index wraps with a modulo. With 23 potions, page 4 takes entries 20, 21, 22, 0
             // and 1.
-            for (int i = 0; i < 5; i++) inv.AddPotion(list[(potionPage * 5 + i) % list.Count].type, 8, false);
+            for (int i = 0; i < 5; i++) inv.AddPotion(list[(potionPage * 5 + i) % list.Count].type, PotionLibrary.MaxStack, false);
             Toast("Potions " + (potionPage * 5 % list.Count + 1) + "-" + ((potionPage * 5 + 4) % list.Count + 1) + " of " + list.Count);
             // potionPage only ever grows; the modulo above keeps the index in range.
             potionPage++;

@@ -105,7 +105,7 @@ public class DiscordPresence : MonoBehaviour
     static void Describe(out string details, out string state, out int size, out int max, out string key)
     {
         NetworkManager net = NetworkManager.Singleton;
-        size = 0; max = 8;
+        size = 0; max = Lobby.MaxPlayers;
         if (net == null || !net.IsListening || Combatant.Local == null)
         {
             details = "In the main menu";

@@ -83,7 +83,7 @@ public class OnlineServices : MonoBehaviour
                     { "mode", new DataObject(DataObject.VisibilityOptions.Public, "Lobby") }
                 }
             };
-            var lobby = await LobbyService.Instance.CreateLobbyAsync(Lobby.PlayerName + "'s party", 8, options);
+            var lobby = await LobbyService.Instance.CreateLobbyAsync(Lobby.PlayerName + "'s party", Lobby.MaxPlayers, options);
             myLobbyId = lobby.Id;
             // The Lobby service needs regular heartbeats from the host to keep a lobby active.
             // Update sends one every 15 s from here on.

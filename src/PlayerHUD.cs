@@ -597,7 +597,7 @@ public class PlayerHUD : MonoBehaviour
         var sub2 = new GUIStyle(UI.Center) { fontSize = 12 };
         sub2.normal.textColor = new Color(1, 1, 1, 0.7f);
         GUI.Label(new Rect(bar.x, bar.y + 28, bar.width, 18),
-            $"{DuelManager.ArenaName}  ·  Round {DuelManager.Round}  ·  first to {3}", sub2);
+            $"{DuelManager.ArenaName}  ·  Round {DuelManager.Round}  ·  first to {DuelManager.WinsNeeded}", sub2);
     }
 
     void DrawScoreLine(float W)

@@ -19,7 +19,7 @@ public class PlayerInventory : MonoBehaviour
 {
     public int[] ingredients = new int[16];           // index by Ingredient; scarce (non-golden) grades
     public int[] golden = new int[16];                // golden grades — separate, rarer pool
-    public PotionStack[] slots = new PotionStack[5];  // 5 quickbar slots
+    public PotionStack[] slots = new PotionStack[PotionLibrary.SlotCount];  // 5 quickbar slots
     public int selected;                              // quickbar index
     public readonly HashSet<PotionType> known = new HashSet<PotionType> { PotionType.Healing, PotionType.Fire, PotionType.Gust };
 
@@ -96,7 +96,7 @@ public class PlayerInventory : MonoBehaviour
                 bool match = pass == 0 ? !s.Empty && s.type == t && s.golden == isGolden : s.Empty;
                 if (!match) continue;
                 if (s.Empty) { s.type = t; s.count = 0; s.golden = isGolden; }
-                int add = Mathf.Min(n, 8 - s.count);
+                int add = Mathf.Min(n, PotionLibrary.MaxStack - s.count);
                 s.count += add; n -= add;
             }
         return n;
@@ -120,7 +120,7 @@ public class PlayerInventory : MonoBehaviour
 
     public bool HasRoomFor(PotionType t)
     {
-        foreach (var s in slots) if (s.Empty || (s.type == t && !s.golden && s.count < 8)) return true;
+        foreach (var s in slots) if (s.Empty || (s.type == t && !s.golden && s.count < PotionLibrary.MaxStack)) return true;
         return false;
     }
 }

@@ -96,12 +96,12 @@ public class PotionHands : MonoBehaviour
 
     void SelectInput()
     {
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < PotionLibrary.SlotCount; i++)
             if (Input.GetKeyDown(KeyCode.Alpha1 + i)) Select(i);
         float dir = Input.mouseScrollDelta.y;
         // Adding 5 keeps the index non-negative, so scrolling up from slot 0 wraps to slot 4.
-        if (dir > 0.1f || Pad.PrevDown) Select((inv.selected + 5 - 1) % 5);
-        else if (dir < -0.1f || Pad.NextDown) Select((inv.selected + 1) % 5);
+        if (dir > 0.1f || Pad.PrevDown) Select((inv.selected + PotionLibrary.SlotCount - 1) % PotionLibrary.SlotCount);
+        else if (dir < -0.1f || Pad.NextDown) Select((inv.selected + 1) % PotionLibrary.SlotCount);
     }
 
     void Select(int i)

@@ -34,9 +34,9 @@ public static class SpellBook
             return Mathf.Clamp(Profile.Data.wandTier, 0, Cosmetics.WandTiers.Length - 1);
         }
     }
-    public static float MaxMana       => Cosmetics.WandTiers[Tier].Item3;   // bigger pool on better wands
-    public static float ManaRegen     => Cosmetics.WandTiers[Tier].Item4;
-    public static float CooldownFactor => Cosmetics.WandTiers[Tier].Item5;  // <1 = spells recharge faster
+    public static float MaxMana       => Cosmetics.WandTiers[Tier].mana;   // bigger pool on better wands
+    public static float ManaRegen     => Cosmetics.WandTiers[Tier].refill;
+    public static float CooldownFactor => Cosmetics.WandTiers[Tier].cd;  // <1 = spells recharge faster
     /// Level-locked spells (Meteor) aren't offered until you've reached their tower level.
     public static bool Unlocked(Spell s) => Profile.Data == null || Profile.Data.level >= Get(s).level;
 
