@@ -271,9 +271,9 @@ public class BotWizard : NetworkBehaviour
         // With radius 14, any goal past 11.5 m from the centre is pulled in to 11 m.
         if (fromC.magnitude > radius - 2.5f) goal = ctr + fromC.normalized * (radius - 3f);   // never head for the deathline
 
-        Vector3 iso = pos - ctr; iso.y = 0;
+        Vector3 posFromC = pos - ctr; posFromC.y = 0;
         // Overrides every earlier goal, including the clamp above.
-        if (iso.magnitude > radius - 1.5f) goal = ctr;   // we're AT the deathline (got flung) — run for middle stage
+        if (posFromC.magnitude > radius - 1.5f) goal = ctr;   // we're AT the deathline (got flung) — run for middle stage
 
         Vector3 toG = goal - pos; toG.y = 0;
         // A 0.3 m dead zone stops the bot jittering on the spot once it arrives.

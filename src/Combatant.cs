@@ -434,14 +434,14 @@ public class Combatant : NetworkBehaviour
     string FunnyFeed(Combatant killer)
     {
         string who = Name;
-        bool ch = Has(EffectType.Chicken);
+        bool wasChicken = Has(EffectType.Chicken);
         if (killer == this) return who + " played themselves!";
         if (killer == null)
             return fellToDeath ? "Gravity: 1  -  " + who + ": 0" : who + " slipped on nothing";
-        string kv = killer.Name + (killer.Has(EffectType.Chicken) ? " (a chicken!)" : "");
-        if (fellToDeath) return kv + " yeeted " + who + " into the void";
-        if (ch) return kv + " defeated " + who + ", who was a chicken";
-        return kv + " " + Verbs[Random.Range(0, Verbs.Length)] + " " + who;
+        string killerName = killer.Name + (killer.Has(EffectType.Chicken) ? " (a chicken!)" : "");
+        if (fellToDeath) return killerName + " yeeted " + who + " into the void";
+        if (wasChicken) return killerName + " defeated " + who + ", who was a chicken";
+        return killerName + " " + Verbs[Random.Range(0, Verbs.Length)] + " " + who;
     }
 
     static readonly string[] Verbs = { "wobbled", "yeeted", "bonked", "flattened", "potioned", "launched", "pancaked", "sent packing" };

@@ -135,11 +135,11 @@ public class CrazyWizard : MonoBehaviour
             var elbow = new Vector3(0f, -0.4f, 0.03f);
             // The sleeve runs from the elbow offset back to the arm origin. Its length, about
             // 0.401 (√(0.4²+0.03²)), sets the Y scale.
-            var hand = -elbow;
-            LowPoly.Part("Sleeve", sleeve, robeMat, arm, elbow, new Vector3(0.07f, hand.magnitude, 0.07f),
-                         Quaternion.FromToRotation(Vector3.up, hand));
-            LowPoly.Part("Cuff", cyl, robeDark, arm, elbow + hand.normalized * 0.01f, new Vector3(0.115f, 0.03f, 0.115f),
-                         Quaternion.FromToRotation(Vector3.up, hand));
+            var toShoulder = -elbow;
+            LowPoly.Part("Sleeve", sleeve, robeMat, arm, elbow, new Vector3(0.07f, toShoulder.magnitude, 0.07f),
+                         Quaternion.FromToRotation(Vector3.up, toShoulder));
+            LowPoly.Part("Cuff", cyl, robeDark, arm, elbow + toShoulder.normalized * 0.01f, new Vector3(0.115f, 0.03f, 0.115f),
+                         Quaternion.FromToRotation(Vector3.up, toShoulder));
 
             var h = new GameObject("Hand").transform;
             h.SetParent(arm, false);
@@ -231,11 +231,11 @@ public class CrazyWizard : MonoBehaviour
         // Wild, matted topknot — and a long white forked beard under it.
         for (int i = 0; i < 6; i++)
         {
-            float w = i % 2 == 0 ? -1f : 1f;
+            float side = i % 2 == 0 ? -1f : 1f;
             LowPoly.Part("Tuft", cone, hairMat, head,
-                new Vector3(0.16f * w, 0.06f + (i / 2) * 0.04f, -0.05f - (i / 2) * 0.03f),
+                new Vector3(0.16f * side, 0.06f + (i / 2) * 0.04f, -0.05f - (i / 2) * 0.03f),
                 new Vector3(0.05f, 0.18f, 0.05f),
-                Quaternion.Euler(-20f + i * 9f, 0, -70f * w - i * 4f));
+                Quaternion.Euler(-20f + i * 9f, 0, -70f * side - i * 4f));
         }
 
         BuildBeard(cw, head, hairMat, goldMat, beardStyle);
@@ -1024,14 +1024,14 @@ public class CrazyWizard : MonoBehaviour
         SkinId = System.Array.IndexOf(Cosmetics.Skins, def);
         var gem = LowPoly.Gem; var cone = LowPoly.Cone7; var cyl = LowPoly.Cyl8;
         var cube = LowPoly.Cube; var octa = LowPoly.Octa;
-        Material Glow(Color k, float o) => pw.Mat(k, o);
-        void Pupils(Color id, float glow)
+        Material Glow(Color color, float glow) => pw.Mat(color, glow);
+        void Pupils(Color color, float glow)
         {
-            foreach (var p in pupils) p.GetComponent<Renderer>().sharedMaterial = Glow(id, glow);
+            foreach (var p in pupils) p.GetComponent<Renderer>().sharedMaterial = Glow(color, glow);
         }
-        void EyeWhites(Color kv)
+        void EyeWhites(Color color)
         {
-            foreach (var e in eyes) e.GetComponent<Renderer>().sharedMaterial = pw.Mat(kv);
+            foreach (var e in eyes) e.GetComponent<Renderer>().sharedMaterial = pw.Mat(color);
         }
         void HideMonocle()
         {
@@ -1136,11 +1136,11 @@ public class CrazyWizard : MonoBehaviour
                 // A spiral of stars around the robe.
                 for (int i = 0; i < 9; i++)
                 {
-                    // A step of 2.4 rad scatters the stars around the robe. r is the height, and
-                    // the radius narrows going up: 0.39 at height 0.15, 0.23 at 0.95.
-                    float a = i * 2.4f, r = 0.15f + (i % 5) * 0.2f, y = Mathf.Lerp(0.42f, 0.2f, r / 1.1f);
+                    // A step of 2.4 rad scatters the stars around the robe. The radius narrows
+                    // going up: 0.39 at height 0.15, 0.23 at 0.95.
+                    float a = i * 2.4f, height = 0.15f + (i % 5) * 0.2f, radius = Mathf.Lerp(0.42f, 0.2f, height / 1.1f);
                     LowPoly.Part("Star", octa, Glow(i % 3 == 0 ? new Color(1f, 0.85f, 0.4f) : Color.white, 2.5f), body,
-                                 new Vector3(Mathf.Sin(a) * y, r, Mathf.Cos(a) * y), new Vector3(0.06f, 0.06f, 0.02f),
+                                 new Vector3(Mathf.Sin(a) * radius, height, Mathf.Cos(a) * radius), new Vector3(0.06f, 0.06f, 0.02f),
                                  Quaternion.Euler(0, a * Mathf.Rad2Deg, 45));
                 }
                 LowPoly.Part("Planet", gem, Glow(new Color(0.5f, 0.8f, 1f), 1.5f), hatBase, new Vector3(0.2f, 0.25f, 0.05f), Vector3.one * 0.08f);

@@ -213,13 +213,13 @@ public class DiscordPresence : MonoBehaviour
         byte[] body = Encoding.UTF8.GetBytes(json);
         // An 8-byte header of opcode then length, using the machine's byte order, which is
         // little-endian on Windows. A 20-byte body makes a 28-byte frame.
-        byte[] head = new byte[8 + body.Length];
-        BitConverter.GetBytes(op).CopyTo(head, 0);
-        BitConverter.GetBytes(body.Length).CopyTo(head, 4);
-        body.CopyTo(head, 8);
+        byte[] frame = new byte[8 + body.Length];
+        BitConverter.GetBytes(op).CopyTo(frame, 0);
+        BitConverter.GetBytes(body.Length).CopyTo(frame, 4);
+        body.CopyTo(frame, 8);
         // Locked because the reader thread answers pings while the worker sends activity on the
         // same pipe.
-        lock (writeLock) { pipe.Write(head, 0, head.Length); pipe.Flush(); }
+        lock (writeLock) { pipe.Write(frame, 0, frame.Length); pipe.Flush(); }
     }
 
     bool loggedSet;

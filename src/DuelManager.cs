@@ -238,9 +238,9 @@ public class DuelManager : NetworkBehaviour
         if (d == null || d.roundOver || d.ending) return;
         d.roundOver = true;
         // The other side scores. If a dies, sb rises and b wins the round.
-        bool dUnderDeath = victim.OwnerClientId == d.a;
-        if (dUnderDeath) d.sb++; else d.sa++;
-        ulong winner = dUnderDeath ? d.b : d.a;
+        bool aDied = victim.OwnerClientId == d.a;
+        if (aDied) d.sb++; else d.sa++;
+        ulong winner = aDied ? d.b : d.a;
 
         // For example, 3:1 ends the duel. Anything below WinsNeeded starts another round.
         if (Mathf.Max(d.sa, d.sb) >= WinsNeeded)

@@ -204,10 +204,10 @@ public class FirstPersonController : MonoBehaviour
         {
             airJumpUsed = true;
             jumpBuffer = 0f;
-            float low = combatant != null ? combatant.JumpMultiplier : 1f;
+            float jumpMult = combatant != null ? combatant.JumpMultiplier : 1f;
             // Uses v = sqrt(2gh), which needs gravity below zero. Defaults give sqrt(1.25·0.8·44)
             // ≈ 6.6 m/s, against 7.4 for a ground jump.
-            verticalVelocity = Mathf.Sqrt(jumpHeight * (chicken ? 0.45f : 0.8f) * low * -2f * gravity);
+            verticalVelocity = Mathf.Sqrt(jumpHeight * (chicken ? 0.45f : 0.8f) * jumpMult * -2f * gravity);
             if (chicken) SoundFX.Play2D(SoundFX.Cluck, 0.5f);
             PotionWorld.I.Burst(transform.position + Vector3.up * 0.2f,
                 new Color(0.9f, 0.9f, 1f), 14, 2.5f, 0.15f, 0.5f, 1f, true);
@@ -272,12 +272,12 @@ public class FirstPersonController : MonoBehaviour
         if (grounded && verticalVelocity < 0f) verticalVelocity = -2f; // stick to ground
 
         // Footsteps: faster cadence sprinting, near-silent crouching.
-        float spd2 = new Vector2(cc.velocity.x, cc.velocity.z).magnitude;
-        if (grounded && spd2 > 1.2f && !Fly)
+        float flatSpeed = new Vector2(cc.velocity.x, cc.velocity.z).magnitude;
+        if (grounded && flatSpeed > 1.2f && !Fly)
         {
             // The timer drains by speed, so 2.1 is metres per step, about 0.47 s apart at walking
             // speed.
-            stepTimer -= Time.deltaTime * spd2;
+            stepTimer -= Time.deltaTime * flatSpeed;
             if (stepTimer <= 0f)
             {
                 stepTimer = 2.1f;
@@ -293,8 +293,8 @@ public class FirstPersonController : MonoBehaviour
 
         if (jumpBuffer > 0f && coyoteTimer > 0f && !wantsCrouch)
         {
-            float low = combatant != null ? combatant.JumpMultiplier : 1f;
-            verticalVelocity = Mathf.Sqrt(jumpHeight * low * -2f * gravity);
+            float jumpMult = combatant != null ? combatant.JumpMultiplier : 1f;
+            verticalVelocity = Mathf.Sqrt(jumpHeight * jumpMult * -2f * gravity);
             jumpBuffer = 0f;
             coyoteTimer = 0f;
         }
@@ -318,9 +318,9 @@ public class FirstPersonController : MonoBehaviour
         // Stomps need a fall faster than 3 m/s and a 0.5 s gap between them.
         if (!grounded && verticalVelocity < -3f && Time.time > nextStomp && combatant != null && !Fly)
         {
-            foreach (var blob in Physics.OverlapSphere(transform.position + Vector3.down * 0.1f, 0.45f, ~0, QueryTriggerInteraction.Ignore))
+            foreach (var col in Physics.OverlapSphere(transform.position + Vector3.down * 0.1f, 0.45f, ~0, QueryTriggerInteraction.Ignore))
             {
-                var c = blob.GetComponentInParent<Combatant>();
+                var c = col.GetComponentInParent<Combatant>();
                 // The victim's origin must be at least 1 m below ours.
                 if (c == null || c == combatant || c.Dead || transform.position.y < c.transform.position.y + 1f) continue;
                 nextStomp = Time.time + 0.5f;

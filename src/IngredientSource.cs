@@ -47,14 +47,14 @@ public class IngredientSource : MonoBehaviour, IInteractable
 
     void Update()
     {
-        bool r = Ready;
+        bool ready = Ready;
         // The model is toggled only when readiness changes, so the regrow burst plays once.
-        if (model.activeSelf != r)
+        if (model.activeSelf != ready)
         {
-            model.SetActive(r);
-            if (r) PotionWorld.I.Burst(transform.position + modelBase, PotionLibrary.Ingredients[ingredient].color, 14, 1.5f, .1f, .6f, -0.3f);
+            model.SetActive(ready);
+            if (ready) PotionWorld.I.Burst(transform.position + modelBase, PotionLibrary.Ingredients[ingredient].color, 14, 1.5f, .1f, .6f, -0.3f);
         }
-        if (!r) return;
+        if (!ready) return;
         // Adding the x position offsets each node's bob and spin so nodes don't move in lockstep.
         var t = Time.time + transform.position.x;
         model.transform.localPosition = modelBase + Vector3.up * Mathf.Sin(t * 2) * .08f;

@@ -294,8 +294,8 @@ public class Lobby : MonoBehaviour
         try
         {
             await SignIn();
-            var a = await Unity.Services.Relay.RelayService.Instance.JoinAllocationAsync(code);
-            transport.SetRelayServerData(Unity.Services.Relay.Models.AllocationUtils.ToRelayServerData(a, "dtls"));
+            var alloc = await Unity.Services.Relay.RelayService.Instance.JoinAllocationAsync(code);
+            transport.SetRelayServerData(Unity.Services.Relay.Models.AllocationUtils.ToRelayServerData(alloc, "dtls"));
             // The code is stored only after the allocation succeeds; the catch clears it again on
             // failure.
             JoinCode = code;
@@ -728,7 +728,7 @@ public class Lobby : MonoBehaviour
         // -funclose: line the bots up in front of the local player so the effects are in shot.
         if (funApplied && m > 2f && m < 4.2f && System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-funclose") >= 0)
         {
-            var me2 = Combatant.Local;
+            var me = Combatant.Local;
             var bots = new System.Collections.Generic.List<BotWizard>();
             foreach (var b in BotWizard.AllBots) if (b.Active) bots.Add(b);
             int seq = 0;
@@ -737,9 +737,9 @@ public class Lobby : MonoBehaviour
                 // With three bots the lineup is 4.5 m ahead, at 1.8 m left, centre and 1.8 m
                 // right, all facing the player. It is reapplied each frame from 2 to 4.2 s, which
                 // holds them in place.
-                var spot = me2.transform.position + me2.transform.forward * 4.5f
-                    + me2.transform.right * (seq - 1) * 1.8f;
-                b.Place(spot, Quaternion.LookRotation(-me2.transform.forward));
+                var spot = me.transform.position + me.transform.forward * 4.5f
+                    + me.transform.right * (seq - 1) * 1.8f;
+                b.Place(spot, Quaternion.LookRotation(-me.transform.forward));
                 seq++;
             }
         }

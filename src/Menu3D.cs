@@ -256,13 +256,13 @@ public class Menu3D : MonoBehaviour
         {
             if (screen == Screen.Lobby || screen == Screen.Modes)
             {
-                int vin = 0;
+                int fighters = 0;
                 // Counts only spawned fighters. The capacity of 8 is fixed text.
-                foreach (var c in Combatant.All) if (c.IsFighter && c.IsSpawned) vin++;
+                foreach (var c in Combatant.All) if (c.IsFighter && c.IsSpawned) fighters++;
                 string top = string.IsNullOrEmpty(Lobby.JoinCode) ? "LAN PARTY"
                     : (OnlineServices.I != null && OnlineServices.I.HasPublicLobby
                         ? "PUBLIC PARTY:  " : "PARTY CODE:  ") + Lobby.JoinCode;
-                signText.text = top + "\n" + vin + " / " + 8
+                signText.text = top + "\n" + fighters + " / " + 8
                     + " wizards";
             }
             else signText.text = "";
@@ -597,10 +597,10 @@ public class Menu3D : MonoBehaviour
         {
             int idx = int.Parse(h.name.Substring(4));
             var sp = cam.WorldToScreenPoint(h.position + Vector3.up * 2.9f);
-            var nm = Cosmetics.Skins[idx];
+            var skin = Cosmetics.Skins[idx];
             var st = new GUIStyle(UI.Center) { fontSize = 15 };
-            st.normal.textColor = Cosmetics.RarityColors[nm.rarity];
-            UI.ShadowLabel(new Rect(sp.x - 80, H - sp.y - 12f, 160, 24), nm.name, st);
+            st.normal.textColor = Cosmetics.RarityColors[skin.rarity];
+            UI.ShadowLabel(new Rect(sp.x - 80, H - sp.y - 12f, 160, 24), skin.name, st);
         }
     }
 
@@ -631,9 +631,9 @@ public class Menu3D : MonoBehaviour
         // Back is 0 at the first frame, and an IMGUI fontSize of 0 means "use the style's default
         // size", so the Max(1) keeps the title tiny instead. Size follows the smaller of width and
         // 1.6 × height: at 1920×1080 that is min(1920, 1728) × 0.085 ≈ 147 at full scale.
-        var title2 = new GUIStyle(UI.CenterBig) { fontSize = Mathf.Max(1, Mathf.RoundToInt(Mathf.Min(W, H * 1.6f) * 0.085f * back)) };
-        title2.normal.textColor = new Color(1f, 0.82f, 0.3f, a * g);
-        UI.ShadowLabel(new Rect(0, H * 0.38f, W, H * 0.16f), "WOBBLE WIZARDS", title2);
+        var titleStyle = new GUIStyle(UI.CenterBig) { fontSize = Mathf.Max(1, Mathf.RoundToInt(Mathf.Min(W, H * 1.6f) * 0.085f * back)) };
+        titleStyle.normal.textColor = new Color(1f, 0.82f, 0.3f, a * g);
+        UI.ShadowLabel(new Rect(0, H * 0.38f, W, H * 0.16f), "WOBBLE WIZARDS", titleStyle);
         var tag = new GUIStyle(UI.Center) { fontSize = Mathf.RoundToInt(Mathf.Min(W, H * 1.6f) * 0.022f) };
         tag.normal.textColor = new Color(0.9f, 0.85f, 1f, a * Mathf.Clamp01((t - 1.0f) * 2f));
         GUI.Label(new Rect(0, H * 0.54f, W, 40), "brew it  -  throw it  -  wobble", tag);

@@ -45,9 +45,9 @@ public class MenuActors : MonoBehaviour
         // false keeps the ladle at the anchor's local origin rather than at its world spot
         ladle.SetParent(stirrer.w.HeldAnchor, false);
         ladle.localRotation = Quaternion.Euler(60f, 0, 0);
-        Material ldl = W.Mat(new Color(0.55f, 0.38f, 0.22f));
-        LowPoly.Part("Stick", LowPoly.Cyl8, ldl, ladle, new Vector3(0, 0, 0), new Vector3(0.035f, 0.9f, 0.035f), Quaternion.Euler(90, 0, 0));
-        LowPoly.Part("Bowl", LowPoly.Gem, ldl, ladle, new Vector3(0, 0, 0.9f), new Vector3(0.14f, 0.08f, 0.14f));
+        Material wood = W.Mat(new Color(0.55f, 0.38f, 0.22f));
+        LowPoly.Part("Stick", LowPoly.Cyl8, wood, ladle, new Vector3(0, 0, 0), new Vector3(0.035f, 0.9f, 0.035f), Quaternion.Euler(90, 0, 0));
+        LowPoly.Part("Bowl", LowPoly.Gem, wood, ladle, new Vector3(0, 0, 0.9f), new Vector3(0.14f, 0.08f, 0.14f));
         stirrer.timer = Random.Range(5f, 8f);
 
         // ---------------------------------------------------------------

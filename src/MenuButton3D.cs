@@ -215,9 +215,9 @@ public class MenuButton3D : MonoBehaviour
         scaleVel += sAccel * dt; scale += scaleVel * dt;
 
         float t = Time.time + phase;
-        float hover3 = hover ? Mathf.Sin(t * 9f) * 0.035f : 0f; // hover dance
-        visual.localScale = new Vector3(scale * (1f + wobble * 0.05f + hover3),
-                                        scale * (1f - wobble * 0.07f - hover3), scale);
+        float dance = hover ? Mathf.Sin(t * 9f) * 0.035f : 0f; // hover dance
+        visual.localScale = new Vector3(scale * (1f + wobble * 0.05f + dance),
+                                        scale * (1f - wobble * 0.07f - dance), scale);
         visual.localRotation = Quaternion.Euler(Mathf.Sin(t * 1.3f) * 2f,
                                                 Mathf.Sin(t * 0.9f) * 3f,
                                                 wobble * 4f + (hover ? Mathf.Sin(t * 7f) * 3f : 0));

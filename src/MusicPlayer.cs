@@ -122,11 +122,11 @@ public class MusicPlayer : MonoBehaviour
         float master = MusicOn ? GameSettings.Music : 0f;  // the settings' music slider
         // Unscaled so fades still run when timeScale is 0; at 0.6 per second a full 0.32 menu
         // level takes about half a second.
-        float target = UnityEngine.Time.unscaledDeltaTime * 0.6f; // slow crossfade
-        menuSrc.volume = Mathf.MoveTowards(menuSrc.volume, (inGame ? 0f : 0.32f) * master, target);
-        gameSrc.volume = Mathf.MoveTowards(gameSrc.volume, (inGame ? 0.17f : 0f) * master, target);
+        float step = UnityEngine.Time.unscaledDeltaTime * 0.6f; // slow crossfade
+        menuSrc.volume = Mathf.MoveTowards(menuSrc.volume, (inGame ? 0f : 0.32f) * master, step);
+        gameSrc.volume = Mathf.MoveTowards(gameSrc.volume, (inGame ? 0.17f : 0f) * master, step);
         // Wind ignores the music switch and slider.
-        windSrc.volume = Mathf.MoveTowards(windSrc.volume, inGame ? 0.12f : 0.05f, target);
+        windSrc.volume = Mathf.MoveTowards(windSrc.volume, inGame ? 0.12f : 0.05f, step);
 
         // Birdsong only during a match, somewhere around the camera.
         if (inGame && birdClip != null && Time.time > nextBird)
@@ -361,10 +361,10 @@ public class MusicPlayer : MonoBehaviour
             float t = i / (float)Rate;
             // Chirps restart every 0.15 s; the gate at 0.45 s leaves three chirps and a silent
             // tail.
-            float time = t % 0.15f;
-            float f = 2800f + Mathf.Sin(time * 60f) * 900f + time * 4000f;
+            float chirpT = t % 0.15f;
+            float f = 2800f + Mathf.Sin(chirpT * 60f) * 900f + chirpT * 4000f;
             p += 2 * Mathf.PI * f / Rate;
-            float env = Mathf.Sin(Mathf.Clamp01(time / 0.12f) * Mathf.PI) * (t < 0.45f ? 1f : 0f);
+            float env = Mathf.Sin(Mathf.Clamp01(chirpT / 0.12f) * Mathf.PI) * (t < 0.45f ? 1f : 0f);
             buf[i] = Mathf.Sin(p) * env * 0.4f;
         }
         return buf;

@@ -22,8 +22,8 @@ public class NameTag3D : MonoBehaviour
     /// </summary>
     public static void Create(Combatant c)
     {
-        var obj = new GameObject("NameTag_" + c.name);
-        var tag = obj.AddComponent<NameTag3D>();
+        var go = new GameObject("NameTag_" + c.name);
+        var tag = go.AddComponent<NameTag3D>();
         tag.target = c;
         tag.Build();
     }
@@ -32,20 +32,20 @@ public class NameTag3D : MonoBehaviour
 
     void Build()
     {
-        var shop = PotionWorld.I;
+        var pw = PotionWorld.I;
         var col = Color.white;
         var pn = target.GetComponent<PlayerNet>();
         // Colour is chosen once; a player tagged before spawning keeps white.
         if (pn != null && target.IsSpawned) col = pn.RobeColor;
         else if (!target.isPlayer) col = new Color(0.95f, 0.75f, 0.35f); // opponents read gold
 
-        plate = LowPoly.Part("Plate", LowPoly.Cube, shop.Mat(new Color(0.10f, 0.07f, 0.16f), 0.15f), transform,
+        plate = LowPoly.Part("Plate", LowPoly.Cube, pw.Mat(new Color(0.10f, 0.07f, 0.16f), 0.15f), transform,
             new Vector3(0, 0.07f, 0.02f), new Vector3(1.2f, 0.34f, 0.02f)).transform;
         // Trim on the plate's edge picks up the fighter's colour.
-        LowPoly.Part("PlateEdge", LowPoly.Cube, shop.Mat(col, 0.6f), transform,
+        LowPoly.Part("PlateEdge", LowPoly.Cube, pw.Mat(col, 0.6f), transform,
             new Vector3(0, -0.105f, 0.025f), new Vector3(1.2f, 0.025f, 0.02f));
         // The relabel step finds "PlateEdge" by name, so that part's name must stay as it is.
-        gem = LowPoly.Part("Gem", LowPoly.Gem, shop.Mat(col, 1.6f), transform,
+        gem = LowPoly.Part("Gem", LowPoly.Gem, pw.Mat(col, 1.6f), transform,
             new Vector3(-0.5f, 0.12f, -0.01f), Vector3.one * 0.11f).transform;
 
         nameShadow = MakeText(new Vector3(0.012f, 0.108f, 0.005f), new Color(0, 0, 0, 0.6f));
@@ -54,17 +54,17 @@ public class NameTag3D : MonoBehaviour
         titleLine.characterSize = 0.018f;
 
         // Health bar.
-        fillBack = LowPoly.Part("BarBack", LowPoly.Cube, shop.Mat(new Color(0.05f, 0.03f, 0.08f), 0f), transform,
+        fillBack = LowPoly.Part("BarBack", LowPoly.Cube, pw.Mat(new Color(0.05f, 0.03f, 0.08f), 0f), transform,
             new Vector3(0, -0.03f, 0.005f), new Vector3(1f, 0.07f, 0.01f)).transform;
         // A copied material, so recolouring this bar tints no other user of the base.
-        fillMat = new Material(shop.Mat(new Color(0.4f, 0.9f, 0.4f), 0.8f));
+        fillMat = new Material(pw.Mat(new Color(0.4f, 0.9f, 0.4f), 0.8f));
         fill = LowPoly.Part("BarFill", LowPoly.Cube, fillMat, transform,
             new Vector3(0, -0.03f, 0f), new Vector3(0.96f, 0.05f, 0.012f)).transform;
 
         // Voice: little rising bars while this person is talking,
         // so "who is talking" reads without opening any chat UI.
         for (int i = 0; i < 3; i++)
-            voiceBars[i] = LowPoly.Part("Voice", LowPoly.Cube, shop.Mat(new Color(0.5f, 1f, 0.6f), 1.5f), transform,
+            voiceBars[i] = LowPoly.Part("Voice", LowPoly.Cube, pw.Mat(new Color(0.5f, 1f, 0.6f), 1.5f), transform,
                 new Vector3(0.52f + i * 0.05f, 0.12f, -0.01f), new Vector3(0.03f, 0.1f, 0.01f)).transform;
 
         // Labels cast no shadow.
@@ -116,9 +116,9 @@ public class NameTag3D : MonoBehaviour
         transform.localScale = Vector3.one * Mathf.Clamp(0.55f + dist * 0.045f, 0.6f, 1.9f);
 
         var pn = target.GetComponent<PlayerNet>();
-        string title = "";
-        if (pn != null && pn.IsSpawned) title = "[" + pn.Level + "] " + target.Name;
-        else title = target.Name;
+        string nameLine = "";
+        if (pn != null && pn.IsSpawned) nameLine = "[" + pn.Level + "] " + target.Name;
+        else nameLine = target.Name;
         // Level, then the title you've earned and the league your rating puts
         // you in, for networked players.
         if (pn != null && pn.IsSpawned)
@@ -137,14 +137,14 @@ public class NameTag3D : MonoBehaviour
             titleLine.text = "";
         }
 
-        if (title != shownName)
+        if (nameLine != shownName)
         {
-            shownName = title;
-            nameText.text = title;
-            nameShadow.text = title;
+            shownName = nameLine;
+            nameText.text = nameLine;
+            nameShadow.text = nameLine;
 
             // Ten characters give 1.55; names of 22 or more hit the 2.8 cap.
-            float width = Mathf.Clamp(0.5f + title.Length * 0.105f, 0.9f, 2.8f);
+            float width = Mathf.Clamp(0.5f + nameLine.Length * 0.105f, 0.9f, 2.8f);
             plate.localScale = new Vector3(width, 0.34f, 0.02f);
             transform.Find("PlateEdge").localScale = new Vector3(width, 0.025f, 0.02f);
             // Name centred, gem pinned near the left edge (Minecraft puts an

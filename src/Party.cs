@@ -19,7 +19,7 @@ public class PartyVisuals : MonoBehaviour
 
     Transform bomb, bombTarget;
     float bombSince, nextBeep;
-    LineRenderer ring, ring2;
+    LineRenderer ring, innerRing;
     Vector3 ringCenter;
     float ringRadius, ringShown;
 
@@ -87,7 +87,7 @@ public class PartyVisuals : MonoBehaviour
         if (p.ring == null)
         {
             p.ring = MakeLine("FireRing", new Color(1f, 0.4f, 0.1f), 0.5f);
-            p.ring2 = MakeLine("FireRingInner", new Color(1f, 0.85f, 0.3f), 0.18f);
+            p.innerRing = MakeLine("FireRingInner", new Color(1f, 0.85f, 0.3f), 0.18f);
         }
     }
 
@@ -157,7 +157,7 @@ public class PartyVisuals : MonoBehaviour
             // one second.
             ringShown = Mathf.MoveTowards(ringShown, Mathf.Abs(ringRadius), Time.deltaTime * 6f);
             bool show = Mathf.Abs(ringRadius) > 0.01f;
-            ring.enabled = ring2.enabled = show;
+            ring.enabled = innerRing.enabled = show;
             if (show)
             {
                 float floor = ringCenter.y + 0.15f;
@@ -167,7 +167,7 @@ public class PartyVisuals : MonoBehaviour
                     // Nine waves run round the circle, only while the radius is positive.
                     float bump = ringRadius > 0 ? Mathf.Sin(a * 9f + Time.time * 6f) * 0.12f : 0f;
                     ring.SetPosition(i, ringCenter + new Vector3(Mathf.Cos(a) * (ringShown + bump), floor - ringCenter.y + Mathf.Abs(Mathf.Sin(a * 5f + Time.time * 4f)) * 0.25f, Mathf.Sin(a) * (ringShown + bump)));
-                    ring2.SetPosition(i, ringCenter + new Vector3(Mathf.Cos(a) * (ringShown - 0.25f), 0.12f, Mathf.Sin(a) * (ringShown - 0.25f)));
+                    innerRing.SetPosition(i, ringCenter + new Vector3(Mathf.Cos(a) * (ringShown - 0.25f), 0.12f, Mathf.Sin(a) * (ringShown - 0.25f)));
                 }
                 // Sparks appear on about half the frames, so their rate follows the frame rate.
                 if (ringRadius > 0 && Random.value < 0.5f)

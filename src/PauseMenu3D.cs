@@ -50,8 +50,8 @@ public class PauseMenu3D : MonoBehaviour
         // = 2/3, which overshoots the 0.27 base scale.
         root.localScale = Vector3.one * 0.27f * (t < 1f ? Mathf.Sin(t * Mathf.PI * 0.75f) / Mathf.Sin(135f * Mathf.Deg2Rad) : 1f);
         MenuButton3D over = null;
-        var cam3 = cam.GetComponent<Camera>();
-        var ray = cam3.ScreenPointToRay(Input.mousePosition);
+        var camera = cam.GetComponent<Camera>();
+        var ray = camera.ScreenPointToRay(Input.mousePosition);
         float best = float.MaxValue;
         // Pushes the menu's pose (moved with the camera this frame) to the physics scene so the ray sees it.
         Physics.SyncTransforms();
@@ -85,7 +85,7 @@ public class PauseMenu3D : MonoBehaviour
             {
                 // Focus moves by pointing at the button's screen position instead of setting
                 // hovered directly.
-                var sp = cam3.WorldToScreenPoint(buttons[i].transform.position);
+                var sp = camera.WorldToScreenPoint(buttons[i].transform.position);
                 Pad.PointAt(new Vector2(sp.x, sp.y));
                 SoundFX.Play2D(SoundFX.Plop, 0.2f);
             }
@@ -121,7 +121,7 @@ public class PauseMenu3D : MonoBehaviour
         // This matches the resting scale of the pop-in animation in Update.
         root.localScale = Vector3.one * 0.27f;
         var nm = NetworkManager.Singleton;
-        bool hostish = nm != null && nm.IsHost;
+        bool isHost = nm != null && nm.IsHost;
 
         // Title with a subtle extruded drop shadow.
         var title = new GameObject("Title");
@@ -188,13 +188,13 @@ public class PauseMenu3D : MonoBehaviour
             VoiceChat.MuteOthers = !VoiceChat.MuteOthers;
             VoiceChat.SaveSettings();
         }, MenuIcon.Chat);
-        if (hostish && PartyManager.IsParty)
+        if (isHost && PartyManager.IsParty)
             add("PARTY LOBBY", new Color(0.55f, 0.35f, 0.9f), () => PartyManager.I.BackToLobby(), MenuIcon.PartyHat);
         if (DuelManager.InMyDuel && DuelManager.I != null)
             add("GIVE UP DUEL", new Color(0.95f, 0.55f, 0.2f), () => { DuelManager.I.GiveUp(); FirstPersonController.SetCursorLocked(true); }, MenuIcon.Cross);
         add("WISHLIST ON STEAM", new Color(1f, 0.78f, 0.25f), Demo.Wishlist, MenuIcon.Key);
         add("DISCORD", new Color(0.36f, 0.4f, 0.95f), Lobby.OpenDiscord, MenuIcon.Chat);
-        add(hostish ? (PartyManager.IsParty ? "END PARTY" : "MAIN MENU") : "LEAVE",
+        add(isHost ? (PartyManager.IsParty ? "END PARTY" : "MAIN MENU") : "LEAVE",
             new Color(0.85f, 0.3f, 0.3f), () => Lobby.I.Leave(), MenuIcon.Cross);
     }
 

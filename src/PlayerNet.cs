@@ -86,11 +86,11 @@ public class PlayerNet : NetworkBehaviour, IInteractable
     public void ApplyBodyShadows()
     {
         if (body == null) return;
-        bool mineRace = IsOwner && !PartyManager.InLobby;
-        if (Wizard != null) Wizard.FirstPersonHidden = mineRace;
+        bool hideOwnBody = IsOwner && !PartyManager.InLobby;
+        if (Wizard != null) Wizard.FirstPersonHidden = hideOwnBody;
         foreach (var r in body.GetComponentsInChildren<Renderer>(true))
-            r.shadowCastingMode = mineRace ? UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly : UnityEngine.Rendering.ShadowCastingMode.On;
-        foreach (var a in body.GetComponentsInChildren<SkinAura>(true)) a.gameObject.SetActive(!mineRace);
+            r.shadowCastingMode = hideOwnBody ? UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly : UnityEngine.Rendering.ShadowCastingMode.On;
+        foreach (var a in body.GetComponentsInChildren<SkinAura>(true)) a.gameObject.SetActive(!hideOwnBody);
     }
 
     void SendProfile()

@@ -41,17 +41,17 @@ public class PotionHands : MonoBehaviour
         LowPoly.Part("Cuff", LowPoly.Cyl8, cuffMat, arm, baseL + toward.normalized * 0.03f, new Vector3(0.056f, 0.018f, 0.056f), Quaternion.FromToRotation(Vector3.up, toward));
         LowPoly.Part("Wrist", LowPoly.Gem, skin, arm, baseL, Vector3.one * 0.045f);
         LowPoly.Part("Palm", LowPoly.Gem, skin, arm, new Vector3(0.08f, 0.045f, 0.004f), new Vector3(0.028f, 0.075f, 0.066f));
-        float[] fa = { -30, -62, -94 };
-        for (int i = 0; i < fa.Length; i++)
+        float[] fingerAngles = { -30, -62, -94 };
+        for (int i = 0; i < fingerAngles.Length; i++)
         {
-            float a = fa[i] * Mathf.Deg2Rad;
+            float a = fingerAngles[i] * Mathf.Deg2Rad;
             var p = new Vector3(Mathf.Cos(a) * 0.077f, 0.028f + i * 0.019f, Mathf.Sin(a) * 0.077f);
             var rot = Quaternion.LookRotation(new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)));
             LowPoly.Part("Finger", LowPoly.Gem, skin, arm, p, new Vector3(0.024f, 0.02f, 0.05f), rot);
             if (i == 1) LowPoly.Part("Ring", LowPoly.Gem, cuffMat, arm, p + p.normalized * 0.006f, new Vector3(0.016f, 0.024f, 0.016f), rot);
         }
-        float ta = 45 * Mathf.Deg2Rad;
-        LowPoly.Part("Thumb", LowPoly.Gem, skin, arm, new Vector3(Mathf.Cos(ta) * 0.076f, 0.068f, Mathf.Sin(ta) * 0.076f), new Vector3(0.022f, 0.02f, 0.042f), Quaternion.LookRotation(new Vector3(-Mathf.Sin(ta), 0.3f, Mathf.Cos(ta))));
+        float thumbAngle = 45 * Mathf.Deg2Rad;
+        LowPoly.Part("Thumb", LowPoly.Gem, skin, arm, new Vector3(Mathf.Cos(thumbAngle) * 0.076f, 0.068f, Mathf.Sin(thumbAngle) * 0.076f), new Vector3(0.022f, 0.02f, 0.042f), Quaternion.LookRotation(new Vector3(-Mathf.Sin(thumbAngle), 0.3f, Mathf.Cos(thumbAngle))));
         foreach (var r in arm.GetComponentsInChildren<Renderer>()) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
     }
 

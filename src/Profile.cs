@@ -218,7 +218,7 @@ public static class Profile
             int reward = 25 * Mathf.Min(Data.streak, 7) + (Data.streak % 7 == 0 ? 300 : 0);
             Data.gold += reward;
             // Held for ShowPendingNotices instead of firing from inside Load.
-            pendingNotice = "Day " + Data.streak + " login streak!  +" + reward + " gold";
+            pendingStreakNotice = "Day " + Data.streak + " login streak!  +" + reward + " gold";
         }
 
         if (Data.questDay != today)
@@ -257,7 +257,7 @@ public static class Profile
                 // End-of-season gold by best league reached, from Bronze 100 up to Archmage 2000.
                 int got = ends[LeagueIndex(Data.bestEloThisSeason)];
                 Data.gold += got;
-                pendingNotice2 = "New season! Last season: " + League(Data.bestEloThisSeason) + "  +" + got + " gold";
+                pendingSeasonNotice = "New season! Last season: " + League(Data.bestEloThisSeason) + "  +" + got + " gold";
                 // Halves the distance from 1000, truncating toward 1000: 1400 becomes 1200, 800
                 // becomes 900, 1201 becomes 1100.
                 Data.elo = 1000 + (Data.elo - 1000) / 2; // soft reset
@@ -267,11 +267,11 @@ public static class Profile
         }
     }
 
-    static string pendingNotice, pendingNotice2;
+    static string pendingStreakNotice, pendingSeasonNotice;
     public static void ShowPendingNotices()
     {
-        if (pendingNotice != null) { Notice(pendingNotice, new Color(1f, 0.75f, 0.35f)); pendingNotice = null; }
-        if (pendingNotice2 != null) { Notice(pendingNotice2, new Color(0.7f, 0.9f, 1f)); pendingNotice2 = null; }
+        if (pendingStreakNotice != null) { Notice(pendingStreakNotice, new Color(1f, 0.75f, 0.35f)); pendingStreakNotice = null; }
+        if (pendingSeasonNotice != null) { Notice(pendingSeasonNotice, new Color(0.7f, 0.9f, 1f)); pendingSeasonNotice = null; }
     }
 
     // ---------- ranked ----------

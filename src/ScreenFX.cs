@@ -117,12 +117,12 @@ public class ScreenFX : MonoBehaviour
                 // Ten 12-pixel strips per edge form a 120 px border that fades inward; the outer
                 // strip peaks at alpha 0.11.
                 float a = (0.05f + 0.06f * sev) * (10 - i) / 10f * (0.6f + 0.4f * pulse);
-                float b = i * 12f;
+                float inset = i * 12f;
                 GUI.color = new Color(0.7f, 0f, 0.05f, a);
-                GUI.DrawTexture(new Rect(0, b, w, 12), white);
-                GUI.DrawTexture(new Rect(0, h - b - 12, w, 12), white);
-                GUI.DrawTexture(new Rect(b, 0, 12, h), white);
-                GUI.DrawTexture(new Rect(w - b - 12, 0, 12, h), white);
+                GUI.DrawTexture(new Rect(0, inset, w, 12), white);
+                GUI.DrawTexture(new Rect(0, h - inset - 12, w, 12), white);
+                GUI.DrawTexture(new Rect(inset, 0, 12, h), white);
+                GUI.DrawTexture(new Rect(w - inset - 12, 0, 12, h), white);
             }
         }
 

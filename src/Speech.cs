@@ -23,18 +23,18 @@ public static class Speech
         active[target] = bubble;
 
         // little voice blip — big heads and tiny wizards squeak, giants rumble
-        var vc = target.GetComponent<Combatant>();
+        var speaker = target.GetComponent<Combatant>();
         // The multipliers stack. For example, a big head on a tiny wizard gives 1.6 × 1.7 = 2.72
         // times a base of 0.85–1.3.
-        float vp = Random.Range(0.85f, 1.3f);
-        if (vc != null && vc.Has(EffectType.BigHead)) vp *= 1.6f;
-        if (vc != null && vc.Has(EffectType.Giant)) vp *= 0.6f;
-        if (vc != null && vc.Has(EffectType.Tiny)) vp *= 1.7f;
+        float pitch = Random.Range(0.85f, 1.3f);
+        if (speaker != null && speaker.Has(EffectType.BigHead)) pitch *= 1.6f;
+        if (speaker != null && speaker.Has(EffectType.Giant)) pitch *= 0.6f;
+        if (speaker != null && speaker.Has(EffectType.Tiny)) pitch *= 1.7f;
         // Prefixes are tested in this order. Any other text gets the generic babble.
         AudioClip vclip = text.StartsWith("ACHOO") ? SoundFX.Achoo : text.StartsWith("POP") ? SoundFX.PopSound
                         : text.StartsWith("BAWK") ? SoundFX.Cluck : text.StartsWith("*BU") ? SoundFX.Burp
                         : SoundFX.Babble;
-        SoundFX.PlayPitched(vclip, target.position + Vector3.up * 1.6f, 0.75f, vp);
+        SoundFX.PlayPitched(vclip, target.position + Vector3.up * 1.6f, 0.75f, pitch);
     }
 }
 

@@ -188,11 +188,11 @@ public class TrailerDirector : MonoBehaviour
         cam.CopyFrom(playerCam);
         // Higher depth draws after the player camera, so the trailer view wins when both are on.
         cam.depth = playerCam.depth + 5;
-        var dat2 = (go.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>());
+        var camData = go.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
         var srcDat = playerCam.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
         // Post-processing on and antialiasing matched so cuts between the two cameras look alike.
-        dat2.renderPostProcessing = true;
-        if (srcDat != null) { dat2.antialiasing = srcDat.antialiasing; dat2.antialiasingQuality = srcDat.antialiasingQuality; }
+        camData.renderPostProcessing = true;
+        if (srcDat != null) { camData.antialiasing = srcDat.antialiasing; camData.antialiasingQuality = srcDat.antialiasingQuality; }
         cam.enabled = false;
 
         if (Menu3D.I != null) menuActors = Menu3D.I.transform.Find("MenuActors");
@@ -348,8 +348,8 @@ public class TrailerDirector : MonoBehaviour
                 var type = i % 2 == 0 ? PotionType.Gust : PotionType.Swiftness;
                 if (u > when) Once("pt" + i, () => PuppetThrow(from, to, type));
             }
-            float a2 = Mathf.Lerp(-110f, -40f, u) * Mathf.Deg2Rad;
-            Look(L + new Vector3(Mathf.Cos(a2) * 9f, 4.5f, Mathf.Sin(a2) * 9f), L + Vector3.up * 1.2f);
+            float ang = Mathf.Lerp(-110f, -40f, u) * Mathf.Deg2Rad;
+            Look(L + new Vector3(Mathf.Cos(ang) * 9f, 4.5f, Mathf.Sin(ang) * 9f), L + Vector3.up * 1.2f);
         });
 
         id = "end";
@@ -361,7 +361,7 @@ public class TrailerDirector : MonoBehaviour
         });
 
         // Vertical cut: 9 beats without the wild-lands flythrough; landscape cut: all 10.
-        var vert = Vertical ? new[] {
+        var order = Vertical ? new[] {
             ("wobble", 4.5f), ("brew", 4.5f), ("throw", 5f), ("title", 4f),
             ("boss", 5f), ("spells", 5.5f), ("skins", 4.5f), ("party", 5f), ("end", 5f)
         } : new[] {
@@ -373,7 +373,7 @@ public class TrailerDirector : MonoBehaviour
         // 0–60 s (1800 frames), vertical 0–43 s (1290 frames). A beat missing from the table never
         // plays.
         float at = 0f;
-        foreach (var v in vert)
+        foreach (var v in order)
         {
             var sh = named[v.Item1]; sh.start = at; sh.end = at + v.Item2;
             shots.Add(sh); at += v.Item2;
@@ -429,8 +429,8 @@ public class TrailerDirector : MonoBehaviour
         swayBase = Quaternion.LookRotation(look).eulerAngles.y;
         // Pitch from eye height (1.6 above the feet) down to 1.2 above the target. On flat ground
         // at dist 8: atan2(0.4, 8) ≈ 2.9°.
-        float far = pos.y + 1.6f - (tp.y + 1.2f);
-        swayPitch = Mathf.Atan2(far, dist) * Mathf.Rad2Deg;
+        float drop = pos.y + 1.6f - (tp.y + 1.2f);
+        swayPitch = Mathf.Atan2(drop, dist) * Mathf.Rad2Deg;
     }
 
     float swayBase, swayPitch = 4f;
@@ -555,10 +555,10 @@ public class TrailerDirector : MonoBehaviour
             new Vector3(-5.0f, 5.2f, 1.2f), new Vector3(3.9f, 6.4f, 2.4f),
             new Vector3(4.6f, 3.9f, 0.8f), new Vector3(-5.6f, 2.6f, -0.4f)
         };
-        int[] bs = { 2, 8, 12, 4 };
+        int[] backSkins = { 2, 8, 12, 4 };
         for (int i = 0; i < back.Length; i++)
         {
-            var q = MakePuppet(S + back[i], bs[i], 0f);
+            var q = MakePuppet(S + back[i], backSkins[i], 0f);
             q.t.rotation = Quaternion.Euler(UnityEngine.Random.Range(-60f, 60f),
                 UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(-80f, 80f));
             q.w.SetLoop(WizardAnim.Cheer);

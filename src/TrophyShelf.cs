@@ -19,7 +19,7 @@ public class TrophyShelf : MonoBehaviour
 
     void Rebuild()
     {
-        var potions = PotionWorld.I;
+        var pw = PotionWorld.I;
         // Destroy is deferred to the end of the frame, so the old and new content both exist for
         // that frame. The whole display is always replaced, never patched.
         if (content != null) Destroy(content.gameObject);
@@ -29,7 +29,7 @@ public class TrophyShelf : MonoBehaviour
 
         // ---- the cup: a glowing goblet in the wizard's league colour, with a star per achievement (up to 12) ----
         var cupCol = Profile.LeagueColor(data.elo);
-        var cupMat = potions.Mat(cupCol, 0.8f);
+        var cupMat = pw.Mat(cupCol, 0.8f);
         LowPoly.Part("CupBase", LowPoly.Cyl8, cupMat, content, new Vector3(-1.1f, 0.07f, 0f), new Vector3(0.12f, 0.05f, 0.12f));
         LowPoly.Part("CupStem", LowPoly.Cyl8, cupMat, content, new Vector3(-1.1f, 0.12f, 0f), new Vector3(0.03f, 0.12f, 0.03f));
         var cupMesh = LowPoly.Cached("Cup", () => LowPoly.Lathe(new[] {
@@ -39,7 +39,7 @@ public class TrophyShelf : MonoBehaviour
         // At most 12 stars, in two rows of 6. For example, b = 7 gives column 1, row 1, at x =
         // -0.58, y = 0.32.
         for (int b = 0; b < Mathf.Min(badges, 12); b++)
-            LowPoly.Part("Star", LowPoly.Octa, potions.Mat(new Color(1f, 0.85f, 0.3f), 1.5f), content,
+            LowPoly.Part("Star", LowPoly.Octa, pw.Mat(new Color(1f, 0.85f, 0.3f), 1.5f), content,
                 new Vector3(-0.8f + (b % 6) * 0.22f, 0.12f + (b / 6) * 0.2f, 0f), new Vector3(0.14f, 0.14f, 0.04f),
                 Quaternion.Euler(0f, 0f, 45f));
 
@@ -48,13 +48,13 @@ public class TrophyShelf : MonoBehaviour
         foreach (var p in PotionLibrary.Potions)
         {
             if (Profile.MasteryTier(p.type) < 5) continue;
-            var b = potions.MakeBottle(p.type, content);
+            var b = pw.MakeBottle(p.type, content);
             // Bottles sit on one row at y = -0.62. The x slot repeats every 10 bottles.
             b.transform.localPosition = new Vector3(-1.2f + (idx % 10) * 0.26f, -0.62f, 0f);
             b.transform.localScale = Vector3.one * 0.3f;
             // Only renderers named exactly "Cork" get the gold material.
             foreach (var r in b.GetComponentsInChildren<MeshRenderer>())   // make the corks gleam like trophies
-                if (r.name == "Cork") r.sharedMaterial = potions.Mat(new Color(1f, 0.8f, 0.25f), 1.2f);
+                if (r.name == "Cork") r.sharedMaterial = pw.Mat(new Color(1f, 0.8f, 0.25f), 1.2f);
             idx++;
         }
 

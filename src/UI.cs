@@ -126,9 +126,9 @@ public static class UI {
                 // This brightens only the upper half, reaching 6% at the top ((0.5 - 0) * 0.12).
                 if (shine && grad < 0.5f) col = Color.Lerp(col, new Color(1, 1, 1, col.a), (0.5f - grad) * 0.12f);
                 // rim glow sits inside the edge (never outside, that would antialias to black)
-                float rim2 = rimWidth > 0f ? Mathf.Clamp01(rimWidth + 0.5f + d) : 0f;
+                float rimBlend = rimWidth > 0f ? Mathf.Clamp01(rimWidth + 0.5f + d) : 0f;
                 // Taking the larger alpha stops a translucent body from dimming the rim.
-                col = Color.Lerp(col, new Color(rim.r, rim.g, rim.b, Mathf.Max(col.a, rim.a)), rim2 * rim.a);
+                col = Color.Lerp(col, new Color(rim.r, rim.g, rim.b, Mathf.Max(col.a, rim.a)), rimBlend * rim.a);
                 col.a *= a;
                 px[y * size + x] = col;
             }
