@@ -551,8 +551,7 @@ public class Combatant : NetworkBehaviour
     [Rpc(SendTo.Everyone)]
     void MatchWonRpc(FixedString64Bytes winner)
     {
-        string w = winner.ToString();
-        PlayerHUD.Banner(w + " wins!", "New round in 5 seconds", new Color(1f, 0.8f, 0.35f));
+        PlayerHUD.Banner(winner.ToString() + " wins!", "New round in 5 seconds", new Color(1f, 0.8f, 0.35f));
         SoundFX.Play2D(SoundFX.Win, 0.8f);
     }
 

@@ -1194,8 +1194,7 @@ public class CrazyWizard : MonoBehaviour
                 for (int side = -1; side <= 1; side += 2)
                     LowPoly.Part("ScarfTail", cube, pw.Mat(new Color(0.85f, 0.12f, 0.15f)), body,
                                  new Vector3(0.05f * side, 1.0f, -0.2f), new Vector3(0.07f, 0.3f, 0.02f), Quaternion.Euler(25, 0, 10 * side));
-                const string nk = "Katana";
-                var katana = new GameObject(nk).transform;
+                var katana = new GameObject("Katana").transform;
                 katana.SetParent(body, false);
                 katana.localPosition = new Vector3(0, 0.85f, -0.26f);
                 katana.localRotation = Quaternion.Euler(0, 0, 40);

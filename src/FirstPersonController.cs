@@ -344,8 +344,7 @@ public class FirstPersonController : MonoBehaviour
         if ((flags & CollisionFlags.Sides) != 0)
             impulse *= 0.5f;
 
-        var v = new Vector3(cc.velocity.x, 0f, cc.velocity.z);
-        float speed = v.magnitude;
+        float speed = new Vector3(cc.velocity.x, 0f, cc.velocity.z).magnitude;
 
         float bobOffset = 0f;
         if (grounded && speed > 0.5f)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// Now a thin alias over the pooled floater.
+/// A thin alias over the pooled floater.
 public static class FloatingText {
     public class Item { public Vector3 pos; public string text; public Color color; public float born; }
     public static readonly List<Item> Items = new List<Item>();   // kept for any legacy callers; spawn is what matters

@@ -312,7 +312,7 @@ public class Menu3D : MonoBehaviour
         // player is typing a name or code.
         if (Pad.BackDown && OffScreen(screen) && GUIUtility.keyboardControl == 0)
         {
-            Show(screen == Screen.Main ? Screen.Main : Screen.Main);
+            Show(Screen.Main);
             padIndex = -1;
             return;
         }

@@ -205,7 +205,7 @@ public class MenuButton3D : MonoBehaviour
         // position, and sqrt(200) * 0.05 ≈ 0.71 stays well within the stable range.
         float dt = Mathf.Min(Time.deltaTime, 0.05f);
         // Jelly wobble (spring)
-        float wAccel = (-wobble) * 160f - wobbleVel * 7f;
+        float wAccel = -wobble * 160f - wobbleVel * 7f;
         wobbleVel += wAccel * dt; wobble += wobbleVel * dt;
 
         float target = hover ? 1.08f : 1f;

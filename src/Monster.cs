@@ -70,7 +70,7 @@ public class Monster : NetworkBehaviour
                 if (d < best && Vector3.Distance(c.transform.position, home) < Aggro * 2.2f) { best = d; target = c; }
             }
         }
-        var dir = ((target != null ? target.transform.position : home) - transform.position); dir.y = 0;
+        var dir = (target != null ? target.transform.position : home) - transform.position; dir.y = 0;
         float dist = dir.magnitude;
         // Below 0.1 units the direction is zero, so there is no divide by a near-zero length.
         var dirN = dist > 0.1f ? dir / dist : Vector3.zero;

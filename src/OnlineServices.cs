@@ -292,8 +292,7 @@ public class OnlineServices : MonoBehaviour
     async void PushPresence(bool force)
     {
         if (!FriendsReady) return;
-        string code;
-        string status = CurrentPresence(out code);
+        string status = CurrentPresence(out string code);
         // Status and code form one key, so a change in either one triggers a push. Update calls
         // this every 5 s.
         string key = status + "|" + code;

@@ -103,7 +103,7 @@ public class PlayerInventory : MonoBehaviour
     }
 
     public PotionStack Selected => slots[selected];
-    public PotionType TakeSelected() { bool g; return TakeSelected(out g); }
+    public PotionType TakeSelected() { return TakeSelected(out _); }
 
     /// <summary>Takes one from the selected slot; <paramref name="wasGolden"/> reports its grade.</summary>
     public PotionType TakeSelected(out bool wasGolden)

@@ -106,7 +106,7 @@ public class PotionPedestal : NetworkBehaviour, IInteractable
         if (Vector3.Distance(who.transform.position, transform.position) > 5f) return;   // anti-cheat: must stand here
         pn.GivePotionRpc(potion.Value, amount);
         // Sent before the value is cleared so the effect carries the taken potion's color.
-        TakenFxRpc((int)potion.Value);
+        TakenFxRpc(potion.Value);
         potion.Value = (int)PotionType.None;
         nextSpawn = Time.time + respawnSeconds;
     }

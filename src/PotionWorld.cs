@@ -207,9 +207,8 @@ public class PotionWorld : MonoBehaviour
         StartCoroutine(Flash(pos, c, 6f, 7f));
         SoundFX.Play(SoundFX.Shatter, pos, 0.55f);
         SoundFX.Play(SoundFX.Splash, pos, 0.7f);
-        Vector3 c0 = pos;
         // Gust and Vortex shake harder, 0.45 against 0.25.
-        ScreenFX.ShakeAt(c0, type == PotionType.Gust || type == PotionType.Vortex ? 0.45f : 0.25f, 10f);
+        ScreenFX.ShakeAt(pos, type == PotionType.Gust || type == PotionType.Vortex ? 0.45f : 0.25f, 10f);
         if (type == PotionType.Lightning) StartCoroutine(Bolt(pos));
         if (type == PotionType.Smoke) SmokeCloud(pos);
         if (type == PotionType.Vortex) StartCoroutine(Swirl(pos, c));

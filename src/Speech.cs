@@ -56,8 +56,8 @@ public class SpeechBubble : MonoBehaviour
         // fewer it clamps to 0.9, and at 27 or more to 3.4.
         float w = Mathf.Clamp(0.35f + s.Length * 0.115f, 0.9f, 3.4f);
         // The rim sits slightly behind and larger than the plate, so it shows only as a border.
-        LowPoly.Part("Rim", LowPoly.Cube, world.Mat(new Color(0.12f, 0.08f, 0.18f), 0f), transform, new Vector3(0f, 0f, 0.012f), new Vector3(w + 0.07f, 0.47f, 0.01f), null);
-        plate = LowPoly.Part("Plate", LowPoly.Cube, world.Mat(new Color(1f, 0.98f, 0.92f), 0.3f), transform, Vector3.zero, new Vector3(w, 0.4f, 0.02f), null).transform;
+        LowPoly.Part("Rim", LowPoly.Cube, world.Mat(new Color(0.12f, 0.08f, 0.18f), 0f), transform, new Vector3(0f, 0f, 0.012f), new Vector3(w + 0.07f, 0.47f, 0.01f));
+        plate = LowPoly.Part("Plate", LowPoly.Cube, world.Mat(new Color(1f, 0.98f, 0.92f), 0.3f), transform, Vector3.zero, new Vector3(w, 0.4f, 0.02f)).transform;
         LowPoly.Part("Tail", LowPoly.Cone7, world.Mat(new Color(1f, 0.98f, 0.92f), 0.3f), transform, new Vector3(-w * 0.25f, -0.26f, 0f), new Vector3(0.1f, 0.18f, 0.02f), Quaternion.Euler(0f, 0f, 160f));
 
         var tg = new GameObject("Text");
